@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using Avalonia.Media;
+using ReactiveUI;
+using MelroFen.Data;
+using MelroFen.Views.Windows;
+using System.Text.RegularExpressions;
+using MelroFen.Create;
+
+namespace MelroFen.ViewModels.DockViews;
+
+public class NiosJtagMonitorViewModel : OutputViewModel
+{
+    public string LineEnding
+    {
+        get => _lineEnding;
+        set => this.RaiseAndSetIfChanged(ref _lineEnding, value);
+    }
+
+    /// <summary>
+    /// Entries are escaped text; SendText unescapes them just before writing, and "None" appends
+    /// nothing.
+    /// </summary>
+    public List<string> AvailableLineEndings { get; } = new List<string>() { "\\r\\n", "\\n", "None" };
+
+    private readonly List<string> _lastCommands = new List<string>();
+
+    public string CommandBoxText
+    {
+        get => _commandBoxText;
+        set => this.RaiseAndSetIfChanged(ref _commandBoxText, value);
+    }
+    private string _commandBoxText = string.Empty;
+    private string _lineEnding = "\\r\\n";
+    private bool _firstInsert;
+    private int _lastCommandIndex;
+    
+    public bool IsConnected
+    {
+        get => _isConnected;
+        set => this.RaiseAndSetIfChanged(ref _isConnected, value);
+    }
+    private bool _isConnected;
+
+    private Process _niosProcess;
+
+    public void Connect()
+    {
+        // Marked connected before the tool lookup and process start, so a second call returns at
+        // once; each failure path resets the flag.
+        if (_isConnected) return;
+        IsConnected = true;
+
+        // "Auto" passes no cable argument and leaves the choice to nios2-terminal.
+        var hw = Global.Options.SelectedHardware == "Auto" ? "" : "--cable \"" + Global.Options.SelectedHardware + "\"";
+        var cmd = Tools.GetQuartusTool(Global.Options.QuartusPath, "nios2-terminal");
+        if (cmd == null)
+        {
+            Tools.ThrowError("Nios terminal not found!");
+            IsConnected = false;
+            return;
+        }
+        var startinfo = new ProcessStartInfo
+        {
+            FileName = cmd,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            RedirectStandardInput = true,
+            CreateNoWindow = true,
+            Arguments = hw
+        };
+
+        _niosProcess = new Process { StartInfo = startinfo };
+        _niosProcess.OutputDataReceived += Text_Received;
+        _niosProcess.ErrorDataReceived += Error_Received;
+        // Exited is subscribed but EnableRaisingEvents is not set here, so this handler may never
+        // run.
+        _niosProcess.Exited += NiosProcess_Exited;
+
+        try
+        {
+            _niosProcess.Start();
+            _niosProcess.BeginOutputReadLine();
+            _niosProcess.BeginErrorReadLine();
+        }
+        catch (Exception ex)
+        {
+            Tools.ThrowError(ex.Message, ex);
+            IsConnected = false;
+        }
+    }
+
+    public void Disconnect()
+    {
+        try
+        {
+            if (_niosProcess != null)
+            {
+                // Handlers are detached before Kill so late output does not reach a cleared
+                // console.
+                _niosProcess.OutputDataReceived -= Text_Received;
+                _niosProcess.ErrorDataReceived -= Error_Received;
+
+                if (_niosProcess.IsRunning()) _niosProcess.Kill();
+                _niosProcess.Close();
+            }
+
+            Clear();
+            IsConnected = false;
+        }
+        catch (Exception ex)
+        {
+            Tools.ThrowError(ex.Message, ex);
+        }
+    }
+
+    public override bool OnClose()
+    {
+        Disconnect();
+
+        return base.OnClose();
+    }
+
+    public void SendText(string text)
+    {
+        if (_niosProcess == null)
+        {
+            WriteLine("[Error] Not connected to NIOS JTag service!", Brushes.Red);
+            return;
+        }
+
+        try
+        {
+            _niosProcess.StandardInput.Write(text + (LineEnding == "None" ? "" : Regex.Unescape(LineEnding)));
+        }
+        catch (Exception ex)
+        {
+            WriteLine("Sending failed" + ex.Message, Brushes.Red);
+        }
+
+        // Newest command goes to index 0; sending the same text twice in a row keeps one entry.
+        if (_lastCommands.Count == 0 || _lastCommands[0] != text)
+            _lastCommands.Insert(0, text);
+
+        _lastCommandIndex = 0;
+        // After a send, the first Up shows entry 0 itself rather than skipping it.
+        _firstInsert = true;
+        CommandBoxText = string.Empty;
+    }
+
+    public void Text_Received(object sender, DataReceivedEventArgs e)
+    {
+        if (string.IsNullOrEmpty(e.Data)) return;
+        
+        // Output keeps only ASCII letters, digits, spaces and hyphens, so punctuation from the
+        // terminal is stripped.
+        var rgx = new Regex("[^a-zA-Z0-9 -]");
+        var output = rgx.Replace(e.Data, "");
+        
+        WriteLine(output, null);
+    }
+
+    public void Error_Received(object sender, DataReceivedEventArgs e)
+    {
+        if (string.IsNullOrEmpty(e.Data)) return;
+        WriteLine(e.Data, Brushes.Red);
+    }
+
+    private void NiosProcess_Exited(object sender, EventArgs e)
+    {
+        Disconnect();
+    }
+
+    /// <summary>
+    /// The first Up after a send shows the newest command; each later Up moves one step older and
+    /// stops at the oldest.
+    /// </summary>
+    public void InsertUp()
+    {
+        if (!_firstInsert && _lastCommands.Count > _lastCommandIndex + 1)
+        {
+            _lastCommandIndex++;
+            CommandBoxText = _lastCommands[_lastCommandIndex];
+            return;
+        }
+
+        if (_firstInsert && _lastCommands.Count > _lastCommandIndex)
+        {
+            _firstInsert = false;
+            CommandBoxText = _lastCommands[_lastCommandIndex];
+        }
+    }
+
+    public void InsertDown()
+    {
+        // Down stops at index 0 and keeps showing the newest command.
+        if (_lastCommandIndex > 0) _lastCommandIndex--;
+        if (_lastCommands.Count > _lastCommandIndex)
+            CommandBoxText = _lastCommands[_lastCommandIndex];
+    }
+}

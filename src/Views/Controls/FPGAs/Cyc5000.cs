@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+
+namespace MelroFen.Views.Controls.FPGAs
+{
+    public partial class Cyc5000 : UserControl
+    {
+        /// <summary>
+        /// Loads the board's markup-defined look when the control is created.
+        /// </summary>
+        public Cyc5000()
+        {
+            InitializeComponent();
+        }
+    }
+}
