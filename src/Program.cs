@@ -28,7 +28,7 @@ class Program
     {
         get
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "MelroFen", "MelroFenIDELog.txt");
+            return Path.Combine(Global.DocumentsDirectory, "MelroFenIDELog.txt");
         }
     }
 
@@ -59,10 +59,7 @@ class Program
             EnableMultiTouch = true,
         });
 
-        var allAppBuilder = appBuilder.With(new Win32PlatformOptions()
-        {
-            CompositionBackdropCornerRadius = (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? (Environment.OSVersion.Version.Build >= 22000 ? (float)8.0 : (float)0.0) : (float)0.0),
-        }).With(new AvaloniaNativePlatformOptions()).UseReactiveUI();
+        var allAppBuilder = appBuilder.With(new Win32PlatformOptions()).With(new AvaloniaNativePlatformOptions()).UseReactiveUI();
 
         var BuildApp = allAppBuilder.With(new FontManagerOptions
         {
@@ -114,7 +111,7 @@ class Program
             // locale, and the year-first pattern sorts reports by time.
             Tools.WriteTextFile(Path.Combine(Global.CrashReportsDirectory, $"crash_{DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss", DateTimeFormatInfo.InvariantInfo)}.txt"), ex.ToString());
         }
-        // Reached only after a startup exception, yet it still returns 0.
-        return 0;
+        // Reached only after a startup exception.
+        return 1;
     }
 }

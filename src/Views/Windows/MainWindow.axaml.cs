@@ -113,7 +113,7 @@ namespace MelroFen.Views.Windows
                     {
                         if (mi.Icon is Image im)
                         {
-                            if (im.Source is IBitmap m2)
+                            if (im.Source is Bitmap m2)
                             {
                                 nmi.Icon = m2;
                             }

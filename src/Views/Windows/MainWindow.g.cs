@@ -74,7 +74,7 @@ namespace MelroFen.Views.Windows
         {
             var panel = new StackPanel
             {
-                Orientation = Orientation.Horizontal,
+                Orientation = Avalonia.Layout.Orientation.Horizontal,
                 Spacing = 8,
                 Margin = new Thickness(5, 0, 5, 0)
             };

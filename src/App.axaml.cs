@@ -1,0 +1,61 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using MelroFen.Data;
+using MelroFen.Dock;
+using MelroFen.ViewModels.Windows;
+
+namespace MelroFen;
+
+public class App : Application
+{
+    /// <summary>
+    /// The main window; the owner of every dialog.
+    /// </summary>
+    public static Window? MainWindow => (Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+
+    public override void Initialize()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        Global.Factory = new DockFactory();
+        Global.MainWindowViewModel = new MainWindowViewModel
+        {
+            Factory = Global.Factory,
+            Layout = InterimLayout.Create()
+        };
+
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            desktop.MainWindow = new Views.Windows.MainWindow { DataContext = Global.MainWindowViewModel };
+            desktop.ShutdownRequested += (_, _) => SaveState();
+        }
+
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>
+    /// Keeps what outlives the session: the settings.
+    /// </summary>
+    private static void SaveState()
+    {
+        try
+        {
+            Global.SaveSettings();
+        }
+        catch (Exception e)
+        {
+            Tools.WriteLine("Could not save the state: " + e.Message, ConsoleColor.Red);
+        }
+    }
+
+    public static void Exit()
+    {
+        (Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
+    }
+}

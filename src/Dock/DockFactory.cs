@@ -1,0 +1,92 @@
+using System.Collections.Generic;
+using System.Linq;
+using Dock.Model.Controls;
+using Dock.Model.Core;
+using Dock.Model.ReactiveUI;
+using MelroFen.Data;
+
+namespace MelroFen.Dock;
+
+/// <summary>
+/// Creates the dock model of the main window and shows panes that were closed.
+/// </summary>
+public class DockFactory : Factory
+{
+    /// <summary>
+    /// The panes every layout uses, by id. A layout read from a file holds copies of them, which
+    /// InitLayout swaps for these instances.
+    /// </summary>
+    private static Dictionary<string, IDockable> Panes => new IDockable[]
+    {
+        MainDock.Output, MainDock.DocumentDock
+    }.ToDictionary(x => x.Id);
+
+    /// <summary>
+    /// Prepares a layout: one that was just built or read (isNew) gets the program's pane
+    /// instances in place of its copies; clean drops every document but the welcome page.
+    /// </summary>
+    public void InitLayout(IRootDock layout, bool isNew, bool clean)
+    {
+        if (isNew) ReplacePanes(layout, Panes);
+        if (clean)
+        {
+            foreach (var document in MainDock.DocumentDock.VisibleDockables?.ToList() ?? new())
+                if (document != MainDock.Welcome) MainDock.DocumentDock.VisibleDockables!.Remove(document);
+        }
+        InitLayout(layout);
+    }
+
+    private static void ReplacePanes(IDock dock, Dictionary<string, IDockable> panes)
+    {
+        if (dock.VisibleDockables == null) return;
+        for (int i = 0; i < dock.VisibleDockables.Count; i++)
+        {
+            var dockable = dock.VisibleDockables[i];
+            if (panes.TryGetValue(dockable.Id, out var pane) && pane != dockable)
+            {
+                if (dock.ActiveDockable == dockable) dock.ActiveDockable = pane;
+                if (dock.DefaultDockable == dockable) dock.DefaultDockable = pane;
+                dock.VisibleDockables[i] = pane;
+                pane.Owner = dock;
+            }
+            else if (dockable is IDock child)
+            {
+                ReplacePanes(child, panes);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Brings a pane to the front; a closed pane goes back into the dock it was last in.
+    /// </summary>
+    public void ShowDockable(IDockable dockable)
+    {
+        if (dockable.Owner is not IDock owner)
+        {
+            owner = dockable is IDocument ? MainDock.DocumentDock : FindToolDock();
+            if (owner == null) return;
+        }
+
+        if (owner.VisibleDockables == null || !owner.VisibleDockables.Contains(dockable))
+            AddDockable(owner, dockable);
+
+        SetActiveDockable(dockable);
+        SetFocusedDockable(owner, dockable);
+    }
+
+    private IDock? FindToolDock()
+    {
+        var root = Global.MainWindowViewModel?.Layout;
+        return root == null ? null : Find(root, x => x is IToolDock).OfType<IDock>().FirstOrDefault();
+    }
+
+    private static IEnumerable<IDockable> Find(IDock dock, System.Func<IDockable, bool> predicate)
+    {
+        foreach (var dockable in dock.VisibleDockables ?? Enumerable.Empty<IDockable>())
+        {
+            if (predicate(dockable)) yield return dockable;
+            if (dockable is IDock child)
+                foreach (var found in Find(child, predicate)) yield return found;
+        }
+    }
+}

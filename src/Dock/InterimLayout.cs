@@ -1,0 +1,41 @@
+// Interim: the main window's layout until Dock/Layout.cs compiles (issue 14), with the panes
+// that are in the build. Delete it then and load LayoutManager.LoadLayout("Default", false).
+using Dock.Model.Controls;
+using Dock.Model.Core;
+using Dock.Model.ReactiveUI.Controls;
+using MelroFen.Data;
+
+namespace MelroFen.Dock;
+
+public static class InterimLayout
+{
+    public static IRootDock Create()
+    {
+        var bottom = new ToolDock
+        {
+            Id = "BottomPaneOne",
+            Title = "BottomPaneOne",
+            Proportion = 0.3,
+            ActiveDockable = MainDock.Output,
+            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.Output)
+        };
+
+        var main = new ProportionalDock
+        {
+            Id = "MainLayout",
+            Title = "MainLayout",
+            Orientation = Orientation.Vertical,
+            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.DocumentDock,
+                new ProportionalDockSplitter { Id = "MainSplitter", Title = "MainSplitter" }, bottom)
+        };
+
+        var root = Global.Factory.CreateRootDock();
+        root.Id = "Default";
+        root.Title = "Default";
+        root.ActiveDockable = main;
+        root.DefaultDockable = main;
+        root.VisibleDockables = Global.Factory.CreateList<IDockable>(main);
+        Global.Factory.InitLayout(root, true, false);
+        return root;
+    }
+}

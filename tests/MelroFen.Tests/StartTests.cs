@@ -1,0 +1,33 @@
+using System.Linq;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Dock.Avalonia.Controls;
+using MelroFen.Data;
+using MelroFen.Dock;
+using MelroFen.Views.DockViews;
+using MelroFen.Views.Windows;
+using Xunit;
+
+namespace MelroFen.Tests;
+
+public class StartTests
+{
+    [AvaloniaFact]
+    public void MainWindowComesUpWithMenuAndOutput()
+    {
+        var window = new MainWindow { DataContext = Global.MainWindowViewModel };
+        window.Show();
+
+        var menu = window.FindControl<Menu>("MainMenu");
+        Assert.NotNull(menu);
+        Assert.Contains(menu!.Items.OfType<MenuItem>(), x => (string?)x.Header == "File");
+
+        MainDock.Output.WriteLine("hello from the test");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Contains("hello from the test", MainDock.Output.OutputDocument.Text);
+        Assert.NotNull(window.GetVisualDescendants().OfType<DockControl>().FirstOrDefault());
+        Assert.NotNull(window.GetVisualDescendants().OfType<OutputView>().FirstOrDefault());
+        window.Close();
+    }
+}
