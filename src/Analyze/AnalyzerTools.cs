@@ -1,13 +1,11 @@
 using MelroFen.Analyze;
 using MelroFen.Create.Sections;
-using MelroFen.Create.Sections.Attributes;
 using MelroFen.Models;
 using MelroFen.Models.ProjectFiles;
 using DynamicData;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MelroFen.Code;
 
 namespace MelroFen.Analyze
 {

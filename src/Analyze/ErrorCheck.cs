@@ -424,7 +424,7 @@ namespace MelroFen.Analyze
                     {
                         if (section.SectionId == (int)Se.Process)
                         {
-                            var l = Analyze.AnalyzerTools.AddFunctionVariables(section.Id);
+                            var l = Analyze.AnalyzerTools.AddFunctionVariables(section.Id, false);
                             if (l != null)
                                 foreach (var att in l.SignalList)
                                     if (att.Prefix == 2)

@@ -13,6 +13,10 @@ public static class MainDock
 {
     public static OutputViewModel Output { get; } = new() { Id = "Output", Title = "Output" };
 
+    public static ProjectFilesViewModel ProjectFiles { get; } = new() { Id = "ProjectFiles", Title = "Project Files" };
+
+    public static ErrorListViewModel ErrorList { get; } = new() { Id = "ErrorList", Title = "Error List" };
+
     public static Document Welcome { get; } = new() { Id = "Welcome", Title = "Welcome" };
 
     /// <summary>

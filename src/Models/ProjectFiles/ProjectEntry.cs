@@ -5,8 +5,6 @@ using Avalonia.Media;
 using LibGit2Sharp;
 using ReactiveUI;
 using MelroFen.Dock;
-using MelroFen.Models.Dock;
-using MelroFen.Models.ProjectFiles.Helper;
 using MelroFen.Views.Controls;
 
 namespace MelroFen.Models.ProjectFiles;

@@ -10,7 +10,6 @@ using MelroFen.Analyzer.Elements;
 using MelroFen.Create.Sections;
 using MelroFen.Data;
 using MelroFen.Dock;
-using MelroFen.Models.ProjectFiles.Helper;
 using Attribute = MelroFen.Analyze.Attribute;
 
 namespace MelroFen.Models.ProjectFiles;

@@ -15,6 +15,7 @@ using MelroFen.Analyzer;
 using Avalonia.Media;
 using System.Text;
 using MelroFen.ViewModels.DockViews;
+using MelroFen.Models;
 using Attribute = MelroFen.Analyze.Attribute;
 
 namespace MelroFen.Models.ProjectFiles;
@@ -38,6 +39,17 @@ public abstract class ProjectFileHdp(string file, ProjectFolder? top) : ProjectF
         private int _addVariableCounter;
 
         private ObservableCollection<SectionModel> _sections = [];
+
+        public ObservableCollection<SectionModel> Sections
+        {
+            get => _sections;
+            set => this.RaiseAndSetIfChanged(ref _sections, value);
+        }
+
+        /// <summary>
+        /// Findings of the VHDP checks, published together with the segment analysis.
+        /// </summary>
+        public List<ErrorListItemModel> CheckErrors { get; set; } = [];
 
         public AnalyzerContext AnalyzerContext
         {
@@ -93,7 +105,7 @@ public abstract class ProjectFileHdp(string file, ProjectFolder? top) : ProjectF
                     (int)x.StartLine + 1,
                     (int)x.StartCol + 1,
                     (int)x.EndLine + 1,
-                    (int)x.EndCol + 1));
+                    (int)x.EndCol + 1)).Concat(CheckErrors);
                 
                 MainDock.ErrorList.RefreshErrors(list.ToList(), ErrorSource.Vhdpls, this);
             }

@@ -13,7 +13,6 @@ using Object = MelroFen.Analyzer.Elements.Object;
 using MelroFen.Analyzer.Elements;
 using MelroFen.Dock;
 using MelroFen.ViewModels.DockViews;
-using MelroFen.Language;
 using System.Text.Json;
 using Attribute = MelroFen.Analyze.Attribute;
 using MelroFen.Data;

@@ -10,7 +10,6 @@ using MelroFen.Analyzer.Elements;
 using MelroFen.Dock;
 using MelroFen.Data;
 using MelroFen.Analyze;
-using MelroFen.Highlighting;
 using MelroFen.Analyzer;
 using MelroFen.Create.Sections;
 
@@ -35,7 +34,7 @@ public class ProjectFileVerilog : ProjectFile, IAnalyzable
             return;
         try
         {
-            if (mode.HasFlag(default(AnalyzerMode)))
+            if (mode.HasFlag(AnalyzerMode.Structure))
             {
                 // Open editor text wins over the file on disk, so unsaved edits are analyzed.
                 // Otherwise the file is read as UTF-8.

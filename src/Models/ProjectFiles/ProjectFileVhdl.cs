@@ -10,7 +10,6 @@ using MelroFen.Analyzer.Elements;
 using MelroFen.Dock;
 using MelroFen.Data;
 using MelroFen.Analyze;
-using MelroFen.Highlighting;
 using MelroFen.Analyzer;
 using MelroFen.Create.Sections;
 
@@ -37,7 +36,7 @@ public class ProjectFileVhdl : ProjectFile, IAnalyzable
             return;
         try
         {
-            if (mode.HasFlag(default(AnalyzerMode)))
+            if (mode.HasFlag(AnalyzerMode.Structure))
             {
                 // Open editor text wins over the file on disk, so unsaved edits are analyzed.
                 // Otherwise the file is read as UTF-8.
@@ -103,7 +102,7 @@ public class ProjectFileVhdl : ProjectFile, IAnalyzable
                             // VHDL names are case-insensitive, so keys are lowercased while the
                             // stored name keeps its case. A repeated name keeps its first entry.
                             if (!innerSegment.Variables.ContainsKey(s.Name.ToLower()))
-                                innerSegment.Variables.Add(s.Name.ToLower(), new DefinedIo(sign, s.Name, ParserHelper.GetDeclaredDataType(context, s.Type), (int)s.IoType < 4 ? VariableType.SIGNAL : VariableType.PORT, s.IoType, s.Index));
+                                innerSegment.Variables.Add(s.Name.ToLower(), new DefinedIo(sign, s.Name, ParserHelper.GetDeclaredDataType(context, s.Type), (int)s.IoType < 4 ? VariableType.PORT : VariableType.SIGNAL, s.IoType, s.Index));
                         }
                     }
 

@@ -659,7 +659,7 @@ public class ProjectFilesViewModel : ProjectViewModelBase
             string gitIgnoreFile = Path.Combine(project.FolderPath, ".gitignore");
             if (!File.Exists(gitIgnoreFile))
                 Tools.CopyFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "Default", ".gitignore.txt"),
-                    gitIgnoreFile);
+                    gitIgnoreFile, false);
             foreach (var file in files)
             {
                 project.AddFile(file, false);
@@ -1268,9 +1268,9 @@ public class ProjectFilesViewModel : ProjectViewModelBase
 
         CurrentContextMenu = new ContextMenu()
         {
-            Items = items,
-            Classes = Classes.Parse("BindMenu")
+            ItemsSource = items
         };
+        CurrentContextMenu.Classes.Add("BindMenu");
     }
 
     public async Task<ProjectEntry?> ReloadAsync(ProjectEntry entry)
