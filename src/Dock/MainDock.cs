@@ -17,7 +17,7 @@ public static class MainDock
 
     public static ErrorListViewModel ErrorList { get; } = new() { Id = "ErrorList", Title = "Error List" };
 
-    public static Document Welcome { get; } = new() { Id = "Welcome", Title = "Welcome" };
+    public static WelcomeDocument Welcome { get; } = new() { Id = "Welcome", Title = "Welcome" };
 
     /// <summary>
     /// The one document dock, shared by all layouts.

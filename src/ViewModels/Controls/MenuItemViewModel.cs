@@ -15,7 +15,7 @@ public class MenuItemViewModel : ReactiveObject
     private ICommand? _command;
     private object? _commandParameter;
     private bool _enabled = true;
-    private IList<MenuItemViewModel>? _items;
+    private IList<object>? _items;
 
     public string? Header
     {
@@ -47,7 +47,7 @@ public class MenuItemViewModel : ReactiveObject
         set => this.RaiseAndSetIfChanged(ref _enabled, value);
     }
 
-    public IList<MenuItemViewModel>? Items
+    public IList<object>? Items
     {
         get => _items;
         set => this.RaiseAndSetIfChanged(ref _items, value);
