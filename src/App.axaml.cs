@@ -34,19 +34,22 @@ public class App : Application
         {
             desktop.MainWindow = new Views.Windows.MainWindow { DataContext = Global.MainWindowViewModel };
             desktop.ShutdownRequested += (_, _) => SaveState();
+            // Open projects and tabs of the last session come back once the window is shown.
+            desktop.MainWindow.Opened += async (_, _) => await MainDock.ProjectFiles.LoadLastProjectDataAsync();
         }
 
         base.OnFrameworkInitializationCompleted();
     }
 
     /// <summary>
-    /// Keeps what outlives the session: the settings.
+    /// Keeps what outlives the session: the settings, the open projects and tabs.
     /// </summary>
     private static void SaveState()
     {
         try
         {
             Global.SaveSettings();
+            MainDock.ProjectFiles.SaveLastProjectData();
         }
         catch (Exception e)
         {

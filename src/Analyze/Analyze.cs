@@ -323,7 +323,9 @@ namespace MelroFen.Analyze
         /// </summary>
         private static string Format(string text)
         {
-            var lines = text.Replace("\r", "").Split('\n').Select(x => x.Trim());
+            var lines = text.Replace("\r", "").Split('\n').Select(x => x.Trim()).ToList();
+            for (int i = lines.Count - 1; i > 0; i--)
+                if (lines[i].Length == 0 && lines[i - 1].Length == 0) lines.RemoveAt(i);
             return string.Join("\n", lines).Trim('\n', ' ');
         }
     }

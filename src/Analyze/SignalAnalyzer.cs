@@ -137,9 +137,10 @@ namespace MelroFen.Analyze
 
         /// <summary>
         /// One collection per scope of Analyze.SectionList: Main (3) and Component (8) hold their
-        /// ports, generics and the declarations of their body; a Package (4) is followed by a
-        /// collection (5) with its declarations; a Process (6) holds its variables, also those of
-        /// nested sections, and the SeqFunctions it calls; a SeqFunction (7) keeps what it declares
+        /// ports and generics and are followed by a collection (5) with the declarations of their
+        /// body; a Package (4) is followed by a collection (5) with its declarations; a Process (6)
+        /// holds its variables, also those of nested sections (and a SeqFor's), and the
+        /// SeqFunctions it calls; a SeqFunction (7) holds its parameters and keeps what it declares
         /// in AdditionalList; a Function (27) gives a collection (5) with its parameters and
         /// variables. Declarations of other sections go to the enclosing scope.
         /// </summary>
@@ -157,11 +158,14 @@ namespace MelroFen.Analyze
                     case 3:
                     case 8:
                         collection = New(section, section.SectionId, GetSignalList(section.Parameter, true, 0, ParameterOffset(section)));
-                        collection.SignalList.AddRange(Declarations(own, 1));
+                        result.Add(collection);
+                        scopes.Add((section, collection));
+                        collection = New(section, 5, Declarations(own, 1));
+                        collection.Layer = section.Layer + 1;
                         break;
                     case 25:
                         var generics = GetSignalList(section.Parameter, false, 3, ParameterOffset(section));
-                        (scopes.LastOrDefault(x => x.Section.SectionId is 3 or 8).Collection ?? result.FirstOrDefault())?.SignalList.InsertRange(0, generics);
+                        (scopes.LastOrDefault(x => x.Collection.SectionId is 3 or 8).Collection ?? result.FirstOrDefault())?.SignalList.InsertRange(0, generics);
                         continue;
                     case 4:
                         result.Add(New(section, 4, new List<Attribute>()));
@@ -174,7 +178,7 @@ namespace MelroFen.Analyze
                         collection.SignalList.AddRange(Declarations(own, 2));
                         break;
                     case 7:
-                        collection = New(section, 7, new List<Attribute>());
+                        collection = New(section, 7, Parameters(section));
                         collection.AdditionalList.AddRange(Declarations(own, 2));
                         break;
                     case 27:
@@ -188,6 +192,7 @@ namespace MelroFen.Analyze
                         var scope = scopes.Count > 0 ? scopes[^1].Collection : null;
                         if (scope == null) break;
                         var declared = Declarations(own, scope.SectionId == 6 ? 2 : 1);
+                        if (section.SectionId == 29) declared.AddRange(Declarations((section.Parameter, ParameterOffset(section)), 2));
                         (scope.SectionId == 7 ? scope.AdditionalList : scope.SignalList).AddRange(declared);
                         if (section.SectionId == 1 && section.InstanceName != "")
                             foreach (var s in scopes.Where(x => x.Collection.SectionId is 6 or 7))
@@ -199,6 +204,23 @@ namespace MelroFen.Analyze
                 scopes.Add((section, collection));
             }
             return result;
+        }
+
+        /// <summary>
+        /// The names a SeqFunction is connected with, "(a, b)"; declarations "a : T" count too.
+        /// </summary>
+        private List<Attribute> Parameters(Section section)
+        {
+            var list = GetSignalList(section.Parameter, false, 1, ParameterOffset(section));
+            int offset = ParameterOffset(section), i = 0;
+            foreach (var part in section.Parameter.Split(',', ';'))
+            {
+                var name = part.Trim();
+                if (!name.Contains(':') && name.Length > 0 && Word(name, 0) == name && list.All(x => x.Name != name))
+                    list.Add(new Attribute(name, "", "", "", "", 1, offset + section.Parameter.IndexOf(name, i, StringComparison.Ordinal)));
+                i += part.Length + 1;
+            }
+            return list;
         }
 
         private static SignalCollection New(Section s, int sectionId, List<Attribute> signals) =>

@@ -17,7 +17,7 @@ public static class InterimLayout
             Title = "BottomPaneOne",
             Proportion = 0.3,
             ActiveDockable = MainDock.Output,
-            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.Output)
+            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.Output, MainDock.ErrorList)
         };
 
         var main = new ProportionalDock
@@ -29,12 +29,31 @@ public static class InterimLayout
                 new ProportionalDockSplitter { Id = "MainSplitter", Title = "MainSplitter" }, bottom)
         };
 
+        // Left, as Layout.cs's DefaultLayout places the project tree.
+        var left = new ToolDock
+        {
+            Id = "LeftPaneTop",
+            Title = "LeftPaneTop",
+            Proportion = 0.25,
+            ActiveDockable = MainDock.ProjectFiles,
+            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.ProjectFiles)
+        };
+
+        var horizontal = new ProportionalDock
+        {
+            Id = "TopRow",
+            Title = "TopRow",
+            Orientation = Orientation.Horizontal,
+            VisibleDockables = Global.Factory.CreateList<IDockable>(left,
+                new ProportionalDockSplitter { Id = "RowSplitterOne", Title = "RowSplitterOne" }, main)
+        };
+
         var root = Global.Factory.CreateRootDock();
         root.Id = "Default";
         root.Title = "Default";
-        root.ActiveDockable = main;
-        root.DefaultDockable = main;
-        root.VisibleDockables = Global.Factory.CreateList<IDockable>(main);
+        root.ActiveDockable = horizontal;
+        root.DefaultDockable = horizontal;
+        root.VisibleDockables = Global.Factory.CreateList<IDockable>(horizontal);
         Global.Factory.InitLayout(root, true, false);
         return root;
     }

@@ -134,7 +134,7 @@ public class ErrorListViewModel : Tool
     {
         if (item?.File == null) return;
         var tab = await MainDock.AddTabAsync(item.File);
-        if (item.StartLine > 0) tab.JumpToLine(item.StartLine);
+        if (item.StartLine > 0) tab.JumpToLine(item.StartLine - 1);
     }
 
     private static void OnUiThread(System.Action action)

@@ -51,6 +51,9 @@ public class MainWindowViewModel : ViewModelBase
         set => this.RaiseAndSetIfChanged(ref _title, value);
     }
 
+    // Area B: the pane the File menu's project entries call.
+    public ViewModels.DockViews.ProjectFilesViewModel ProjectFiles => Dock.MainDock.ProjectFiles;
+
     public void Exit() => App.Exit();
 
     public void DecreaseFont() => Data.Global.Options.EditorFontSize--;
