@@ -68,6 +68,18 @@ namespace MelroFen.Create.Sections
         public string Parameter { get; set; }
         public string InstanceName { get; set; }
         public bool Qsys { get; set; }
+
+        /// <summary>
+        /// Names the converter of version 2 uses for VhdpSections ids: a NewFunction call is a
+        /// Section, a Process a Function, a SeqFunction's FunctionContent its Prozess and its
+        /// declarations (AttributeDeclaration) its FunctionContent; a Package file is a Body and a
+        /// Class a Package. The keyword ids name the sections that hold no InnerNext slot of their own.
+        /// </summary>
+        public enum SectionIds
+        {
+            Section = 1, Main = 3, Body = 4, FunctionContent = 5, Function = 6, SeqFunction = 7, CompConf = 8,
+            Prozess = 9, ElseKeyword = 11, ElsifKeyword = 12, ProzessBegin = 14, Package = 17, FunctionContentBegin = 30
+        }
     }
 
     public class Sections
