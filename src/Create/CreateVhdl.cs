@@ -6,7 +6,6 @@ using System.Xml.XPath;
 using MelroFen.Analyze;
 using MelroFen.Create.Create_2._0;
 using MelroFen.Create.Sections;
-using MelroFen.Emulator;
 using MelroFen.Models.ProjectFiles;
 
 namespace MelroFen.Create
@@ -156,6 +155,9 @@ namespace MelroFen.Create
 			SectionLists = l;
 		}
     
+		(int, UsedFunction) ICreate.GetVhdlFileIndex(int vhdlLine, string createString, ProjectFileVhdp vhdpFile, bool findFunction) =>
+			(GetVhdlFileIndex(vhdlLine, createString, vhdpFile), new UsedFunction("", new List<int>(), -1, -1, -1, new List<string>(), new List<string>(), ""));
+
 		/// <summary>
 		/// Maps a line of generated VHDL back to the Index of the source section that produced it.
 		/// It uses the SectionStart offsets recorded by RemovePointer. It only ever looks at the
@@ -853,7 +855,7 @@ namespace MelroFen.Create
 		/// generics when its leading word appears as a whole word in the component's generic
 		/// declaration. With no generics, everything stays a port.
 		/// </summary>
-		private string[] SeparateGeneric(string parameter, string genericParameter)
+		internal static string[] SeparateGeneric(string parameter, string genericParameter)
 		{
 			var x = "";
 			var y = "";
@@ -1120,7 +1122,7 @@ namespace MelroFen.Create
 		/// to sit after an already indented placeholder. Leading whitespace before the first
 		/// visible character is dropped.
 		/// </summary>
-		private string AddIndent(string text, int layer)
+		internal static string AddIndent(string text, int layer)
 		{
 			var result = "";
 			var start = false;
@@ -1158,7 +1160,7 @@ namespace MelroFen.Create
 			return result;
 		}
 
-		private int NextWord(string content, string word, int startIndex)
+		internal static int NextWord(string content, string word, int startIndex)
 		{
 			var next = content.IndexOf(word, startIndex, StringComparison.OrdinalIgnoreCase);
 			if(next == -1)
@@ -1235,7 +1237,7 @@ namespace MelroFen.Create
 			return "";
 		}
 
-		private bool HasContent(string s)
+		internal static bool HasContent(string s)
 		{
 			var content = s;
 			for (var i = 0; i < content.Length; i++) 
@@ -1260,7 +1262,7 @@ namespace MelroFen.Create
 		/// Makes sure each "name : type" or "a =&gt; b" item ends with ';' or ',', and then removes
 		/// the final separator. VHDL port and map lists must not end with one.
 		/// </summary>
-		private string AddLineEndParameter(string code, bool map)
+		internal static string AddLineEndParameter(string code, bool map)
 		{
 			string search;
 			string lineEnd;

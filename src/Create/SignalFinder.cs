@@ -145,7 +145,7 @@ public class SignalFinder
 
                     var preprocessing = new Create_2._0.SectionPreprocessing(new List<string>(), 
                         new List<Create_2._0.UsedFunction>(),
-                        new ProjectRoot(""));
+                        new ProjectRoot("", true));
                     
                     var parameters = preprocessing.GetParameterList(SectionLists[i], true);
 

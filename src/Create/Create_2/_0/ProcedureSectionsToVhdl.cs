@@ -283,7 +283,9 @@ namespace MelroFen.Create.Create_2._0
         /// </summary>
         private string IncludeCounterNextString(int currentLayer, int currentSection, string createString, List<Section> sectionList)
         {
-            var counterValueIncrease = _counterName[currentLayer - _startLayer] + " := " + _nextStep[currentLayer - _startLayer] + ";\n";
+            // A when branch (22) moves on the counter of its case, one layer up.
+            var counterLayer = sectionList[currentSection].SectionId == 22 ? currentLayer - 1 : currentLayer;
+            var counterValueIncrease = _counterName[counterLayer - _startLayer] + " := " + _nextStep[counterLayer - _startLayer] + ";\n";
             var id = FindLastVhdpSectionInLayer(sectionList, currentSection, currentLayer, true, false, true);
             if (id > 0)
                 createString = InsertPartNextWithId(createString, AddIndent(counterValueIncrease, sectionList[id].Layer + sectionList[id].Layer - _startLayer + 1),
@@ -414,9 +416,6 @@ namespace MelroFen.Create.Create_2._0
             if (!goOut)
                 counterValueReset += normalStep;
 
-            Tools.WriteLine("reset " + counterValueReset, ConsoleColor.White);
-            Tools.WriteLine("repeat " + counterValueResetFalse, ConsoleColor.White);
-
             int id1;
             if (sectionToInsert == -1)
                 id1 = FindLastVhdpSectionInLayer(sectionList, currentSection, thisLayer, skipElse, true, greaterThen);
@@ -437,8 +436,9 @@ namespace MelroFen.Create.Create_2._0
             createString = InsertPartNextWithId(createString, AddIndent(counterValueResetFalse, sectionList[id1].Layer + sectionList[id1].Layer - _startLayer + 1),
                 VhdlInputType.TrySkip, id1, sectionList[id1].Layer * 2 - _startLayer);
 
+            // The Skip path leaves a whole if or case group, so it goes to the group's first section.
             if (sectionToInsert == -1)
-                id1 = FindLastVhdpSectionInLayer(sectionList, currentSection, thisLayer, skipElse, false, greaterThen);
+                id1 = FindLastVhdpSectionInLayer(sectionList, currentSection, thisLayer, true, false, greaterThen);
             else
             {
                 id1 = sectionToInsert;
@@ -628,13 +628,13 @@ namespace MelroFen.Create.Create_2._0
                         var parInt = 0;
                         int.TryParse(mySection.Parameter, out parInt);
 
-                        // A positive cycle count uses a counter range; for example, length 3 and
-                        // parInt 5 give step "3 to 8" with a parameter of 8.
+                        // A positive cycle count uses one counter value per cycle; for example,
+                        // length 3 and parInt 5 give step "3 to 7" with a parameter of 7.
                         if (parInt > 0)
                         {
-                            mySectionString = InsertPart(mySectionString, _counterLength[mySection.Layer - _startLayer] + " to " + (_counterLength[mySection.Layer - _startLayer] + parInt), VhdlInputType.Step, true);
-                            mySectionString = InsertPart(mySectionString, (_counterLength[mySection.Layer - _startLayer] + parInt) + "", VhdlInputType.Parameter, false);
-                            createString = InsertPartInCase(createString, AddIndent(mySectionString, mySection.Layer + mySection.Layer - _startLayer), mySection, currentSection, candidate, parInt);
+                            mySectionString = InsertPart(mySectionString, _counterLength[mySection.Layer - _startLayer] + " to " + (_counterLength[mySection.Layer - _startLayer] + parInt - 1), VhdlInputType.Step, true);
+                            mySectionString = InsertPart(mySectionString, (_counterLength[mySection.Layer - _startLayer] + parInt - 1) + "", VhdlInputType.Parameter, false);
+                            createString = InsertPartInCase(createString, AddIndent(mySectionString, mySection.Layer + mySection.Layer - _startLayer), mySection, currentSection, candidate, parInt - 1);
                             createString = InsertPart(createString, _counterName[mySection.Layer - _startLayer], VhdlInputType.Counter, true);
                         }
                         else
@@ -642,7 +642,7 @@ namespace MelroFen.Create.Create_2._0
                             mySectionString = new SectionsToVhdl().GetSectionString(100);
                             candidate = 100;
                             mySectionString = InsertPart(mySectionString, _counterLength[mySection.Layer - _startLayer] + "", VhdlInputType.Step, true);
-                            mySectionString = InsertPart(mySectionString, mySection.Parameter, VhdlInputType.Parameter, false);
+                            mySectionString = InsertPart(mySectionString, mySection.Parameter + " - 1", VhdlInputType.Parameter, false);
                             mySectionString = InsertPart(mySectionString, "Wait" + currentSection, VhdlInputType.Counter, true);
                             mySectionString = InsertPartNext(mySectionString, "Wait" + currentSection + " := 0;", VhdlInputType.Skip, mySection.Layer - 1);
                             mySectionString = new SectionsToVhdl().InsertSectionNumber(sectionList, currentSection, mySectionString);

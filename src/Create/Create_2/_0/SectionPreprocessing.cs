@@ -593,7 +593,7 @@ public class SectionPreprocessing
       else if (ind2 > -1)
       {
         // Resumes the search just after the bracket that closes the '(' at ind2.
-        var offset = new QuickCheck(text).BracketIndex(ind2, false)[1] + 1;
+        var offset = new QuickCheck(text).BracketIndex(ind2, false, false)[1] + 1;
         startIndex = offset;
       }
 
