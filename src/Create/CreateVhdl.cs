@@ -426,7 +426,7 @@ namespace MelroFen.Create
 
 										var content = functionSections.ElementAt(0).Content;
 										while(new MelroFen.Create.Create_2._0.Create2().RemovePointer(content, out content)){} 
-										mySections[qsysPos][0].Content += functionSections.ElementAt(0).Content;
+										mySections[qsysPos][0].Content += content;
 										
 									}
 								}
@@ -793,7 +793,7 @@ namespace MelroFen.Create
 			text = InsertPart(text, "StepCase" + stepCaseNumber, VhdlInputType.Counter, true);
 			if(procedureSectionInside)
 			{
-				for(var i = currentSection + 1; i < sectionList.Count && (sectionList.ElementAt(i).Layer > sectionList.ElementAt(currentSection).Layer || sectionList.ElementAt(i).SectionId == 19 || sectionList.ElementAt(i).SectionId == 20); i++)
+				for(var i = currentSection + 1; i < sectionList.Count && (sectionList.ElementAt(i).Layer > sectionList.ElementAt(currentSection).Layer || sectionList.ElementAt(i).SectionId == 22); i++)
 				{
 					if(sectionList.ElementAt(i).Layer == sectionList.ElementAt(currentSection).Layer)
 					{
@@ -1831,9 +1831,7 @@ namespace MelroFen.Create
 					{
 						if(mySection.Content.IndexOf("#Body") != 0)
 						{
-							// Calls IndexOf on the List<string> with a string argument, so this
-							// looks for a list element equal to the marker, not a substring.
-							if(CreateString.IndexOf("[%$Signals$%]", CreateString.IndexOf("[%$Signals$%]") + 1) == -1)
+							if(text.IndexOf("[%$Signals$%]", text.IndexOf("[%$Signals$%]") + 1) == -1)
 							{
 								result = InsertPartNext(text, AddIndent(mySection.Content, 1), VhdlInputType.Signals, 1);
 							}

@@ -16,7 +16,7 @@ namespace MelroFen.Create
         List<string> Create(ProjectFileHdp? thisFile = null);
 
         /// <summary>
-        /// Returns the source Index of the section that produced line vhdlLine of createString
+        /// Returns the source Index of the section that produced line vhdlLine (from 1) of createString
         /// (-1 when none), and the inlined function that line came from (Name "" when none).
         /// </summary>
         (int, UsedFunction) GetVhdlFileIndex(int vhdlLine, string createString, ProjectFileVhdp vhdpFile, bool findFunction);

@@ -15,12 +15,12 @@ namespace MelroFen.Create
         /// text. It returns alternative when nothing matches. The returned file can differ from
         /// vhdpFile when the line came from a function that was expanded from another file.
         /// </summary>
-        public (int, ProjectFileVhdp) GetVhdpFileIndex(string wholeText, string subText, int subLine, int alternative, ProjectFileVhdp vhdpFile, ICreate creator)
+        public (int Result, ProjectFileVhdp Analyzable) GetVhdpFileIndex(string wholeText, string subText, int subLine, int alternative, ProjectFileVhdp vhdpFile, ICreate creator)
         {
             string text = GetLineText(wholeText, subText, subLine);
             string lineText = text;
 
-            bool success = FindLine(text, wholeText, subText, subLine, out int tempIndex);
+            bool success = FindLine(ref text, wholeText, subText, subLine, out int tempIndex);
             // A tempIndex of 0 means the exact line occurs exactly once in wholeText, so its first
             // index is the answer.
             if (tempIndex == 0) 
@@ -39,12 +39,12 @@ namespace MelroFen.Create
             if (lineIndex.Item2.Name != "")
             {
                 // The line belongs to another file's function, so the search switches to that
-                // file's text with comments removed. Parameter names are replaced by the connected
-                // signal names first, so the text matches.
+                // file's text with comments removed. The connected signal names are replaced by the
+                // parameter names first, so the text matches.
                 wholeText = new Analyze.Analyze().RemoveComment(File.ReadAllText(newVhdpFile.FullPath), false);
                 text = ReplaceNames(lineIndex.Item2, text);
 
-                success = FindLine(text, wholeText, subText, subLine, out tempIndex, true, lineIndex.Item2);
+                success = FindLine(ref text, wholeText, subText, subLine, out tempIndex, true, lineIndex.Item2);
                 if (tempIndex == 0)
                 {
                     return (wholeText.IndexOf(text), newVhdpFile);
@@ -99,10 +99,11 @@ namespace MelroFen.Create
 
         /// <summary>
         /// Looks for a line near subLine, trying offsets -2 through 2, whose text occurs exactly
-        /// once in wholeText. i returns the offset that was used. The offset-0 check happens up
-        /// front, and it returns false with i = 0 because that case needs no adjustment.
+        /// once in wholeText. i returns the offset that was used and lineText that line's text. The
+        /// offset-0 check happens up front, and it returns false with i = 0 because that case needs
+        /// no adjustment.
         /// </summary>
-        private bool FindLine(string lineText, string wholeText, string subText, int subLine, out int i, bool replaceNames = false, UsedFunction u = null)
+        private bool FindLine(ref string lineText, string wholeText, string subText, int subLine, out int i, bool replaceNames = false, UsedFunction u = null)
         {
             i = -2;
             if (lineText != "" && wholeText.IndexOf(lineText) > -1 && wholeText.IndexOf(lineText,wholeText.IndexOf(lineText) + 1) == -1)
@@ -115,13 +116,14 @@ namespace MelroFen.Create
             {
                 if (i != 0) // i = 0 was attempted before
                 {
-                    lineText = GetLineText(wholeText, subText, subLine + i);
+                    var line = GetLineText(wholeText, subText, subLine + i);
                     if (replaceNames)
                     {
-                        lineText = ReplaceNames(u, lineText);
+                        line = ReplaceNames(u, line);
                     }
-                    if (lineText != "" && wholeText.IndexOf(lineText) > -1 && wholeText.IndexOf(lineText, wholeText.IndexOf(lineText) + 1) == -1)
+                    if (line != "" && wholeText.IndexOf(line) > -1 && wholeText.IndexOf(line, wholeText.IndexOf(line) + 1) == -1)
                     {
+                        lineText = line;
                         break;
                     }
                 }
@@ -139,7 +141,7 @@ namespace MelroFen.Create
             {
                 for (int i = 0; i < u.ConnectionString.Count && i < u.ParameterString.Count; i++)
                 {
-                    s = SectionPreprocessing.ReplaceSignal(s, u.ParameterString[i], u.ConnectionString[i], false);
+                    s = SectionPreprocessing.ReplaceSignal(s, u.ConnectionString[i], u.ParameterString[i], false);
                 }
             }
             return s;

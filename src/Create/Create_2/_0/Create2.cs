@@ -20,7 +20,7 @@ public class Create2 : ICreate
     private readonly ProjectRoot? _root;
     private readonly List<UsedFunction> _usedFunctions = new();
 
-    /// <summary>Per emitted file: {offset in the text, section Id} of every section start.</summary>
+    /// <summary>Per emitted file: {offset in the text, position in the section list} of every section start.</summary>
     private readonly List<List<int[]>> _vhdlFileIndex = new();
 
     private List<int[]> _currentIndex = new();
@@ -111,19 +111,18 @@ public class Create2 : ICreate
 
         var lists = SectionLists.Where(x => x[0].SectionId is 3 or 8 or 4 && !x[0].Qsys).ToList();
         var lineStart = 0;
-        for (var line = 0; line < vhdlLine && lineStart > -1; line++)
+        for (var line = 1; line < vhdlLine && lineStart > -1; line++)
             lineStart = createString.IndexOf('\n', lineStart) + 1;
-        var index = -1;
-        var id = -1;
-        foreach (var start in _vhdlFileIndex[file].Where(x => x[0] <= Math.Max(lineStart, 0)))
-        {
-            var section = lists[file].FirstOrDefault(x => x.Id == start[1] && x.Index > -1);
-            if (section != null)
-                (index, id) = (section.Index, start[1]);
-        }
-
+        // The last section starting before the line; steps made from loose text have no Index,
+        // so the section before them stands in.
+        var position = _vhdlFileIndex[file].LastOrDefault(x => x[0] <= Math.Max(lineStart, 0))?[1] ?? -1;
+        while (position > -1 && lists[file][position].Index < 0)
+            position--;
+        if (position < 0)
+            return (-1, none);
+        var id = lists[file][position].Id;
         var function = findFunction ? _usedFunctions.LastOrDefault(x => x.Ds.Contains(id) && x.Ds[0] != id) : null;
-        return (index, function ?? none);
+        return (lists[file][position].Index, function ?? none);
     }
 
     /// <summary>

@@ -260,7 +260,7 @@ public class SectionPreprocessing
               {
               }
 
-              mySections[index][0].Content += seqFunction[0].Content;
+              mySections[index][0].Content += strippedContent;
             }
 
             for (var a = 1; a < seqFunction.Count; a++)

@@ -46,7 +46,7 @@ public class SectionsToVhdl
     {
         foreach (var type in new[] { VhdlInputType.InnerNext, VhdlInputType.Skip, VhdlInputType.TrySkip, VhdlInputType.NextStep, VhdlInputType.InnerProcess })
             text = text.Replace("[%$" + type + "$%]", "[%$" + type + currentSection + "$%]");
-        text = text.Replace("[%$SectionStart$%]", "[%$SectionStart" + sectionList[currentSection].Id + "$%]");
+        text = text.Replace("[%$SectionStart$%]", "[%$SectionStart" + currentSection + "$%]");
         sectionList[currentSection].Content = sectionList[currentSection].Content.Replace("[%$InnerNext$%]", "[%$InnerNext" + currentSection + "$%]");
         return text;
     }
