@@ -284,8 +284,8 @@ public class SectionsToVhdl
         var lineStart = text.LastIndexOf('\n', Math.Max(pos - 1, 0)) + 1;
         var indent = new string(text.Skip(lineStart).TakeWhile(c => c == ' ' || c == '\t').ToArray());
         var lines = input.Trim('\n', '\r').Split('\n').Select(x => x.TrimEnd('\r')).ToList();
-        var common = lines.Where(x => x.Trim() != "").Select(x => x.Length - x.TrimStart().Length).DefaultIfEmpty(0).Min();
-        var body = lines[0].TrimStart() + string.Concat(lines.Skip(1).Select(x => "\n" + (x.Trim() == "" ? "" : indent + x.Substring(common))));
+        var common = lines.Where(x => x.Trim() != "" && x.Trim() != marker).Select(x => x.Length - x.TrimStart().Length).DefaultIfEmpty(0).Min();
+        var body = lines[0].TrimStart() + string.Concat(lines.Skip(1).Select(x => "\n" + (x.Trim() == "" ? "" : indent + (x.Trim() == marker ? marker : x.Substring(common)))));
         if (keep)
             body = body.Trim() == "" ? marker : body + "\n" + indent + marker;
         return text.Substring(0, pos) + body + text.Substring(pos + marker.Length);
