@@ -237,11 +237,11 @@ public class SignalFinder
 
             }
 
-            // Declaration (5) and Register (24) sections are skipped, and the first top-layer
+            // Declaration (5) and VHDL (24) sections are skipped, and the first top-layer
             // declaration is remembered as the target for signalHead.
             for (; i < SectionLists.Count && 
                    (SectionLists.ElementAt(i).SectionId == 5 || 
-                    SectionLists.ElementAt(i).SectionId == 24 /*Register*/); i++)
+                    SectionLists.ElementAt(i).SectionId == 24 /*VHDL*/); i++)
             {
 
                 if (indexOfLastBody < 0 && SectionLists.ElementAt(i).SectionId == 5 && SectionLists.ElementAt(i).Layer == 1)
@@ -259,7 +259,7 @@ public class SignalFinder
                 bool wasInserted = false;
 
                 // On section 6, pending body declarations are flushed either into a new
-                // declaration after the last signalDeclaration or into the parameter of the
+                // declaration after the last Function or into the parameter of the
                 // previous section 6.
                 if (SectionLists[i].SectionId == 6)
                 {
@@ -298,9 +298,9 @@ public class SignalFinder
 
                 }
 
-                // A signalDeclaration (27) flushes pending body declarations the opposite way, so
+                // A Function (27) flushes pending body declarations the opposite way, so
                 // each batch lands in the latest head or declaration seen before it.
-                if (SectionLists[i].SectionId == 27 /*signalDeclaration*/)
+                if (SectionLists[i].SectionId == 27 /*Function*/)
                 {
 
                     if (indexOfLastHead > -1 && indexOfLastHead > indexOfLastDeclaration)
@@ -384,14 +384,14 @@ public class SignalFinder
         {
 
             // With no top-layer declaration section, a new one is placed after the leading
-            // library, component, entity and package sections.
+            // Main, Component, Package and Generic sections.
             int i = 0;
 
             for (; i < SectionLists.Count && 
-                   (SectionLists.ElementAt(i).SectionId == 3 /*Libraray*/ || 
+                   (SectionLists.ElementAt(i).SectionId == 3 /*Main*/ || 
                    SectionLists.ElementAt(i).SectionId == 8 /*Component*/ || 
-                   SectionLists.ElementAt(i).SectionId == 4 /*Package&Entity*/ || 
-                   SectionLists.ElementAt(i).SectionId == 25 /*Type&Package*/); i++){}
+                   SectionLists.ElementAt(i).SectionId == 4 /*Package*/ || 
+                   SectionLists.ElementAt(i).SectionId == 25 /*Generic*/); i++){}
             
             SectionLists.Insert(i, new Section(CheckNewId(SectionLists), 5, "AttributeDeclaration", -1, -1, -1, 1, signalHead, "", ""));
 
@@ -534,7 +534,7 @@ public class SignalFinder
 
     /// <summary>
     /// For each "[%$InnerNext$%]" before the next declaration, finds the matching child section and
-    /// adds a "[%$Signals$%]" marker if that child is a signalDeclaration.
+    /// adds a "[%$Signals$%]" marker if that child is a Function.
     /// </summary>
     private string IncludeFunctionIndicator(string parameter, int startIndex, int signalIndex, int nextCount, out int nextCountOut, int sectionIndex, List<Section> sectionLists)
     {
@@ -552,14 +552,14 @@ public class SignalFinder
 
             int index = 1;
 
-            // Type, package, entity and comment sections are not counted as children.
+            // Generic, Package and Include sections are not counted as children.
             for (; (sectionIndex + index < sectionLists.Count) && 
                 (
-                    sectionLists[sectionIndex + index].SectionId == 25 /*Type&Package*/ 
+                    sectionLists[sectionIndex + index].SectionId == 25 /*Generic*/ 
                     || 
-                    sectionLists[sectionIndex + index].SectionId == 4 /*Pack&Ent*/
+                    sectionLists[sectionIndex + index].SectionId == 4 /*Package*/
                     ||
-                    sectionLists[sectionIndex + index].SectionId == 30 /*Comment*/
+                    sectionLists[sectionIndex + index].SectionId == 30 /*Include*/
                 );index++){}
             
             int startNext = 0;
@@ -570,11 +570,11 @@ public class SignalFinder
 
                 while ((sectionIndex + index < sectionLists.Count) && 
                        (
-                           sectionLists[sectionIndex + index].SectionId == 25 /*Type&Package*/ 
+                           sectionLists[sectionIndex + index].SectionId == 25 /*Generic*/ 
                            || 
-                           sectionLists[sectionIndex + index].SectionId == 4 /*Pack&Ent*/
+                           sectionLists[sectionIndex + index].SectionId == 4 /*Package*/
                            ||
-                           sectionLists[sectionIndex + index].SectionId == 30 /*Comment*/
+                           sectionLists[sectionIndex + index].SectionId == 30 /*Include*/
                        ))
                 {
 
@@ -594,7 +594,7 @@ public class SignalFinder
             // The loop overshoots by one child, so index is stepped back to the matched child.
             index--;
 
-            if (sectionIndex + index < sectionLists.Count && sectionLists[sectionIndex + index].SectionId == 27 /*signalDeclaration*/ && sectionLists[0].SectionId != 4)
+            if (sectionIndex + index < sectionLists.Count && sectionLists[sectionIndex + index].SectionId == 27 /*Function*/ && sectionLists[0].SectionId != 4)
             {
                 
                 output += "[%$Signals$%]";
