@@ -18,7 +18,7 @@ public class DockFactory : Factory
     /// </summary>
     private static Dictionary<string, IDockable> Panes => new IDockable[]
     {
-        MainDock.Output, MainDock.DocumentDock
+        MainDock.Output, MainDock.DocumentDock, MainDock.SearchList, MainDock.Sections
     }.ToDictionary(x => x.Id);
 
     /// <summary>

@@ -1,6 +1,10 @@
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Threading.Tasks;
 using Dock.Model.Core;
 using Dock.Model.ReactiveUI.Controls;
+using MelroFen.Data;
+using MelroFen.Models.ProjectFiles;
 using MelroFen.ViewModels.DockViews;
 
 namespace MelroFen.Dock;
@@ -30,6 +34,42 @@ public static class MainDock
 
     public static ObservableCollection<IDockable> Terminals { get; } = new();
 
-    // Interim: becomes the Search List panel's view model with area D (issue 5).
-    public static Tool SearchList { get; } = new() { Id = "SearchList", Title = "Search" };
+    public static SearchListViewModel SearchList { get; } = new() { Id = "SearchList", Title = "Search" };
+
+    public static SectionsViewModel Sections { get; } = new() { Id = "Sections", Title = "Sections" };
+
+    /// <summary>
+    /// The editor tab of each open file.
+    /// </summary>
+    public static Dictionary<ProjectFile, EditViewModelBase> OpenDocuments { get; } = new();
+
+    /// <summary>
+    /// The open diff documents, by the full path of the compared file.
+    /// </summary>
+    public static Dictionary<string, ComparisonViewModel> OpenComparisons { get; } = new();
+
+    /// <summary>
+    /// Shows the tab of a file, opening it first when it is not open yet.
+    /// </summary>
+    public static async Task<EditViewModelBase> AddTabAsync(ProjectFile file)
+    {
+        if (!OpenDocuments.TryGetValue(file, out var tab))
+        {
+            tab = new EditViewModel(file);
+            OpenDocuments.Add(file, tab);
+            await tab.LoadAsync();
+        }
+        Global.Factory.ShowDockable(tab);
+        return tab;
+    }
+
+    /// <summary>
+    /// Closes the tab of a file without asking.
+    /// </summary>
+    public static void RemoveTab(ProjectFile file)
+    {
+        if (!OpenDocuments.Remove(file, out var tab)) return;
+        tab.IsDirty = false;
+        Global.Factory.CloseDockable(tab);
+    }
 }

@@ -29,7 +29,9 @@ public class SectionsViewModel : Tool
             if (value != null && OpenDocuments.ContainsKey(CurrentFile))
                 if (OpenDocuments[(ProjectFile)CurrentFile] is EditViewModel model)
                 {
-                    _ = model.CurrentDocument;
+                    // Section indices count in the text without comments; RealIndex maps them back.
+                    model.Analyze?.ReadFile(model.CurrentDocument.Text);
+                    model.Select(model.Analyze?.RealIndex(value.Index) ?? value.Index, 0);
                 }
         }
     }

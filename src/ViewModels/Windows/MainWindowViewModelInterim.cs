@@ -51,6 +51,38 @@ public class MainWindowViewModel : ViewModelBase
         set => this.RaiseAndSetIfChanged(ref _title, value);
     }
 
+    // Area D: the editor members of MainWindowViewModel.cs that the editor and the menu use.
+    private ViewModels.DockViews.EditViewModelBase _currentEditor;
+    private int _editorLine;
+    private int _editorColumn;
+    public ViewModels.DockViews.EditViewModelBase CurrentEditor
+    {
+        get => _currentEditor;
+        set
+        {
+            this.RaiseAndSetIfChanged(ref _currentEditor, value);
+            if (CurrentEditor?.Editor == null) return;
+            EditorColumn = CurrentEditor.Editor.CodeBox.TextArea.Caret.Column;
+            EditorLine = CurrentEditor.Editor.CodeBox.TextArea.Caret.Line;
+            Title = "MelroFen IDE - " + value.CurrentFile.Header;
+        }
+    }
+    public int EditorLine
+    {
+        get => _editorLine;
+        set => this.RaiseAndSetIfChanged(ref _editorLine, value);
+    }
+    public int EditorColumn
+    {
+        get => _editorColumn;
+        set => this.RaiseAndSetIfChanged(ref _editorColumn, value);
+    }
+    public void Save(bool all)
+    {
+        if (!all) CurrentEditor?.SaveAsync();
+        else foreach (var pair in Dock.MainDock.OpenDocuments) pair.Value.SaveAsync();
+    }
+
     public void Exit() => App.Exit();
 
     public void DecreaseFont() => Data.Global.Options.EditorFontSize--;

@@ -52,7 +52,7 @@ namespace MelroFen.Views.DockViews
             // may not stick; the 100 ms value has no other basis in the code here.
             await Task.Delay(100);
 
-            Avalonia.Input.FocusManager.Instance?.Focus(_search.TextBox);
+            _search.TextBox.Focus();
             _search.TextBox.SelectAll();
         }
 
@@ -60,7 +60,8 @@ namespace MelroFen.Views.DockViews
         {
             var selection = _searchList.SelectedItem;
 
-            if (selection is not SearchResultModel result || result.File == null) return;
+            if (selection is not SearchResultModel result) return;
+            if (result.File == null) return;
 
             var document = await MainDock.AddTabAsync(result.File);
 
