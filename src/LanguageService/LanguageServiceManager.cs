@@ -67,7 +67,7 @@ public static class LanguageServiceManager
             "SystemVerilog" => new GenericLanguageService(language, "systemverilog", () => o.SystemVerilogLspPath, () => o.SystemVerilogLspActivated, "", rootPath),
             "C++" => new GenericLanguageService(language, "cpp", () => o.CppLspPath, () => o.CppLspActivated,
                 o.CppLspNiosMode ? "--query-driver=**/nios2-elf-*" : "", rootPath),
-            "Arduino" => new GenericLanguageService(language, "cpp", () => o.ArduinoLsPath, () => o.ArduinoLspActivated,
+            "Arduino" => new GenericLanguageService(language, "arduino", () => o.ArduinoLsPath, () => o.ArduinoLspActivated,
                 $"-cli \"{o.ArduinoCliPath}\" -cli-config \"{Global.ArduinoCliConfig}\" -fqbn {o.SelectedFqbn}", rootPath),
             _ => new GenericLanguageService(language, "python", () => o.PythonLspPath, () => o.PythonLspActivated, "", rootPath)
         };
