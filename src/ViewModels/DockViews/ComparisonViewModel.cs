@@ -42,7 +42,7 @@ public class ComparisonViewModel : Document
 
     public override bool OnClose()
     {
-        Dock.MainDock.OpenComparisons.Remove(FullPath);
+        MelroFen.Dock.MainDock.OpenComparisons.Remove(FullPath);
         return true;
     }
 
