@@ -9,6 +9,7 @@ using AvaloniaEdit;
 using AvaloniaEdit.Folding;
 using ReactiveUI;
 using MelroFen.Analyze;
+using MelroFen.Analyzer;
 using MelroFen.Data;
 using MelroFen.EditorExtensions;
 using MelroFen.LanguageService.VHDP.Autocorrect;
@@ -44,7 +45,6 @@ public class VhdpTypeAssistance : TypeAssistance, ITypeAssistance
         editor.TextArea.TextEntered += OnTextEntered;
         editor.Document.TextChanged += OnTextChanged;
         UpdateFoldings();
-        _ = AnalyzeAsync();
     }
 
     public string LineCommentSequence => "--";
@@ -152,22 +152,8 @@ public class VhdpTypeAssistance : TypeAssistance, ITypeAssistance
     }
 
     /// <summary>
-    /// Reads the sections and signals of the text, which hover, autocorrection and the outline
-    /// use; the error checks are left to the project analysis.
+    /// Analyzes the file again from the editor's text: its sections and signals, which hover,
+    /// autocorrection and the outline use, and its errors.
     /// </summary>
-    private async Task AnalyzeAsync()
-    {
-        try
-        {
-            var result = await AnalyzeHelper.AnalyzeAsync(_evm, AnalyzeMode.NoErrorCheck);
-            _file.SectionList = result.SectionList;
-            _file.Attributes = result.AttributeList;
-            if (_file is ProjectFileVhdp vhdp)
-                SectionsViewModel.CompareAndChange(vhdp, vhdp.Sections, result.SectionModels);
-        }
-        catch (Exception ex)
-        {
-            Tools.WriteLine(ex.ToString(), ConsoleColor.White);
-        }
-    }
+    private Task AnalyzeAsync() => _file.HasRoot ? _file.AnalyzeAsync(AnalyzerMode.React) : Task.CompletedTask;
 }
