@@ -18,7 +18,12 @@ public class DockFactory : Factory
     /// </summary>
     private static Dictionary<string, IDockable> Panes => new IDockable[]
     {
-        MainDock.Output, MainDock.DocumentDock, MainDock.ProjectFiles, MainDock.ErrorList
+        MainDock.Output,
+        MainDock.DocumentDock,
+        MainDock.ProjectFiles,
+        MainDock.ErrorList,
+        MainDock.SearchList,
+        MainDock.Sections,
     }.ToDictionary(x => x.Id);
 
     /// <summary>
