@@ -249,7 +249,7 @@ namespace MelroFen.Analyze
                 int close = Matching(i, end, '(', ')');
                 // Package, Generic and Include in the brackets are sections of their own.
                 var parameter = ParseParameter(i + 1, close, layer + 1, sectionId);
-                section.Parameter = sectionId == 24 ? parameter : parameter.Trim();
+                section.Parameter = sectionId == 24 ? parameter : Format(parameter);
                 i = SkipSpace(close + 1, end);
                 section.EndIndex = Math.Min(close, end - 1);
             }

@@ -210,9 +210,9 @@ internal class SectionListFilter
     /// </summary>
     private enum SectionKind
     {
-        AttributeDeclaration = 3,
+        Main = 3,
         Package = 4,
-        Vhdl = 5,
+        AttributeDeclaration = 5,
         SeqFunction = 7,
         Component = 8,
         Include = 30
@@ -245,7 +245,7 @@ internal class SectionListFilter
 
                 //Components in VHDP
                 if (CurrentFile.Type == FileType.Ghdp)
-                    fittingSectionList.AddRange(item.Attributes.Where(x => x.SectionId == (int)SectionKind.AttributeDeclaration));
+                    fittingSectionList.AddRange(item.Attributes.Where(x => x.SectionId == (int)SectionKind.Main));
             }
         }
 
@@ -346,7 +346,7 @@ internal class SectionListFilter
                                 if (item.SectionList.Count > 0
                                     && item.SectionList[0].SectionId == (int)SectionKind.Package
                                     && item.Attributes.Count > i + 1
-                                    && item.Attributes[i + 1].SectionId == (int)SectionKind.Vhdl)
+                                    && item.Attributes[i + 1].SectionId == (int)SectionKind.AttributeDeclaration)
                                 {
                                     i++;
                                 }
@@ -367,7 +367,7 @@ internal class SectionListFilter
                 // from the attribute whose Id equals processId. With processId of -1, no attribute
                 // is matched by Id, so only the VHDL and SeqFunction ones contribute.
                 foreach (var item in ((ProjectFileHdp)CurrentFile).Attributes)
-                    if (item.SectionId == (int)SectionKind.Vhdl ||
+                    if (item.SectionId == (int)SectionKind.AttributeDeclaration ||
                         item.SectionId == (int)SectionKind.SeqFunction ||
                         item.Id == processId)
                         foreach (var sig in item.SignalList)
