@@ -71,7 +71,7 @@ namespace MelroFen.LanguageService.VHDP.Autocorrect
                     // A ')' or '}' between the line start and the caret means the line start found
                     // so far lies inside a closed bracket group, so jump over whole groups until
                     // the nearest closing bracket is before the line start.
-                    while (startIndex < endParameter || startIndex < endReg)
+                    while (codeBox.Text.LastIndexOf('\n', startIndex) < endParameter || codeBox.Text.LastIndexOf('\n', startIndex) < endReg)
                     {
                         if (endParameter < endReg)
                             startIndex = SkipBracket(endReg, codeBox);
