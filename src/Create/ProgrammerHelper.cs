@@ -111,7 +111,7 @@ public class ProgrammerHelper
         using var activeProcess = new Process();
         activeProcess.StartInfo = psi;
         
-        ApplicationProcess state = Main.Active.AddState(status, AppState.Loading, activeProcess);
+        ApplicationProcess state = ApplicationStateManager.Active.AddState(status, AppState.Loading, activeProcess);
 
         List<string> outputLines = new List<string>();
         
@@ -162,7 +162,7 @@ public class ProgrammerHelper
             // On a start failure the status entry is not removed.
             return (false, outputLines.ToArray());
         }
-        Main.Active.RemoveState(state, success ? "Done" : "Finished with errors");
+        ApplicationStateManager.Active.RemoveState(state, success ? "Done" : "Finished with errors");
         return (success, outputLines.ToArray());
     }
 
@@ -370,7 +370,7 @@ public class ProgrammerHelper
         using var restartJtagProcess = new Process();
         restartJtagProcess.StartInfo = pi;
         
-        ApplicationProcess state = Main.Active.AddState("Restarting JTAG Server", AppState.LoadingInConsole, restartJtagProcess);
+        ApplicationProcess state = ApplicationStateManager.Active.AddState("Restarting JTAG Server", AppState.LoadingInConsole, restartJtagProcess);
         
         try
         {
@@ -380,11 +380,11 @@ public class ProgrammerHelper
         catch (Exception e)
         {
             Tools.ThrowError(e.Message, e);
-            Main.Active.RemoveState(state, "JTAG Server restarting failed!");
+            ApplicationStateManager.Active.RemoveState(state, "JTAG Server restarting failed!");
             return false;
         }
 
-        Main.Active.RemoveState(state, "JTAG Server restarted!");
+        ApplicationStateManager.Active.RemoveState(state, "JTAG Server restarted!");
         MainDock.Output.WriteLine("JTAG Server restarted!");
 
         if (runProgrammer)

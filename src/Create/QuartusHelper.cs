@@ -23,14 +23,15 @@ public class QuartusHelper
         using var activeProcess = new Process();
         activeProcess.StartInfo = psi;
         
-        ApplicationProcess applicationProcess = Main.Active.AddState(status, state, activeProcess);
+        ApplicationProcess applicationProcess = ApplicationStateManager.Active.AddState(status, state, activeProcess);
         
         // The data is null when the stream closes, so a final empty line can be written.
         activeProcess.OutputDataReceived += (o, i) => MainDock.Output.WriteLine(i.Data);
         
         activeProcess.ErrorDataReceived += (o, i) =>
         {
-            Tools.ThrowError(i.Data);
+            if (i.Data != null)
+                Tools.ThrowError(i.Data);
         };
 
         try
@@ -51,7 +52,7 @@ public class QuartusHelper
         if(applicationProcess.Terminated)
             sucess = false;
         
-        Main.Active.RemoveState(applicationProcess, "Done");
+        ApplicationStateManager.Active.RemoveState(applicationProcess, "Done");
         
         return sucess;
     }

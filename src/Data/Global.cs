@@ -18,6 +18,8 @@ public static class Global
 
     public static MainWindowViewModel MainWindowViewModel { get; set; }
 
+    public static CompileViewModel CompilationViewModel { get; } = new();
+
     public static string VersionString => "MelroFen IDE " + typeof(Global).Assembly.GetName().Version?.ToString(3);
 
     /// <summary>

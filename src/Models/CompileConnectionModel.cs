@@ -1,5 +1,5 @@
 using ReactiveUI;
-using MelroFen.Data.Global;
+using static MelroFen.Data.Global;
 
 namespace MelroFen.Models
 {

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using MelroFen.Data.Global;
+using static MelroFen.Data.Global;
 using MelroFen.Models.CruviExtensions;
 using MelroFen.Views.Windows;
 
@@ -196,7 +196,7 @@ namespace MelroFen.Models
         public void Connect()
         {
             Connect(SelectedPin, SelectedSignal);
-            this.RaisePropertyChanged("AvailableFPGAPins");
+            this.RaisePropertyChanged("AvailableFpgaPins");
         }
 
         /// <summary>

@@ -153,7 +153,7 @@ namespace MelroFen.Views.Windows
             AddHandler(InputElement.PointerMovedEvent, Pointer_Moved);
         }
 
-        protected override void OnClosing(CancelEventArgs e)
+        protected override void OnClosing(WindowClosingEventArgs e)
         {
             // A dirty model cancels the close and lets Close decide, so unsaved links are not lost
             // without a prompt.

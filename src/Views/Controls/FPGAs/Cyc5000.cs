@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
 
 namespace MelroFen.Views.Controls.FPGAs
 {
@@ -11,5 +12,7 @@ namespace MelroFen.Views.Controls.FPGAs
         {
             InitializeComponent();
         }
+
+        private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
     }
 }

@@ -9,9 +9,6 @@ using ReactiveUI;
 using Avalonia.Interactivity;
 using MelroFen.ViewModels;
 using Avalonia.Media.Imaging;
-using MelroFen.Views.FPGAs;
-using MelroFen.FPGA;
-using MelroFen.ViewModels.SidebarControls;
 using Avalonia.Controls.Shapes;
 
 namespace MelroFen.Views.Controls.FPGAs;

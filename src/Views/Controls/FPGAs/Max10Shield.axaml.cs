@@ -8,6 +8,11 @@ public partial class Max10Shield : UserControl
 {
     private global::Avalonia.Controls.Grid PropertiesPanel;
 
+    public Max10Shield()
+    {
+        InitializeComponent();
+    }
+
     /// <summary>
     /// Load must run first; FindControl only finds controls it has built.
     /// </summary>

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace MelroFen.Views.Controls.FPGAs;
-
-public partial class Cyc5000 : UserControl
-{
-}
