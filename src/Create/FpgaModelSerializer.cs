@@ -11,8 +11,7 @@ using MelroFen.Models.CruviExtensions;
 namespace MelroFen.Create;
 
 /// <summary>
-/// Writes and reads board definitions as an XML fragment; the reader only understands a subset of
-/// the elements the writer emits.
+/// Writes and reads board definitions as an XML fragment.
 /// </summary>
 public static class FpgaModelSerializer
 {
@@ -66,26 +65,26 @@ public static class FpgaModelSerializer
 
             foreach (var cItem in model.CruviLsInterfaces)
             {
-                await writer.WriteStartElementAsync(null, "CruviLS", null);
+                await writer.WriteStartElementAsync(null, "Interface", null);
+                await writer.WriteAttributeStringAsync(null, "NAME", null, "CRUVILS");
 
                 foreach (var pin in cItem.AvailablePins)
                 {
                     // The element text is the pin model's Name and the NAME attribute is the
                     // dictionary key, the reverse of the PIN layout.
-                    await writer.WriteArgsPropertyAsync("CruviPIN", pin.Value.Name, "NAME", pin.Key); //The name has to be turned around!
+                    await writer.WriteArgsPropertyAsync("InterfacePIN", pin.Value.Name, "NAME", pin.Key); //The name has to be turned around!
                 }
                 await writer.WriteEndElementAsync();
             }
 
             foreach (var cItem in model.CruviHsInterfaces)
             {
-                await writer.WriteStartElementAsync(null, "CruviHS", null);
+                await writer.WriteStartElementAsync(null, "Interface", null);
+                await writer.WriteAttributeStringAsync(null, "NAME", null, "CRUVIHS");
 
                 foreach (var pin in cItem.AvailablePins)
                 {
-                    // Element name here is "CruviPin" while the LS branch uses "CruviPIN"; readers
-                    // must match each spelling as written.
-                    await writer.WriteArgsPropertyAsync("CruviPin", pin.Value.Name, "NAME", pin.Key);
+                    await writer.WriteArgsPropertyAsync("InterfacePIN", pin.Value.Name, "NAME", pin.Key);
                 }
                 await writer.WriteEndElementAsync();
             }

@@ -138,8 +138,7 @@ public class ProgrammerHelper
             }
             else
             {
-                // Only stderr lines starting with fatalPrefix mark failure; with no prefix the run
-                // counts as successful whatever it prints.
+                // Stderr lines starting with fatalPrefix mark failure, as does a non-zero exit code.
                 if (fatalPrefix is not null && i.Data.StartsWith(fatalPrefix))
                     success = false;
                 
@@ -155,6 +154,8 @@ public class ProgrammerHelper
             activeProcess.BeginErrorReadLine();
 
             await Task.Run(() => activeProcess.WaitForExit());
+            if (activeProcess.ExitCode != 0)
+                success = false;
         }
         catch (Exception e)
         {
@@ -182,7 +183,8 @@ public class ProgrammerHelper
             foreach (var line in outputLines)
             {
                 var line2 = line;
-                if(line is null || line2.TrimStart().StartsWith("Info:"))
+                // Cables are the numbered lines; Info, Error and empty lines are skipped.
+                if(string.IsNullOrWhiteSpace(line) || !char.IsDigit(line2.TrimStart()[0]))
                     continue;
                 //Remove Index from line -> 1) DE-SoC 2) DE10 => DE-SoC, DE10
                 var index = line2.IndexOf(')');
@@ -248,7 +250,7 @@ public class ProgrammerHelper
         if (!Global.Options.LongTermProgramming)
         {
             await ExecuteQuartusShellAsync(workingDir, "quartus_pgm", "-c " + cableName + " -m JTAG -o P;" + sofFile,
-                "Running Quartus programmer (Short-Term)...");
+                "Running Quartus programmer (Short-Term)...", "Error");
         }
         else
         {
@@ -276,14 +278,14 @@ public class ProgrammerHelper
                         _ => throw new NotSupportedException("FPGA not supported")
                     };
                     string jicFile = Path.GetFileNameWithoutExtension(sofFile) + ".jic";
-                    var (conversionSuccess, _) = await ExecuteQuartusShellAsync(workingDir, "quartus_cpf", $"-s {string1} --device {string2} {string3} -c {sofFile} {jicFile}", "Converting .sof to .jic...");
+                    var (conversionSuccess, _) = await ExecuteQuartusShellAsync(workingDir, "quartus_cpf", $"-s {string1} --device {string2} {string3} -c {sofFile} {jicFile}", "Converting .sof to .jic...", "Error");
                     // A failed conversion leaves no usable .jic, so flashing is skipped.
                     if (!conversionSuccess)
                         return;
                     if(MainDock.ProjectFiles.ActiveProject.Properties.SelectedFpga == "CYC5000")
                         Tools.ThrowWarning("Flashing can take a while. 2-5 minutes can be expected!");
                     await ExecuteQuartusShellAsync(workingDir, "quartus_pgm",
-                        "-c " + cableName + " -m JTAG -o IPV;" + jicFile, "Flashing .jic...");
+                        "-c " + cableName + " -m JTAG -o IPV;" + jicFile, "Flashing .jic...", "Error");
                     break;
                     
                 default:
@@ -292,7 +294,7 @@ public class ProgrammerHelper
                     var fileExtension = Global.Options.LongTermProgramming ? ".pof" : ".sof";
                     string fileName = Path.GetFileNameWithoutExtension(sofFile) + fileExtension;
                     await ExecuteQuartusShellAsync(workingDir, "quartus_pgm",
-                        "-c " + cableName + " -m JTAG -o P;" + fileName, "Running Quartus programmer");
+                        "-c " + cableName + " -m JTAG -o P;" + fileName, "Running Quartus programmer", "Error");
                     break;
             }
         }
@@ -347,7 +349,7 @@ public class ProgrammerHelper
             pi = new ProcessStartInfo
             {
                 FileName = "powershell.exe",
-                Arguments = "Get-Process " + '"' + "jtagserver.exe" +
+                Arguments = "Get-Process " + '"' + "jtagserver" +
                             '"' + " -ErrorAction SilentlyContinue | Stop-Process -PassThru\n Restart-Service -Name JTAGServer",
                 UseShellExecute = true,
                 CreateNoWindow = true,

@@ -149,6 +149,11 @@ public class CompileViewModel : ViewModelBase
 
     public ReactiveCommand<Window, Unit> CompileCommand { get; }
 
+    /// <summary>
+    /// Links the selected signal to the selected pin of the selected board.
+    /// </summary>
+    public void Connect() => SelectedFpga?.Connect();
+
     private static ProjectRoot? Project => MainDock.ProjectFiles?.ActiveProject;
 
     private static Window? Owner => CompileWindow.LastInstance is { IsVisible: true } w ? w : App.MainWindow;

@@ -5,14 +5,12 @@ using Avalonia.Media;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 namespace MelroFen.Views.Windows
 {
-    /// <summary>
-    /// Bindings and Save/Cancel commands resolve against a DataContext this class never sets.
-    /// </summary>
     public class NewFpgaWindow : AdvancedWindow
     {
         public NewFpgaWindow()
         {
             InitializeComponent();
+            DataContext = new MelroFen.ViewModels.Windows.NewFpgaViewModel();
         }
 
         private void InitializeComponent()
