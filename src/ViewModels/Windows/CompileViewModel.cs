@@ -163,7 +163,8 @@ public class CompileViewModel : ViewModelBase
     /// <summary>
     /// Loads the built-in and the custom boards, picks the project's board and reads the
     /// settings of its .qsf. The signals follow from the top entity's VHDL: they are taken from
-    /// the files there now and taken again when VHDL creation reports (VhdlCreatedAsync).
+    /// the files there now, and again once VHDL creation has written it anew (it reports through
+    /// VhdlCreatedAsync; without a report, a newer file is looked for during a minute).
     /// </summary>
     public async Task LoadAsync()
     {
@@ -193,11 +194,11 @@ public class CompileViewModel : ViewModelBase
                 ConfigurationModeIndex = Math.Max(0, ConfigurationModes.FindIndex(x => x.Key == Tools.GetQsfProperty(qsf, "CONFIGURATION_MODE")));
             }
 
-            if (project != null && FindTopEntityPorts(project) is { } ports)
-            {
-                FillSignals(project, ports);
-                IsLoading = false;
-            }
+            var since = DateTime.Now;
+            if (project != null && FindTopEntity(project) is { } top)
+                FillSignals(project, top.Ports);
+            if (project != null)
+                _ = WaitForVhdlAsync(project, since);
         }
         finally
         {
@@ -215,14 +216,25 @@ public class CompileViewModel : ViewModelBase
         if (project == null || project != Project)
             return Task.CompletedTask;
         CreationFailed = !success;
-        if (success && FindTopEntityPorts(project) is { } ports)
+        if (success && FindTopEntity(project) is { } top)
         {
             bool dirty = IsDirty;
-            FillSignals(project, ports);
+            FillSignals(project, top.Ports);
             IsDirty = dirty;
         }
         IsLoading = false;
         return Task.CompletedTask;
+    }
+
+    private async Task WaitForVhdlAsync(ProjectRoot project, DateTime since)
+    {
+        for (int i = 0; i < 120 && IsLoading && project == Project; i++)
+        {
+            await Task.Delay(500);
+            if (FindTopEntity(project) is { } top && File.GetLastWriteTime(top.File) >= since.AddSeconds(-1) && IsLoading)
+                await VhdlCreatedAsync(project, true);
+        }
+        IsLoading = false;
     }
 
     /// <summary>
@@ -266,7 +278,7 @@ public class CompileViewModel : ViewModelBase
     /// carries), from the first VHDL file of the project or its Generated folder that declares
     /// it. Vectors with numeric bounds become one signal per bit: led[0], led[1], ...
     /// </summary>
-    public static List<string>? FindTopEntityPorts(ProjectRoot project)
+    public static (string File, List<string> Ports)? FindTopEntity(ProjectRoot project)
     {
         var top = string.IsNullOrEmpty(project.TopEntity) ? project.Header : project.TopEntity;
         var entity = new Regex(@"\bentity\s+" + Regex.Escape(top) + @"\s+is\b", RegexOptions.IgnoreCase);
@@ -279,7 +291,7 @@ public class CompileViewModel : ViewModelBase
             var body = end.Success ? text.Substring(match.Index, end.Index) : text[match.Index..];
             var port = Regex.Match(body, @"\bport\s*\(", RegexOptions.IgnoreCase);
             var result = new List<string>();
-            if (!port.Success) return result;
+            if (!port.Success) return (file, result);
             int depth = 1, i = port.Index + port.Length;
             for (int start = i; i < body.Length && depth > 0; i++)
             {
@@ -291,7 +303,7 @@ public class CompileViewModel : ViewModelBase
                     start = i + 1;
                 }
             }
-            return result;
+            return (file, result);
         }
         return null;
     }
