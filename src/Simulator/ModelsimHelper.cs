@@ -51,7 +51,7 @@ namespace MelroFen.Simulator
                         int next = 0;
                         while (next > -1 && next < i.Data.Length)
                         {
-                            next = i.Data.IndexOf("** Error:");
+                            next = i.Data.IndexOf("** Error:", next);
                             if (next > -1)
                             {
                                 int nextLine = i.Data.IndexOf('\n', next);
@@ -103,20 +103,22 @@ namespace MelroFen.Simulator
             return sucess;
         }
 
-        static void ParseModelsimError(string error, ErrorType type)
+        internal static void ParseModelsimError(string error, ErrorType type)
         {
             Tools.WriteLine(error, ConsoleColor.White);
             try
             {
                 ProjectFile currentFile = null;
 
-                // The file path is taken from the first "C:" up to the next '('. If a message has
-                // no path of that form, no error-list entry is made.
-                int indexStart = error.IndexOf("C:");
+                // The file path runs from after the first ": " up to the next '('. If a message has
+                // no absolute path there, no error-list entry is made.
+                int indexStart = error.IndexOf(": ");
                 if (indexStart == -1) return;
+                indexStart += 2;
                 int indexEnd = error.IndexOf('(', indexStart);
                 if (indexEnd == -1) return;
                 string file = error[indexStart..indexEnd];
+                if (!Path.IsPathRooted(file)) return;
                 file = Path.GetFullPath(file);
 
                 // The digits right after '(' are the line number. If there are none, TryParse

@@ -185,7 +185,7 @@ namespace MelroFen.Simulator
                                                 // stores its sample.
                                                 if (vcdLine.Times.Count == 1)
                                                 {
-                                                    vcdLine.FirstTime = lastTime;
+                                                    vcdLine.FirstTime = lastTime - vcdLine.LastTime;
                                                     vcdLine.FirstValue = vcdLine.Values[0];
                                                     vcdLine.SecondValue = value;
                                                 }
@@ -451,7 +451,7 @@ namespace MelroFen.Simulator
                                             {
                                                 if (vcdLine.Times.Count == 1)
                                                 {
-                                                    vcdLine.FirstTime = lastTime;
+                                                    vcdLine.FirstTime = lastTime - vcdLine.LastTime;
                                                     vcdLine.FirstValue = vcdLine.Values[0];
                                                     vcdLine.SecondValue = value;
                                                 }

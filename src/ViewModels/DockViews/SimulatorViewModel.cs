@@ -19,14 +19,13 @@ using MelroFen.Create;
 using MelroFen.Data;
 using MelroFen.Dock;
 using MelroFen.LanguageService.VHDP.GHDP;
-using MelroFen.LanguageService.VHDP.VHD;
 using MelroFen.Models;
 using MelroFen.Models.ProjectFiles;
-using MelroFen.Projects;
+using MelroFen.Project;
 using MelroFen.Simulator;
 using MelroFen.ViewModels.Windows;
 using MelroFen.Views.Windows;
-using static MelroFen.Projects.ProjectManager;
+using static MelroFen.Project.ProjectManager;
 
 namespace MelroFen.ViewModels.DockViews;
 

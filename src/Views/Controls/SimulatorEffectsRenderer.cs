@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using MelroFen.ViewModels.DockViews;
-using MelroFen.ViewModels.DockViews.Simulator;
 using Avalonia.Media;
 
 namespace MelroFen.Views.Controls
@@ -90,7 +89,7 @@ namespace MelroFen.Views.Controls
                 viewModel.SecondMarkerOffset = offset;
             }
 
-            Redraw();
+            viewModel.Redraw();
         }
     }
 }

@@ -69,13 +69,13 @@ namespace MelroFen.LanguageService.VHDP.GHDP
             foreach (var section in ((ProjectFileGhdp)CurrentFile).SectionList)
             {
                 // A section id 6 whose name contains "Sim_" starts a signal; the name after "Sim_"
-                // is the signal to look for in the id-33 sections that follow.
+                // is the signal to look for in the While (id 32, or ParWhile 33) sections that follow.
                 if (section.SectionId == 6 && section.InstanceName.Contains("Sim_"))
                 {
                     name = section.InstanceName[(section.InstanceName.IndexOf("Sim_") + "Sim_".Length)..];
                     inSection = true;
                 }
-                else if (section.SectionId == 33 & inSection)
+                else if ((section.SectionId == 32 || section.SectionId == 33) & inSection)
                 {
                     var i = 0;
                     var equal = 0;
@@ -137,7 +137,7 @@ namespace MelroFen.LanguageService.VHDP.GHDP
                         {
                         }
                         // No digits means the duration must be written as period_time followed by
-                        // '/'; that case takes the whole PeriodTime.
+                        // '/' and a divisor, e.g. period_time/2 is half of PeriodTime.
                         if (equal - i < 1)
                         {
                             if (equal != section.Content.IndexOf("period_time", equal))
@@ -149,7 +149,8 @@ namespace MelroFen.LanguageService.VHDP.GHDP
 
                             if (i == section.Content.Length || section.Content[i] != '/')
                                 break;
-                            time = PeriodTime;
+                            var divisor = Regex.Match(section.Content[(i + 1)..], @"^\s*(\d+)");
+                            time = divisor.Success && long.Parse(divisor.Groups[1].Value) > 0 ? PeriodTime / long.Parse(divisor.Groups[1].Value) : PeriodTime;
                         }
                         else
                         {
@@ -166,8 +167,7 @@ namespace MelroFen.LanguageService.VHDP.GHDP
 
                             if (i == section.Content.Length)
                                 break;
-                            // "n * period_time" is accepted, but the multiplication by the period
-                            // is not applied here; time stays n.
+                            // "n * period_time" is n periods.
                             if (section.Content[i] == '*')
                             {
                                 i++;
@@ -180,6 +180,7 @@ namespace MelroFen.LanguageService.VHDP.GHDP
                                 if (i != section.Content.IndexOf("period_time", i, StringComparison.OrdinalIgnoreCase)
                                 )
                                     break;
+                                time *= PeriodTime;
                             }
 
                             for (; i < section.Content.Length && section.Content[i] < '!'; i++)
@@ -199,7 +200,7 @@ namespace MelroFen.LanguageService.VHDP.GHDP
                             else if (i == section.Content.IndexOf("ms", i, StringComparison.OrdinalIgnoreCase))
                                 time *= 1000000000000;
                             else if (i == section.Content.IndexOf("s", i, StringComparison.OrdinalIgnoreCase))
-                                time *= 1000000000000000000;
+                                time *= 1000000000000000;
                         }
 
                         isInPeriod = GetType(data, out data);
@@ -255,7 +256,7 @@ namespace MelroFen.LanguageService.VHDP.GHDP
             else if (timeString.Contains("ms"))
                 result *= 1000000000000;
             else if (timeString.Contains('s'))
-                result *= 1000000000000000000;
+                result *= 1000000000000000;
 
             return result;
         }
