@@ -31,7 +31,7 @@ public class DecoderSettings
         var msb = Settings.Any(x => x == "MSB First");
         _decoded = Type switch
         {
-            "UART" when Lines.Count > 0 => DecodeUart(Changes(Lines[0], max), max, msb),
+            "UART" when Lines.Count > 0 => DecodeUart(Changes(Lines[0], max), msb),
             "SPI" when Lines.Count > 2 => DecodeSpi(Changes(Lines[0], max), Changes(Lines[1], max), Changes(Lines[2], max), msb),
             "I2C" when Lines.Count > 1 => DecodeI2C(Changes(Lines[0], max), Changes(Lines[1], max), msb),
             _ => new List<DecodedPart>()
@@ -39,7 +39,7 @@ public class DecoderSettings
         return _decoded;
     }
 
-    private List<DecodedPart> DecodeUart(List<SignalPart> data, long max, bool msb)
+    private List<DecodedPart> DecodeUart(List<SignalPart> data, bool msb)
     {
         var result = new List<DecodedPart>();
         double.TryParse(Settings.ElementAtOrDefault(0), NumberStyles.Float, CultureInfo.InvariantCulture, out var baud);
@@ -53,7 +53,6 @@ public class DecoderSettings
             // A start bit is a fall from idle high.
             if (start < next || Level(data[i - 1].Data) != 1 || Level(data[i].Data) != 0) continue;
             var end = start + (long)(bitTime * (bits + 2));
-            if (start + bitTime * (bits + 1.5) > max) break;
             var bitList = new List<int>();
             for (var b = 0; b < bits; b++) bitList.Add(Level(ValueAt(data, start + (long)(bitTime * (1.5 + b)))));
             var stop = Level(ValueAt(data, start + (long)(bitTime * (1.5 + bits))));

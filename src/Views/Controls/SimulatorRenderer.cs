@@ -76,7 +76,16 @@ public class SimulatorRenderer : Control
             if (rows[r] is SignalModel model) DrawSignal(context, model, vm.Max, tpp, left, right, top, bottom);
             else if (rows[r] is DecoderSettings decoder)
                 foreach (var part in decoder.Decode(vm.Max).Where(x => x.End >= left && x.Start <= right))
-                    DrawBus(context, (part.Start - left) / tpp, (part.End - left) / tpp, top, bottom, part.Text, WavePen);
+                {
+                    var x = (part.Start - left) / tpp;
+                    if (part.End > part.Start) DrawBus(context, x, (part.End - left) / tpp, top, bottom, part.Text, WavePen);
+                    else
+                    {
+                        // A point event (I2C start or stop): a mark with its name beside it.
+                        context.DrawLine(WavePen, new Point(x, top), new Point(x, bottom));
+                        DrawText(context, part.Text, x + 3, top, 11, TextBrush);
+                    }
+                }
         }
     }
 
