@@ -17,7 +17,7 @@ public static class InterimLayout
             Title = "BottomPaneOne",
             Proportion = 0.3,
             ActiveDockable = MainDock.Output,
-            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.Output)
+            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.Output, MainDock.SerialMonitor)
         };
 
         var main = new ProportionalDock

@@ -13,6 +13,12 @@ public static class MainDock
 {
     public static OutputViewModel Output { get; } = new() { Id = "Output", Title = "Output" };
 
+    public static SerialMonitorViewModel SerialMonitor { get; } = new() { Id = "SerialMonitor", Title = "Serial Monitor" };
+
+    public static SerialMonitorPlotViewModel SerialMonitorPlot { get; } = new() { Id = "SerialMonitorPlot", Title = "Serial Plotter" };
+
+    public static ImageViewerViewModel ImageViewer { get; } = new() { Id = "ImageViewer", Title = "Image Viewer" };
+
     public static Document Welcome { get; } = new() { Id = "Welcome", Title = "Welcome" };
 
     /// <summary>

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using MelroFen.Data;
 using MelroFen.Dock;
+using SkiaSharp;
 
 namespace MelroFen.ImageViewer;
 
@@ -160,8 +162,10 @@ internal class ImageReceiver
 
                 if (error)
                 {
-                    // On error the buffer is kept and receiving stays off until the next RunAsync.
+                    // On error the buffer is kept and receiving stays off until the next RunAsync; the
+                    // viewer keeps its last image and stops waiting.
                     Tools.WriteLine("Frame Error", ConsoleColor.White);
+                    MainDock.ImageViewer.UpdateImage(_bitmap);
                     return;
                 }
 
@@ -212,7 +216,17 @@ internal class ImageReceiver
         {
             Tools.WriteLine("Save " + path, ConsoleColor.White);
             // Nothing is written if no frame has been converted yet, though the message is still
-            // logged.
-            _bitmap?.Save(path);
+            // logged. Avalonia writes PNG: a .jpg path gets the frame re-encoded as JPEG.
+            if (_bitmap == null) return;
+            using var png = new MemoryStream();
+            _bitmap.Save(png);
+            if (!path.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) && !path.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase))
+                File.WriteAllBytes(path, png.ToArray());
+            else
+            {
+                using var decoded = SKBitmap.Decode(png.ToArray());
+                using var jpg = decoded.Encode(SKEncodedImageFormat.Jpeg, 95);
+                File.WriteAllBytes(path, jpg.ToArray());
+            }
         }
 }

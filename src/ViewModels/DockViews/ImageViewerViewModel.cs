@@ -52,7 +52,7 @@ namespace MelroFen.ViewModels.DockViews
             IsLoading = true;
             Running = true;
             // Add new application state
-            var state = ApplicationStateManager.Active.AddState("Running Image Viewer", AppState.QuartusCompiling, null, () =>
+            var state = ApplicationStateManager.Active.AddState("Running Image Viewer", AppState.Loading, null, () =>
             {
                 IsLoading = false;
                 Running = false;
@@ -60,12 +60,12 @@ namespace MelroFen.ViewModels.DockViews
             });
 
             // Each pass requests one frame, then polls every 50 ms until UpdateImage clears
-            // _isWaiting. A cleared Running flag is only seen after that frame arrives.
+            // _isWaiting or the run is cancelled.
             while (Running)
             {
-                PhotoAsync();                
                 _isWaiting = true;
-                while (_isWaiting) await Task.Delay(50);
+                await PhotoAsync();
+                while (_isWaiting && Running) await Task.Delay(50);
             }
 
             ApplicationStateManager.Active.RemoveState(state, "Done");
@@ -78,7 +78,7 @@ namespace MelroFen.ViewModels.DockViews
             await ImageReceiver.RunAsync();
         }
 
-        public async Task SaveAsync(TopLevel window)
+        public async Task SaveAsync(Window window)
         {
             var fileName = await Tools.SelectSaveFileAsync(window, "Select Save Location", Global.DocumentsDirectory, ".jpg", new FilePickerFileType[] { Global.JpgFile });
             if (fileName != null)
