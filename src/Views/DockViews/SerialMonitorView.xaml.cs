@@ -17,12 +17,12 @@ namespace MelroFen.Views.DockViews
             InitializeComponent();
             var commandBox = this.Find<TextBox>("CommandBox");
             // Attaches the key handler only while the view is active, and disposes it on
-            // deactivation so it doesn't stay attached. Direct routing means only keys raised on
-            // the command box itself reach it.
+            // deactivation so it doesn't stay attached. Tunnel routing sees the keys before the
+            // text box uses Up and Down itself.
             this.WhenActivated(disposable => commandBox.AddDisposableHandler(
                 InputElement.KeyDownEvent,
                 Avalonia_KeyDown,
-                RoutingStrategies.Direct).DisposeWith(disposable));
+                RoutingStrategies.Tunnel).DisposeWith(disposable));
         }
 
         private void InitializeComponent()
