@@ -151,9 +151,9 @@ public class LogicAnalyzerViewModel : VcdViewModel
 
         OlsInterface.SetSamples(samples, prevSamples);
 
-        // Divider rounds to the nearest whole number: 150 MHz / 30 MHz gives 5. A SampleFrequency
-        // above twice MaxFrequency rounds to 0, and the division below would then throw.
-        var divider = (int)Math.Round((double)MaxFrequency / (double)SampleFrequency, 0);
+        // Divider rounds to the nearest whole number: 150 MHz / 30 MHz gives 5. It is at least 1,
+        // so a SampleFrequency above MaxFrequency samples at MaxFrequency.
+        var divider = Math.Max(1, (int)Math.Round((double)MaxFrequency / (double)SampleFrequency, 0));
         OlsInterface.SetDivider(divider);
 
         // Writes back the rate actually achieved, so 40 MHz requested becomes 150 MHz / 4 =
