@@ -223,13 +223,14 @@ public class SerialMonitorViewModel : OutputViewModel
 
         var plot = MainDock.SerialMonitorPlot;
         SerialPlotterConverter.Received(text, plot.TimeUnits == "Received Time", plot.DisplayModes == "Overlap");
-        if (plot.AutoUpdate) UpdatePlot();
+        UpdatePlot(plot.AutoUpdate);
     }
 
     /// <summary>
-    /// Puts the plotter's series into the plot pane's model.
+    /// Puts the plotter's series into the plot pane's model; without redraw they show at the next
+    /// Refresh.
     /// </summary>
-    public void UpdatePlot()
+    public void UpdatePlot(bool redraw = true)
     {
         var model = MainDock.SerialMonitorPlot.PlotModel;
         lock (model.SyncRoot)
@@ -237,7 +238,7 @@ public class SerialMonitorViewModel : OutputViewModel
             model.Series.Clear();
             foreach (var collection in SerialPlotterConverter.ReceivedCollections) model.Series.Add(collection.Series);
         }
-        model.InvalidatePlot(true);
+        if (redraw) model.InvalidatePlot(true);
     }
 
     public void SendText(string text)
