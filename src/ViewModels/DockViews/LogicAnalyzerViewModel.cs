@@ -176,6 +176,7 @@ public class LogicAnalyzerViewModel : VcdViewModel
     public void Update(List<VcdDynamicLine> lines)
     {
         SignalModels.Clear();
+        Max = 0;
 
         foreach (var line in lines)
         {
@@ -203,6 +204,7 @@ public class LogicAnalyzerViewModel : VcdViewModel
         // instance.
         _vcdLines = lines;
         IsLoading = false;
+        Redraw();
     }
     
     private static List<VcdDynamicLine> _vcdLines;
@@ -214,9 +216,10 @@ public class LogicAnalyzerViewModel : VcdViewModel
         if (file != null)
         {
             OlsDecoder.ConvertToVcdFile(_vcdLines, file);
-            // Removing the reference first keeps a re-saved file from being listed twice.
-            MainDock.ProjectFiles.ActiveProject.RemoveReference(file);
-            MainDock.ProjectFiles.ActiveProject.AddReference(file);
+            // Removing the reference first keeps a re-saved file from being listed twice. Without an
+            // open project the file is only written.
+            MainDock.ProjectFiles.ActiveProject?.RemoveReference(file);
+            MainDock.ProjectFiles.ActiveProject?.AddReference(file);
         }
     }
 }
