@@ -19,7 +19,11 @@ public static class MainDock
 
     public static ImageViewerViewModel ImageViewer { get; } = new() { Id = "ImageViewer", Title = "Image Viewer" };
 
-    public static Document Welcome { get; } = new() { Id = "Welcome", Title = "Welcome" };
+    public static ProjectFilesViewModel ProjectFiles { get; } = new() { Id = "ProjectFiles", Title = "Project Files" };
+
+    public static ErrorListViewModel ErrorList { get; } = new() { Id = "ErrorList", Title = "Error List" };
+
+    public static WelcomeDocument Welcome { get; } = new() { Id = "Welcome", Title = "Welcome" };
 
     /// <summary>
     /// The one document dock, shared by all layouts.
