@@ -24,6 +24,9 @@ public class DockFactory : Factory
         MainDock.ErrorList,
         MainDock.SearchList,
         MainDock.Sections,
+        MainDock.SerialMonitor,
+        MainDock.SerialMonitorPlot,
+        MainDock.ImageViewer,
     }.ToDictionary(x => x.Id);
 
     /// <summary>
