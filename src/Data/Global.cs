@@ -18,6 +18,10 @@ public static class Global
 
     public static MainWindowViewModel MainWindowViewModel { get; set; }
 
+    public static ArduinoBoardManagerViewModel ArduinoBoardManagerViewModel { get; } = new();
+
+    public static MelroFen.Debugging.BreakpointStore Breakpoints { get; } = new();
+
     public static string VersionString => "MelroFen IDE " + typeof(Global).Assembly.GetName().Version?.ToString(3);
 
     /// <summary>

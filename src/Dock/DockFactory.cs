@@ -18,7 +18,8 @@ public class DockFactory : Factory
     /// </summary>
     private static Dictionary<string, IDockable> Panes => new IDockable[]
     {
-        MainDock.Output, MainDock.DocumentDock
+        MainDock.Output, MainDock.DocumentDock,
+        MainDock.NiosJtagMonitor, MainDock.DebuggerLocals, MainDock.DebuggerCallStack
     }.ToDictionary(x => x.Id);
 
     /// <summary>

@@ -30,6 +30,12 @@ public static class MainDock
 
     public static ObservableCollection<IDockable> Terminals { get; } = new();
 
+    public static NiosJtagMonitorViewModel NiosJtagMonitor { get; } = new() { Id = "NiosJtagMonitor", Title = "NIOS JTAG Terminal" };
+
+    public static DebuggerLocalsViewModel DebuggerLocals { get; } = new() { Id = "DebuggerLocals", Title = "Locals" };
+
+    public static DebuggerCallStackViewModel DebuggerCallStack { get; } = new() { Id = "DebuggerCallStack", Title = "Call Stack" };
+
     // Interim: becomes the Search List panel's view model with area D (issue 5).
     public static Tool SearchList { get; } = new() { Id = "SearchList", Title = "Search" };
 }

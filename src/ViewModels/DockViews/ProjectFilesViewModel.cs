@@ -869,7 +869,7 @@ public class ProjectFilesViewModel : ProjectViewModelBase
                     
                     // The NIOS menu appears only for folders that NiosHelper accepts. Its toggle
                     // compares the folder's relative path with the stored software start path.
-                    if (NiosHelper.CanMake(projFol.FolderPath))
+                    if (NiosHelper.CanMake(projFol))
                     {
                         
                         if (!Platform.IsSamePathAs(projFol.RelativePath,projFol.Root.Properties.SoftwareStartPath))

@@ -1,6 +1,6 @@
 using Avalonia.Data;
 using Avalonia.Markup.Xaml;
-using Avalonia.Visuals.Media.Imaging;
+using Avalonia.Media.Imaging;
 using AvaloniaEdit.Folding;
 using MelroFen;
 using MelroFen.Data;
