@@ -14,8 +14,8 @@ namespace MelroFen.Arduino {
             Maintainer = obj["maintainer"]?.ToString();
             Website = obj["website"]?.ToString();
             Email = obj["email"]?.ToString();
-            // Devices stays null when "boards" is absent.
-            Devices = obj["boards"]?.AsArray().Select(x => new ArduinoDevice(x)).ToArray();
+            // A package without "boards" has no devices.
+            Devices = obj["boards"]?.AsArray().Select(x => new ArduinoDevice(x)).ToArray() ?? new ArduinoDevice[0];
             // A package counts as installable only when no installed version is reported.
             Installable = string.IsNullOrEmpty(Installed);
         }

@@ -48,10 +48,8 @@ namespace MelroFen.NIOS
 
                     string settings_bsp = File.ReadAllText(Path.Combine(folderPath, "settings.bsp"));
                     settings_bsp = settings_bsp.Replace("[path]", "generated_bsp");
-                    // Only the file name of the .sopc is kept, and "../../" climbs from
-                    // Software/name back to the project folder. The .sopc file must therefore sit
-                    // directly in the project folder.
-                    settings_bsp = settings_bsp.Replace("[sopcPath]", "../../" + Path.GetFileName(sopcPath));
+                    // The .sopcinfo path is written relative to Software/name.
+                    settings_bsp = settings_bsp.Replace("[sopcPath]", Path.GetRelativePath(folderPath, sopcPath).Replace('\\', '/'));
                     File.WriteAllText(Path.Combine(folderPath, "settings.bsp"), settings_bsp);
 
                     root.Properties.SoftwareStartPath = Path.Combine("Software", name);

@@ -89,9 +89,8 @@ namespace MelroFen.NIOS
                         }
                     }
 
-                    // Index 4 is modular_adc_0 in the full list. Without it, the PLL locked output
-                    // is marked unused.
-                    if (i == 4)
+                    // Without modular_adc_0, the PLL locked output is marked unused.
+                    if (hardwareModules[i] == "modular_adc_0")
                     {
                         foreach (XmlNode node in _doc.SelectNodes("//module[@name='pll']")!)
                         {
@@ -118,13 +117,13 @@ namespace MelroFen.NIOS
                             ((XmlNode)node).Attributes!["value"]!.Value = ioNumber[i].ToString();
                         }
                     }
-                    else if (i > 4 && i < 9)
+                    else if (hardwareModules[i].StartsWith("uart_"))
                     {
-                        // uart_0..uart_3 are shifted one place. Example: uart_0 at i = 5 reads
-                        // ioNumber[4]. spi, i2c and flash get no parameter.
+                        // ioNumber has no ADC slot, so uart_0..uart_3 read ioNumber[4..7] whether or
+                        // not the board has the ADC. spi, i2c and flash get no parameter.
                         foreach (var node in _doc.SelectNodes("//module[@name='" + hardwareModules[i] + "']//parameter[@name='baud']")!)
                         {
-                            ((XmlNode)node).Attributes!["value"]!.Value = ioNumber[i - 1].ToString();
+                            ((XmlNode)node).Attributes!["value"]!.Value = ioNumber[4 + hardwareModules[i][^1] - '0'].ToString();
                         }
                     }
                 }

@@ -71,11 +71,10 @@ public class NiosJtagMonitorViewModel : OutputViewModel
             Arguments = hw
         };
 
-        _niosProcess = new Process { StartInfo = startinfo };
+        _niosProcess = new Process { StartInfo = startinfo, EnableRaisingEvents = true };
         _niosProcess.OutputDataReceived += Text_Received;
         _niosProcess.ErrorDataReceived += Error_Received;
-        // Exited is subscribed but EnableRaisingEvents is not set here, so this handler may never
-        // run.
+        // A terminal that ends by itself (cable lost) disconnects the monitor.
         _niosProcess.Exited += NiosProcess_Exited;
 
         try
@@ -101,6 +100,7 @@ public class NiosJtagMonitorViewModel : OutputViewModel
                 // console.
                 _niosProcess.OutputDataReceived -= Text_Received;
                 _niosProcess.ErrorDataReceived -= Error_Received;
+                _niosProcess.Exited -= NiosProcess_Exited;
 
                 if (_niosProcess.IsRunning()) _niosProcess.Kill();
                 _niosProcess.Close();
@@ -153,9 +153,9 @@ public class NiosJtagMonitorViewModel : OutputViewModel
     {
         if (string.IsNullOrEmpty(e.Data)) return;
         
-        // Output keeps only ASCII letters, digits, spaces and hyphens, so punctuation from the
-        // terminal is stripped.
-        var rgx = new Regex("[^a-zA-Z0-9 -]");
+        // Output keeps the printable ASCII characters; control characters from the terminal are
+        // stripped.
+        var rgx = new Regex("[^\\x20-\\x7E]");
         var output = rgx.Replace(e.Data, "");
         
         WriteLine(output, null);
@@ -169,7 +169,7 @@ public class NiosJtagMonitorViewModel : OutputViewModel
 
     private void NiosProcess_Exited(object sender, EventArgs e)
     {
-        Disconnect();
+        Avalonia.Threading.Dispatcher.UIThread.Post(Disconnect);
     }
 
     /// <summary>

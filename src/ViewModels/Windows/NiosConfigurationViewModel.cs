@@ -76,7 +76,7 @@ namespace MelroFen.ViewModels.Windows
                 });
                 // CYC1000 gets no Internal ADC and no SPI Flash. Its check-state array is
                 // therefore two entries shorter, and every later position moves up.
-                if (item.BoardName != "CYC1000")
+                if (!item.FileName.Contains("CYC1000"))
                 {
                     item.Items.Add(new NiosConfigurationModel
                     {
@@ -126,7 +126,7 @@ namespace MelroFen.ViewModels.Windows
                     IsChecked = true,
                     IsEnabled = true
                 });
-                if (item.BoardName != "CYC1000")
+                if (!item.FileName.Contains("CYC1000"))
                 {
                     item.Items.Add(new NiosConfigurationModel
                     {
