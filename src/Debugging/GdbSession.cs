@@ -21,6 +21,7 @@ public class GdbSession
     private readonly Dictionary<int, TaskCompletionSource<GdbCommandResult>> _pending = new();
     private int _token;
     private bool _stopped;
+    private TaskCompletionSource<bool>? _stopWaiter;
 
     public GdbSession(string gdbPath, string elfFile)
     {
@@ -49,7 +50,12 @@ public class GdbSession
     /// </summary>
     public virtual Task<bool> RunAsync(bool download)
     {
-        return Task.Run(() => StartGdb() && RunCommand("-exec-run --start").Status == CommandStatus.Running);
+        return Task.Run(() =>
+        {
+            if (!StartGdb()) return false;
+            _stopWaiter = new TaskCompletionSource<bool>();
+            return RunCommand("-exec-run --start").Status == CommandStatus.Running && _stopWaiter.Task.Wait(CommandTimeout);
+        });
     }
 
     protected bool StartGdb()
@@ -146,6 +152,7 @@ public class GdbSession
         else if (kind is '*' or '=')
         {
             var gdbEvent = GdbEvent.Parse(line);
+            if (gdbEvent.Name == "stopped") _stopWaiter?.TrySetResult(true);
             Raise(() => EventFired?.Invoke(this, new GdbEventArgs(gdbEvent)));
         }
     }

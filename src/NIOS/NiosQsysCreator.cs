@@ -46,7 +46,7 @@ namespace MelroFen.NIOS
         {
             if (File.Exists(Path.Combine(MainDock.ProjectFiles.ActiveProject.FolderPath, "Libraries", name, name + "_Core.qsys")))
             {
-                _ = Tools.ThrowError("Processor with that name already exists");
+                Tools.ThrowError("Processor with that name already exists");
                 return false;
             }
             List<string> hardwareModules = _hardwareModules.ToList();

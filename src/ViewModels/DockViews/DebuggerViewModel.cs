@@ -22,6 +22,16 @@ public class DebuggerViewModel : Tool
     public DebuggerViewModel()
     {
         Output = new OutputViewModel { DockableOwner = this };
+        // Breakpoints set or removed in the editor while debugging go to gdb at once; one that gdb
+        // refuses is dropped again.
+        Global.Breakpoints.Breakpoints.CollectionChanged += (_, e) =>
+        {
+            if (!IsDebugging) return;
+            foreach (BreakPoint bp in e.NewItems ?? System.Array.Empty<BreakPoint>())
+                if (!InsertBreakpoint(bp)) Avalonia.Threading.Dispatcher.UIThread.Post(() => Global.Breakpoints.Breakpoints.Remove(bp));
+            foreach (BreakPoint bp in e.OldItems ?? System.Array.Empty<BreakPoint>())
+                RemoveBreakpoint(bp);
+        };
     }
 
     /// <summary>
@@ -80,6 +90,7 @@ public class DebuggerViewModel : Tool
                 "running" => true,
                 _ => Running
             };
+            if (i.GdbEvent.Name == "stopped") ShowStop(i.GdbEvent);
         };
 
         _session.OutputReceived += (_, i) =>
@@ -160,6 +171,34 @@ public class DebuggerViewModel : Tool
         }
 
         return true;
+    }
+
+    /// <summary>
+    /// Debugs the .elf of a Nios II software folder: download, gdb server and gdb.
+    /// </summary>
+    public void DebugNios(ProjectFolder folder)
+    {
+        var elf = NIOS.NiosHelper.GetElfFile(folder.FolderPath);
+        if (elf == null)
+        {
+            Tools.ThrowError("No .elf found! Make the project first!");
+            return;
+        }
+        _ = StartDebugAsync(elf, new NiosGdbSession(elf), folder.Root, true);
+    }
+
+    /// <summary>
+    /// Where the program stopped: locals, call stack, the current line, and the jump to it.
+    /// </summary>
+    private void ShowStop(GdbEvent gdbEvent)
+    {
+        if (_session == null) return;
+        MainDock.DebuggerLocals.Refresh(_session.RunCommand("-stack-list-locals --all-values"));
+        MainDock.DebuggerCallStack.Refresh(_session.RunCommand("-stack-list-frames"));
+        var frame = gdbEvent.Data.GetObject("frame");
+        if (frame?.GetValue("fullname") is not { } file) return;
+        Global.Breakpoints.CurrentBreakPoint = new BreakPoint(file, frame.GetInt("line"));
+        if (Global.Options.DebuggerJumpToBreak) _ = MainDock.ProjectFiles.OpenFromPathAsync(file, frame.GetInt("line"));
     }
 
     private void RunDebug()

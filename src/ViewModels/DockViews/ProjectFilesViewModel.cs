@@ -918,6 +918,11 @@ public class ProjectFilesViewModel : ProjectViewModelBase
                             },
                             new MenuItemViewModel()
                             {
+                                Enabled = NiosHelper.CanDownload(projFol) && !MainDock.Debugger.IsDebugging, Header = "Debug", Command = ReactiveCommand.Create<ProjectFolder>(MainDock.Debugger.DebugNios), CommandParameter = projFol,
+                                Icon = Application.Current.FindResource("VsCodeLight.Debug") as IImage
+                            },
+                            new MenuItemViewModel()
+                            {
                                 Enabled = NiosHelper.CanDownload(projFol), Header = "Make Targets", Command = ReactiveCommand.Create<ProjectFolder>(NiosHelper.MakeTargets), CommandParameter = projFol
                             },
                             new MenuItemViewModel()
