@@ -27,6 +27,9 @@ public class DockFactory : Factory
         MainDock.SerialMonitor,
         MainDock.SerialMonitorPlot,
         MainDock.ImageViewer,
+        MainDock.NiosJtagMonitor,
+        MainDock.DebuggerLocals,
+        MainDock.DebuggerCallStack,
     }.ToDictionary(x => x.Id);
 
     /// <summary>

@@ -82,4 +82,10 @@ public static class MainDock
         tab.IsDirty = false;
         Global.Factory.CloseDockable(tab);
     }
+
+    public static NiosJtagMonitorViewModel NiosJtagMonitor { get; } = new() { Id = "NiosJtagMonitor", Title = "NIOS JTAG Terminal" };
+
+    public static DebuggerLocalsViewModel DebuggerLocals { get; } = new() { Id = "DebuggerLocals", Title = "Locals" };
+
+    public static DebuggerCallStackViewModel DebuggerCallStack { get; } = new() { Id = "DebuggerCallStack", Title = "Call Stack" };
 }

@@ -869,7 +869,7 @@ public class ProjectFilesViewModel : ProjectViewModelBase
                     
                     // The NIOS menu appears only for folders that NiosHelper accepts. Its toggle
                     // compares the folder's relative path with the stored software start path.
-                    if (NiosHelper.CanMake(projFol.FolderPath))
+                    if (NiosHelper.CanMake(projFol))
                     {
                         
                         if (!Platform.IsSamePathAs(projFol.RelativePath,projFol.Root.Properties.SoftwareStartPath))
@@ -915,6 +915,11 @@ public class ProjectFilesViewModel : ProjectViewModelBase
                             {
                                 Enabled = NiosHelper.CanDownload(projFol), Header = "Download", Command = ReactiveCommand.Create<ProjectFolder>(NiosHelper.Download), CommandParameter = projFol,
                                 Icon = Application.Current.FindResource("VsImageLib.Download16X") as IImage
+                            },
+                            new MenuItemViewModel()
+                            {
+                                Enabled = NiosHelper.CanDownload(projFol) && !MainDock.Debugger.IsDebugging, Header = "Debug", Command = ReactiveCommand.Create<ProjectFolder>(MainDock.Debugger.DebugNios), CommandParameter = projFol,
+                                Icon = Application.Current.FindResource("VsCodeLight.Debug") as IImage
                             },
                             new MenuItemViewModel()
                             {
