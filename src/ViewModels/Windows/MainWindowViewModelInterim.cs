@@ -54,6 +54,10 @@ public class MainWindowViewModel : ViewModelBase
     // Area B: the pane the File menu's project entries call.
     public ViewModels.DockViews.ProjectFilesViewModel ProjectFiles => Dock.MainDock.ProjectFiles;
 
+    // Area C: the main menu's "Create VHDL", as MainWindowViewModel.cs has it.
+    public async System.Threading.Tasks.Task CreateVhdpAsync() =>
+        await Create.CompileHelper.CompileVhdlAsync(Dock.MainDock.ProjectFiles.ActiveProject, createVhdpOnly: true);
+
     public void Exit() => App.Exit();
 
     public void DecreaseFont() => Data.Global.Options.EditorFontSize--;
