@@ -85,6 +85,10 @@ public class MainWindowViewModel : ViewModelBase
         else foreach (var pair in Dock.MainDock.OpenDocuments) pair.Value.SaveAsync();
     }
 
+    // Area C: the main menu's "Create VHDL", as MainWindowViewModel.cs has it.
+    public async System.Threading.Tasks.Task CreateVhdpAsync() =>
+        await Create.CompileHelper.CompileVhdlAsync(Dock.MainDock.ProjectFiles.ActiveProject, createVhdpOnly: true);
+
     public void Exit() => App.Exit();
 
     public void DecreaseFont() => Data.Global.Options.EditorFontSize--;
