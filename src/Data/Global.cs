@@ -18,6 +18,12 @@ public static class Global
 
     public static MainWindowViewModel MainWindowViewModel { get; set; }
 
+    private static SettingsViewModel? _settingsViewModel;
+    public static SettingsViewModel SettingsViewModel { get => _settingsViewModel ??= new(); set => _settingsViewModel = value; }
+
+    private static PackageManagerViewModel? _packageManagerViewModel;
+    public static PackageManagerViewModel PackageManagerViewModel { get => _packageManagerViewModel ??= new(); set => _packageManagerViewModel = value; }
+
     public static string VersionString => "MelroFen IDE " + typeof(Global).Assembly.GetName().Version?.ToString(3);
 
     /// <summary>

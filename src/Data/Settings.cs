@@ -25,6 +25,14 @@ public class Settings : ReactiveObject
     /// </summary>
     public string LastVersion { get; set; }
 
+    /// <summary>
+    /// Server addresses; runs and tests point them at the stand-ins in stubs/.
+    /// </summary>
+    public string ChangelogUrl { get; set; } = "https://docs.example/ide/changelog.md";
+    public string PackageServerUrl { get; set; } = "https://www.fpga-ide.example/packages/";
+    public string LicenseServerUrl { get; set; } = "https://shop.example/license/";
+    public string AccountServerUrl { get; set; } = "https://shop.example/sign-in";
+
     public string SelectedHardware
     {
         get => _selectedHardware;

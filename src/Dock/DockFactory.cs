@@ -4,6 +4,7 @@ using Dock.Model.Controls;
 using Dock.Model.Core;
 using Dock.Model.ReactiveUI;
 using MelroFen.Data;
+using MelroFen.ViewModels.DockViews;
 
 namespace MelroFen.Dock;
 
@@ -18,7 +19,7 @@ public class DockFactory : Factory
     /// </summary>
     private static Dictionary<string, IDockable> Panes => new IDockable[]
     {
-        MainDock.Output, MainDock.DocumentDock
+        MainDock.Output, MainDock.DocumentDock, MainDock.Libraries, MainDock.SourceControl
     }.ToDictionary(x => x.Id);
 
     /// <summary>
@@ -72,6 +73,19 @@ public class DockFactory : Factory
 
         SetActiveDockable(dockable);
         SetFocusedDockable(owner, dockable);
+    }
+
+    /// <summary>
+    /// Opens a terminal tab running command (the user's shell when null) in workDir.
+    /// </summary>
+    public TerminalViewModel AddTerminal(string title, string? command, string workDir)
+    {
+        var terminal = new TerminalViewModel(title, command, workDir);
+        MainDock.Terminals.Add(terminal);
+        AddDockable(MainDock.DocumentDock, terminal);
+        SetActiveDockable(terminal);
+        SetFocusedDockable(MainDock.DocumentDock, terminal);
+        return terminal;
     }
 
     private IDock? FindToolDock()

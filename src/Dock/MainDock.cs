@@ -30,6 +30,10 @@ public static class MainDock
 
     public static ObservableCollection<IDockable> Terminals { get; } = new();
 
+    public static LibrariesViewModel Libraries { get; } = new() { Id = "Libraries", Title = "Libraries" };
+
+    public static SourceControlViewModel SourceControl { get; } = new() { Id = "SourceControl", Title = "Source Control" };
+
     // Interim: becomes the Search List panel's view model with area D (issue 5).
     public static Tool SearchList { get; } = new() { Id = "SearchList", Title = "Search" };
 }

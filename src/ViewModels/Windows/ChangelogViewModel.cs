@@ -20,7 +20,7 @@ namespace MelroFen.ViewModels.Windows
             get => _changeLog;
             set => this.RaiseAndSetIfChanged(ref _changeLog, value);
         }
-        private readonly string _changelogUrl = "https://docs.example/ide/changelog.md";
+        private readonly string _changelogUrl = Data.Global.Options.ChangelogUrl;
 
         public ChangelogViewModel()
         {

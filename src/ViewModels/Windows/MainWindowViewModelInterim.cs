@@ -1,7 +1,20 @@
 // Interim: stands in for ViewModels/Windows/MainWindowViewModel.cs, which calls into nearly every
 // area, until that file compiles (issue 14). It holds only what the start and the status bar use.
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Reactive;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using Avalonia.Controls;
 using Dock.Model.Controls;
+using LibGit2Sharp;
 using ReactiveUI;
+using MelroFen.Data;
+using MelroFen.Dock;
+using MelroFen.Models;
+using MelroFen.ViewModels.Controls;
+using MelroFen.Views.Windows;
 
 namespace MelroFen.ViewModels.Windows;
 
@@ -49,6 +62,73 @@ public class MainWindowViewModel : ViewModelBase
     {
         get => _title;
         set => this.RaiseAndSetIfChanged(ref _title, value);
+    }
+
+    // Area K/L members, as ViewModels/Windows/MainWindowViewModel.cs has them.
+    private Branch _headBranch;
+    private int _pullCommits;
+    private int _pushCommits;
+    private bool _gitIconAnimation;
+    public ObservableCollection<MenuItemViewModel> AvailableBranchesMenu { get; } = new();
+    public Branch HeadBranch
+    {
+        get => _headBranch;
+        set => this.RaiseAndSetIfChanged(ref _headBranch, value);
+    }
+    public int PullCommits
+    {
+        get => _pullCommits;
+        set => this.RaiseAndSetIfChanged(ref _pullCommits, value);
+    }
+    public int PushCommits
+    {
+        get => _pushCommits;
+        set => this.RaiseAndSetIfChanged(ref _pushCommits, value);
+    }
+    public bool GitIconAnimation
+    {
+        get => _gitIconAnimation;
+        set => this.RaiseAndSetIfChanged(ref _gitIconAnimation, value);
+    }
+    public ReactiveCommand<Unit, Unit> NewTerminalCommand { get; }
+
+    public MainWindowViewModel()
+    {
+        NewTerminalCommand = ReactiveCommand.Create(NewTerminal);
+    }
+
+    public async Task LoginAsync() => await new LoginWindow().ShowDialog(App.MainWindow);
+
+    public async Task ActivateAsync() => await new ActivateWindow().ShowDialog(App.MainWindow);
+
+    public void ShowWindow(Type windowType)
+    {
+        if (Activator.CreateInstance(windowType) is not Window window)
+            throw new Exception("undefined window");
+        window.Show();
+    }
+
+    public async Task ShowWindowDialogAsync(Type windowType)
+    {
+        if (Activator.CreateInstance(windowType) is not Window window)
+            throw new Exception("undefined window");
+        await window.ShowDialog(App.MainWindow);
+    }
+
+    public void OpenSettings(string parameter)
+    {
+        new SettingsWindow().Show();
+        if(!string.IsNullOrEmpty(parameter))
+            Global.SettingsViewModel.SelectedPage = Global.SettingsViewModel.SettingPages.FirstOrDefault(x => x.Header == parameter) as SettingsPageModel;
+    }
+
+    private void NewTerminal()
+    {
+        string pwsh = null;
+        string startPath = MainDock.ProjectFiles.ActiveProject?.FolderPath ?? Global.ProjectsDirectory;
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            pwsh = "powershell.exe -NoExit Set-Location '" + startPath?.Replace("'", "''") + "'";
+        Global.Factory.AddTerminal("Terminal", pwsh, RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "" : startPath);
     }
 
     public void Exit() => App.Exit();

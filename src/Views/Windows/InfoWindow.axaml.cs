@@ -2,8 +2,6 @@ using ReactiveUI;
 using Avalonia.Interactivity;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using static MelroFen.MainWindow;
-using static MelroFen.Global_Resources;
 using MelroFen.ViewModels;
 using MelroFen.ViewModels.Windows;
 using Avalonia.Platform.Storage;
@@ -16,7 +14,6 @@ using Avalonia.Collections;
 using Avalonia.Layout;
 using MelroFen.Views.Controls;
 using Avalonia.Media;
-using MelroFen.Views.Windows.Settings;
 using Avalonia.Controls.Documents;
 using System.Security.Cryptography;
 
