@@ -23,6 +23,8 @@ public class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
+        ThemeManager.Instance.Initialize();
+        if (Global.Options.LoadLibraries) _ = MainDock.Libraries.LoadDefaultLibsAsync();
         Global.Factory = new DockFactory();
         Global.MainWindowViewModel = new MainWindowViewModel
         {

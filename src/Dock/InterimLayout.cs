@@ -29,12 +29,31 @@ public static class InterimLayout
                 new ProportionalDockSplitter { Id = "MainSplitter", Title = "MainSplitter" }, bottom)
         };
 
+        // Left, beside Project Files, as Layout.cs's DefaultLayout places them.
+        var left = new ToolDock
+        {
+            Id = "LeftPaneTop",
+            Title = "LeftPaneTop",
+            Proportion = 0.25,
+            ActiveDockable = MainDock.Libraries,
+            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.Libraries, MainDock.SourceControl)
+        };
+
+        var horizontal = new ProportionalDock
+        {
+            Id = "TopRow",
+            Title = "TopRow",
+            Orientation = Orientation.Horizontal,
+            VisibleDockables = Global.Factory.CreateList<IDockable>(left,
+                new ProportionalDockSplitter { Id = "RowSplitterOne", Title = "RowSplitterOne" }, main)
+        };
+
         var root = Global.Factory.CreateRootDock();
         root.Id = "Default";
         root.Title = "Default";
-        root.ActiveDockable = main;
-        root.DefaultDockable = main;
-        root.VisibleDockables = Global.Factory.CreateList<IDockable>(main);
+        root.ActiveDockable = horizontal;
+        root.DefaultDockable = horizontal;
+        root.VisibleDockables = Global.Factory.CreateList<IDockable>(horizontal);
         Global.Factory.InitLayout(root, true, false);
         return root;
     }

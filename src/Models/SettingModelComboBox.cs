@@ -79,11 +79,11 @@ namespace MelroFen.Models
             Avalonia.Application.Current.Styles.CollectionChanged += (object o, System.Collections.Specialized.NotifyCollectionChangedEventArgs i) => {
                 // Runs on every style change, so a late-loaded icon resource still gets picked up.
                 if (iconKey == null) return;
-                Avalonia.Application.Current.Styles.TryGetResource(iconKey, out object styleA);
+                Avalonia.Application.Current.Styles.TryGetResource(iconKey, Avalonia.Application.Current.ActualThemeVariant, out object styleA);
                 Icon = styleA as IImage;
             };
             // Initial lookup for when the resource is already loaded at construction.
-            Avalonia.Application.Current.Styles.TryGetResource(iconKey, out object styleB);
+            Avalonia.Application.Current.Styles.TryGetResource(iconKey, Avalonia.Application.Current.ActualThemeVariant, out object styleB);
             Icon = styleB as IImage;
         }
 

@@ -59,9 +59,7 @@ namespace MelroFen.ViewModels.DockViews
                     Header = "Open library folder",
                     Icon = Application.Current.FindResource("VsImageLib.OpenFolder16Xc") as IImage,
                     Command = ReactiveCommand.Create<string>(Tools.OpenExplorerPath),
-                    CommandParameter = Path.Combine(
-                        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-                        "MelroFen", "Libraries"),
+                    CommandParameter = Global.LibrariesDirectory,
                 });
             }
             else
@@ -137,8 +135,8 @@ namespace MelroFen.ViewModels.DockViews
             });
             ContextMenu = new ContextMenu
             {
-                Items = items,
-                Classes = Avalonia.Controls.Classes.Parse("BindMenu")
+                ItemsSource = items,
+                Classes = { "BindMenu" }
             };
         }
 

@@ -28,6 +28,7 @@ public class SourceControlViewModel : Tool
     private string _commitMessage = "";
     private string? _headBranch;
     private string _newBranchName = "";
+    private string? _selectedBranch;
     private int _pullCommits;
     private int _pushCommits;
     private DispatcherTimer? _fetchTimer;
@@ -55,6 +56,12 @@ public class SourceControlViewModel : Tool
     {
         get => _headBranch;
         private set => this.RaiseAndSetIfChanged(ref _headBranch, value);
+    }
+
+    public string? SelectedBranch
+    {
+        get => _selectedBranch;
+        set => this.RaiseAndSetIfChanged(ref _selectedBranch, value);
     }
 
     public string NewBranchName
@@ -164,6 +171,7 @@ public class SourceControlViewModel : Tool
         PullCommits = status.Item4;
         Branches.Clear();
         foreach (var b in status.Item5) Branches.Add(b);
+        SelectedBranch = HeadBranch;
         UpdateMainWindow(status.head);
     }
 
@@ -322,7 +330,13 @@ public class SourceControlViewModel : Tool
     public void Compare(string fullPath)
     {
         if (RepositoryPath == null) return;
-        throw new NotImplementedException("area L: comparison document waits for area D's diff view");
+        if (!MainDock.OpenComparisons.TryGetValue(fullPath, out var document))
+        {
+            document = new ComparisonViewModel(fullPath, Path.GetFileName(fullPath) + " (HEAD ↔ working)");
+            MainDock.OpenComparisons[fullPath] = document;
+        }
+
+        document.Compare(GetUnmodifiedText(fullPath), File.Exists(fullPath) ? File.ReadAllText(fullPath) : "");
     }
 
     public void CompareAndSwitch(string fullPath)
@@ -330,6 +344,12 @@ public class SourceControlViewModel : Tool
         Compare(fullPath);
         if (MainDock.OpenComparisons.TryGetValue(fullPath, out var document)) Global.Factory.ShowDockable(document);
     }
+
+    private string FullPathOf(SourceControlModel change) => Path.GetFullPath(Path.Combine(RepositoryPath!, change.Status.FilePath));
+
+    public void CompareChange(SourceControlModel change) => CompareAndSwitch(FullPathOf(change));
+
+    public Task DiscardChangeAsync(SourceControlModel change) => DiscardAsync(FullPathOf(change));
 
     /// <summary>
     /// Puts the file back to its HEAD version.

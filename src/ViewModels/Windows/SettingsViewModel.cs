@@ -123,7 +123,7 @@ public class SettingsViewModel : ViewModelBase
         AddFilePathBoxValid(languageSettings, x => x.VerilogLspPath, Tools.Exists, "Language server path", 
             "Sets the path of the Verilog/SystemVerilog Language server to enable language support", Global.ExeFile);
         languageSettings.Controls.Add(new SettingModelSubTitle("C++ Language Support", "VsImageLib.CppLight16X"));
-        AddCheckbox(languageSettings, x => x.CppLspActivated, "Active", " Sets if the SystemVerilog Language Server should be active", 
+        AddCheckbox(languageSettings, x => x.CppLspActivated, "Active", " Sets if the C++ Language Server should be active", 
             needEnabled: Global.Options.WhenAnyValue(x => x.CppLspPath).Select(Tools.Exists));
         AddCheckbox(languageSettings, x => x.CppLspNiosMode, "C++ NIOS Mode", "Tries to load libraries from the NIOS Toolchain");
         AddFilePathBoxValid(languageSettings, x => x.CppLspPath, Tools.Exists, "Language server path", "Sets the path of the C++ Language server to enable language support", Global.ExeFile);

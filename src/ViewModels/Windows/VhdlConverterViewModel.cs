@@ -145,7 +145,7 @@ public class VhdlConverterViewModel : ViewModelBase
         Signals.Add("EMPTY");
         SelectedSignal = Signals[0];
         var text = File.ReadAllText(VhdlPath);
-        var analyze = new Analyze();
+        var analyze = new MelroFen.Analyze.Analyze();
         analyze.ReadFile(text);
         var startIndex = 0;
         var ports = GetContent(text, out startIndex, startIndex, "port");
@@ -164,7 +164,7 @@ public class VhdlConverterViewModel : ViewModelBase
     {
         try
         {
-            var active = MainDock.ProjectFiles.ActiveProject;
+            ProjectFolder active = MainDock.ProjectFiles.ActiveProject;
 
             if (QsysPath.ContainsSubPath(active.FolderPath))
             {
@@ -372,7 +372,7 @@ public class VhdlConverterViewModel : ViewModelBase
     public string[] GetComponent(string vhdlText, out List<string[]> packages, out int endIndex, int startIndex = 0)
     {
         var fileContent = vhdlText;
-        var analyze = new Analyze();
+        var analyze = new MelroFen.Analyze.Analyze();
         analyze.ReadFile(fileContent);
         fileContent = analyze.WholeText;
         var start1 = NextWord(fileContent, "entity", startIndex);
@@ -754,8 +754,8 @@ public class VhdlConverterViewModel : ViewModelBase
         name = "";
         generic = new List<Attribute>();
         ports = new List<Attribute>();
-        fileContent = new Analyze().RemoveComment(fileContent, true);
-        fileContent = new Analyze().RemoveDefines(fileContent);
+        fileContent = new MelroFen.Analyze.Analyze().RemoveComment(fileContent, true);
+        fileContent = new MelroFen.Analyze.Analyze().RemoveDefines(fileContent);
 
         // A copy of the text taken before anything is removed, so "`define" values can still be
         // looked up once the header has been cut out.
