@@ -29,14 +29,14 @@ public static class InterimLayout
                 new ProportionalDockSplitter { Id = "MainSplitter", Title = "MainSplitter" }, bottom)
         };
 
-        // Left, as Layout.cs's DefaultLayout places the project tree.
+        // Left, as Layout.cs's DefaultLayout places the project tree, libraries and source control.
         var left = new ToolDock
         {
             Id = "LeftPaneTop",
             Title = "LeftPaneTop",
             Proportion = 0.25,
             ActiveDockable = MainDock.ProjectFiles,
-            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.ProjectFiles)
+            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.ProjectFiles, MainDock.Libraries, MainDock.SourceControl)
         };
 
         var horizontal = new ProportionalDock
