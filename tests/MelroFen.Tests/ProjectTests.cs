@@ -43,7 +43,7 @@ public class ProjectTests
         await Task.Delay(200);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ProjectFileIsSavedAndReadBack()
     {
         var folder = NewFolder();
