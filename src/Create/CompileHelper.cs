@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using MelroFen.Analyze;
 using MelroFen.Create.Create_2._0;
 using MelroFen.Create.Sections;
 using MelroFen.Data;
@@ -42,9 +43,11 @@ namespace MelroFen.Create
                 analyzers.Add(analyze);
             }
 
+            // VHDL files take part with their entities (marked Qsys: placed, but not created).
             var creator = new Create2(project.Header, project)
             {
-                SectionLists = files.Where(x => x.SectionList.Count > 0).Select(x => x.SectionList.Select(s => new Section(s)).ToList()).ToList()
+                SectionLists = files.Cast<IAnalyzable>().Concat(project.VhdlFiles.Where(x => !x.ExcludeCompilation))
+                    .Where(x => x.SectionList.Count > 0).Select(x => x.SectionList.Select(s => new Section(s)).ToList()).ToList()
             };
             List<string> output;
             try
