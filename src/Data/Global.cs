@@ -18,6 +18,11 @@ public static class Global
 
     public static MainWindowViewModel MainWindowViewModel { get; set; }
 
+    public static CompileViewModel CompilationViewModel { get; } = new();
+    public static ArduinoBoardManagerViewModel ArduinoBoardManagerViewModel { get; } = new();
+
+    public static MelroFen.Debugging.BreakpointStore Breakpoints { get; } = new();
+
     public static string VersionString => "MelroFen IDE " + typeof(Global).Assembly.GetName().Version?.ToString(3);
 
     /// <summary>

@@ -18,7 +18,18 @@ public class DockFactory : Factory
     /// </summary>
     private static Dictionary<string, IDockable> Panes => new IDockable[]
     {
-        MainDock.Output, MainDock.DocumentDock, MainDock.ProjectFiles, MainDock.ErrorList
+        MainDock.Output,
+        MainDock.DocumentDock,
+        MainDock.ProjectFiles,
+        MainDock.ErrorList,
+        MainDock.SearchList,
+        MainDock.Sections,
+        MainDock.SerialMonitor,
+        MainDock.SerialMonitorPlot,
+        MainDock.ImageViewer,
+        MainDock.NiosJtagMonitor,
+        MainDock.DebuggerLocals,
+        MainDock.DebuggerCallStack,
     }.ToDictionary(x => x.Id);
 
     /// <summary>

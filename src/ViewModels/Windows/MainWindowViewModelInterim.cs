@@ -53,6 +53,37 @@ public class MainWindowViewModel : ViewModelBase
 
     // Area B: the pane the File menu's project entries call.
     public ViewModels.DockViews.ProjectFilesViewModel ProjectFiles => Dock.MainDock.ProjectFiles;
+    // Area D: the editor members of MainWindowViewModel.cs that the editor and the menu use.
+    private ViewModels.DockViews.EditViewModelBase _currentEditor;
+    private int _editorLine;
+    private int _editorColumn;
+    public ViewModels.DockViews.EditViewModelBase CurrentEditor
+    {
+        get => _currentEditor;
+        set
+        {
+            this.RaiseAndSetIfChanged(ref _currentEditor, value);
+            if (CurrentEditor?.Editor == null) return;
+            EditorColumn = CurrentEditor.Editor.CodeBox.TextArea.Caret.Column;
+            EditorLine = CurrentEditor.Editor.CodeBox.TextArea.Caret.Line;
+            Title = "MelroFen IDE - " + value.CurrentFile.Header;
+        }
+    }
+    public int EditorLine
+    {
+        get => _editorLine;
+        set => this.RaiseAndSetIfChanged(ref _editorLine, value);
+    }
+    public int EditorColumn
+    {
+        get => _editorColumn;
+        set => this.RaiseAndSetIfChanged(ref _editorColumn, value);
+    }
+    public void Save(bool all)
+    {
+        if (!all) CurrentEditor?.SaveAsync();
+        else foreach (var pair in Dock.MainDock.OpenDocuments) pair.Value.SaveAsync();
+    }
 
     // Area C: the main menu's "Create VHDL", as MainWindowViewModel.cs has it.
     public async System.Threading.Tasks.Task CreateVhdpAsync() =>
