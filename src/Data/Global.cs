@@ -18,18 +18,16 @@ public static class Global
 
     public static MainWindowViewModel MainWindowViewModel { get; set; }
 
-<<<<<<< HEAD
     public static CompileViewModel CompilationViewModel { get; } = new();
     public static ArduinoBoardManagerViewModel ArduinoBoardManagerViewModel { get; } = new();
 
     public static MelroFen.Debugging.BreakpointStore Breakpoints { get; } = new();
-=======
+
     private static SettingsViewModel? _settingsViewModel;
     public static SettingsViewModel SettingsViewModel { get => _settingsViewModel ??= new(); set => _settingsViewModel = value; }
 
     private static PackageManagerViewModel? _packageManagerViewModel;
     public static PackageManagerViewModel PackageManagerViewModel { get => _packageManagerViewModel ??= new(); set => _packageManagerViewModel = value; }
->>>>>>> area-KL
 
     public static string VersionString => "MelroFen IDE " + typeof(Global).Assembly.GetName().Version?.ToString(3);
 

@@ -19,7 +19,6 @@ public class DockFactory : Factory
     /// </summary>
     private static Dictionary<string, IDockable> Panes => new IDockable[]
     {
-<<<<<<< HEAD
         MainDock.Output,
         MainDock.DocumentDock,
         MainDock.ProjectFiles,
@@ -32,9 +31,8 @@ public class DockFactory : Factory
         MainDock.NiosJtagMonitor,
         MainDock.DebuggerLocals,
         MainDock.DebuggerCallStack,
-=======
-        MainDock.Output, MainDock.DocumentDock, MainDock.Libraries, MainDock.SourceControl
->>>>>>> area-KL
+        MainDock.Libraries,
+        MainDock.SourceControl,
     }.ToDictionary(x => x.Id);
 
     /// <summary>
