@@ -29,7 +29,7 @@ public class App : Application
         Global.MainWindowViewModel = new MainWindowViewModel
         {
             Factory = Global.Factory,
-            Layout = InterimLayout.Create()
+            Layout = LayoutManager.LoadLayout("Default", false)
         };
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
@@ -44,7 +44,7 @@ public class App : Application
     }
 
     /// <summary>
-    /// Keeps what outlives the session: the settings, the open projects and tabs.
+    /// Keeps what outlives the session: the settings, the open projects and tabs, the layout.
     /// </summary>
     private static void SaveState()
     {
@@ -52,6 +52,7 @@ public class App : Application
         {
             Global.SaveSettings();
             MainDock.ProjectFiles.SaveLastProjectData();
+            LayoutManager.SaveLayout(Global.MainWindowViewModel.Layout);
         }
         catch (Exception e)
         {

@@ -29,6 +29,7 @@ public class DockFactory : Factory
         MainDock.SerialMonitorPlot,
         MainDock.ImageViewer,
         MainDock.NiosJtagMonitor,
+        MainDock.Debugger,
         MainDock.DebuggerLocals,
         MainDock.DebuggerCallStack,
         MainDock.Libraries,

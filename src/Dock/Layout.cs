@@ -313,7 +313,8 @@ namespace MelroFen.Dock
 
                     if (System.IO.File.Exists(fileName))
                     {
-                        layout = serializer.Load<RootDock>(fileName);
+                        using var stream = System.IO.File.OpenRead(fileName);
+                        layout = serializer.Load<RootDock>(stream);
                     }
                 }
                 catch
@@ -386,7 +387,8 @@ namespace MelroFen.Dock
         {
             var serializer = new DockSerializer(typeof(ObservableCollection<>));
             // The file is named from layout.Id, matching the name that LoadLayout reads with.
-            serializer.Save(Path.Combine(Global.AppdataDirectory, layout.Id + ".json"), layout);
+            using var stream = System.IO.File.Create(Path.Combine(Global.AppdataDirectory, layout.Id + ".json"));
+            serializer.Save(stream, layout);
         }
     }
 }

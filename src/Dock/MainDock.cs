@@ -83,6 +83,8 @@ public static class MainDock
         Global.Factory.CloseDockable(tab);
     }
 
+    public static DebuggerViewModel Debugger { get; } = new() { Id = "Debugger", Title = "Debugger" };
+
     public static NiosJtagMonitorViewModel NiosJtagMonitor { get; } = new() { Id = "NiosJtagMonitor", Title = "NIOS JTAG Terminal" };
 
     public static DebuggerLocalsViewModel DebuggerLocals { get; } = new() { Id = "DebuggerLocals", Title = "Locals" };

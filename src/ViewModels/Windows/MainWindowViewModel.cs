@@ -198,7 +198,11 @@ public class MainWindowViewModel : ViewModelBase
         // The hardware menu is rebuilt whenever the selected hardware or serial port changes, so
         // the check mark stays in step with the options. This runs once right away on
         // subscription.
-        Global.Options.WhenAnyValue(x => x.SelectedHardware, x => x.SelectedSerialPort).Subscribe(ab => RefreshHardwareQuickMenu());
+        Global.Options.WhenAnyValue(x => x.SelectedHardware, x => x.SelectedSerialPort).Subscribe(ab =>
+        {
+            RefreshHardwareQuickMenu();
+            RefreshArduinoQuickMenu();
+        });
     }
     
     public void SetLongTermProgramming(bool value) => Global.Options.LongTermProgramming = value;
@@ -251,7 +255,7 @@ public class MainWindowViewModel : ViewModelBase
         {
             Header = "Refresh",
             Icon = App.Current?.FindResource("VsImageLib.RefreshGrey16X") as IImage,
-            Command = ReactiveCommand.Create(RefreshHardwareAsync)
+            Command = ReactiveCommand.CreateFromTask(RefreshHardwareAsync)
         });
     }
         
@@ -285,7 +289,7 @@ public class MainWindowViewModel : ViewModelBase
         {
             Header = "Refresh",
             Icon = App.Current?.FindResource("VsImageLib.RefreshGrey16X") as IImage,
-            Command = ReactiveCommand.Create(RefreshSerialPortsAsync)
+            Command = ReactiveCommand.CreateFromTask(RefreshSerialPortsAsync)
         });
     }
         
@@ -359,10 +363,9 @@ public class MainWindowViewModel : ViewModelBase
             int end = fullText.IndexOf("\n");
             while (end > -1)
             {
-                // Each line runs up to but not including the character before its "\n", so a
-                // trailing "\r" from a CRLF file is cut off. On a file with LF endings this also
-                // drops the last visible character. Text after the final "\n" is never printed.
-                MainDock.Output.WriteLine(AllignValues(fullText[start..(end - 1)]), Brushes.LimeGreen);
+                // Each line runs up to its "\n"; a trailing "\r" from a CRLF file is cut off. Text
+                // after the final "\n" is never printed.
+                MainDock.Output.WriteLine(AllignValues(fullText[start..end].TrimEnd('\r')), Brushes.LimeGreen);
                 start = end + 1;
                 end = fullText.IndexOf("\n", end + 1); 
             }
@@ -440,13 +443,12 @@ public class MainWindowViewModel : ViewModelBase
 
     public void DecreaseFont()
     {
-        // There is no lower or upper bound on the font size here.
-        Global.Options.EditorFontSize--;
+        Global.Options.EditorFontSize = Math.Max(Settings.MinFontSize, Global.Options.EditorFontSize - 1);
     }
         
     public void IncreaseFont()
     {
-        Global.Options.EditorFontSize++;
+        Global.Options.EditorFontSize = Math.Min(Settings.MaxFontSize, Global.Options.EditorFontSize + 1);
     }
     
     //Properties for Binding
@@ -566,7 +568,7 @@ public class MainWindowViewModel : ViewModelBase
     {
         try
         {
-            using Process proc = new Process();
+            Process proc = new Process();
             ProcessStartInfo info = new ProcessStartInfo
             {
                 RedirectStandardOutput = true,
@@ -603,7 +605,7 @@ public class MainWindowViewModel : ViewModelBase
 
     private static void OpenLogicAnalyzer()
     {
-        using Process proc = new Process();
+        Process proc = new Process();
         ProcessStartInfo info = new ProcessStartInfo
         {
             RedirectStandardOutput = true,
@@ -637,7 +639,7 @@ public class MainWindowViewModel : ViewModelBase
     {
         try
         {
-            using Process proc = new Process();
+            Process proc = new Process();
             ProcessStartInfo info = new ProcessStartInfo
             {
                 RedirectStandardOutput = true,
@@ -676,7 +678,7 @@ public class MainWindowViewModel : ViewModelBase
     {
         try
         {
-            using Process proc = new Process();
+            Process proc = new Process();
             ProcessStartInfo info = new ProcessStartInfo
             {
                 RedirectStandardOutput = true,
@@ -719,7 +721,7 @@ public class MainWindowViewModel : ViewModelBase
             if (tool == null)
                 throw new Exception("Quartus not found");
             
-            using Process proc = new Process();
+            Process proc = new Process();
             ProcessStartInfo info = new ProcessStartInfo
             {
                 RedirectStandardOutput = true,
