@@ -165,9 +165,10 @@ public class CreateVhdlTests
         return analyze.GetSectionList(false);
     }
 
+    /// <summary>Converts the files; a Main file is named Top (the simulator passes "Top.vhd").</summary>
     private static Create2 Convert(params string[] files)
     {
-        var creator = new Create2("Top", null) { SectionLists = files.Select(Parse).ToList() };
+        var creator = new Create2("Top.vhd", null) { SectionLists = files.Select(Parse).ToList() };
         creator.Create();
         return creator;
     }
@@ -253,6 +254,7 @@ public class CreateVhdlTests
         Assert.Contains("WHEN 13+1 => CASE U IS WHEN 0 => o <= 2; U := U + 1; WHEN 1 => o <= 3; U := 0; T := 15; WHEN others => U := 0; END CASE;", vhdl);
         Assert.Contains("WHEN 15 => IF W < o - 1 THEN W := W + 1; ELSE W := 0; T := 16; END IF; WHEN 16 => o <= 4; T := 0; WHEN others => T := 0; END CASE;", vhdl);
         Assert.Contains("VARIABLE T : NATURAL range 0 to 17 := 0;", vhdl);
+        Assert.Contains("ENTITY Top IS", vhdl);
     }
 
     [Fact]
