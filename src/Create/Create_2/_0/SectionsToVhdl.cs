@@ -16,7 +16,7 @@ namespace MelroFen.Create.Create_2._0;
 /// </summary>
 public class SectionsToVhdl
 {
-    private static XPathNavigator? _definitions;
+    private static XPathDocument? _definitions;
 
     public int CurrentIndex { get; set; }
     public int LastLayer { get; set; }
@@ -34,8 +34,8 @@ public class SectionsToVhdl
 
     public string GetSectionString(int id)
     {
-        _definitions ??= new XPathDocument(Path.Combine(AppContext.BaseDirectory, "Assets", "xml", "SectionDefinition.xml")).CreateNavigator();
-        return _definitions.SelectSingleNode("//Sections/Section" + id)?.Value ?? "";
+        _definitions ??= new XPathDocument(Path.Combine(AppContext.BaseDirectory, "Assets", "xml", "SectionDefinition.xml"));
+        return _definitions.CreateNavigator().SelectSingleNode("//Sections/Section" + id)?.Value ?? "";
     }
 
     /// <summary>
