@@ -88,4 +88,8 @@ public static class MainDock
     public static DebuggerLocalsViewModel DebuggerLocals { get; } = new() { Id = "DebuggerLocals", Title = "Locals" };
 
     public static DebuggerCallStackViewModel DebuggerCallStack { get; } = new() { Id = "DebuggerCallStack", Title = "Call Stack" };
+
+    public static LibrariesViewModel Libraries { get; } = new() { Id = "Libraries", Title = "Libraries" };
+
+    public static SourceControlViewModel SourceControl { get; } = new() { Id = "SourceControl", Title = "Source Control" };
 }
