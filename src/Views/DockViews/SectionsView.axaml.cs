@@ -14,6 +14,7 @@ namespace MelroFen.Views.DockViews
             this.InitializeComponent();
             // Cached after loading so Open_Click can read the tree's current selection.
             SectionTree = this.Find<TreeView>("SectionTree");
+            SectionTree.DoubleTapped += Open_Click;
         }
 
         private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
