@@ -24,6 +24,8 @@ public static class Global
     private static PackageManagerViewModel? _packageManagerViewModel;
     public static PackageManagerViewModel PackageManagerViewModel { get => _packageManagerViewModel ??= new(); set => _packageManagerViewModel = value; }
 
+    public static CompileViewModel CompilationViewModel { get; } = new();
+
     public static string VersionString => "MelroFen IDE " + typeof(Global).Assembly.GetName().Version?.ToString(3);
 
     /// <summary>

@@ -19,7 +19,14 @@ public class DockFactory : Factory
     /// </summary>
     private static Dictionary<string, IDockable> Panes => new IDockable[]
     {
-        MainDock.Output, MainDock.DocumentDock, MainDock.Libraries, MainDock.SourceControl
+        MainDock.Output,
+        MainDock.DocumentDock,
+        MainDock.ProjectFiles,
+        MainDock.ErrorList,
+        MainDock.SearchList,
+        MainDock.Sections,
+        MainDock.Libraries,
+        MainDock.SourceControl,
     }.ToDictionary(x => x.Id);
 
     /// <summary>

@@ -17,7 +17,7 @@ public static class InterimLayout
             Title = "BottomPaneOne",
             Proportion = 0.3,
             ActiveDockable = MainDock.Output,
-            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.Output)
+            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.Output, MainDock.ErrorList)
         };
 
         var main = new ProportionalDock
@@ -29,14 +29,14 @@ public static class InterimLayout
                 new ProportionalDockSplitter { Id = "MainSplitter", Title = "MainSplitter" }, bottom)
         };
 
-        // Left, beside Project Files, as Layout.cs's DefaultLayout places them.
+        // Left, as Layout.cs's DefaultLayout places the project tree, Libraries and Source Control.
         var left = new ToolDock
         {
             Id = "LeftPaneTop",
             Title = "LeftPaneTop",
             Proportion = 0.25,
-            ActiveDockable = MainDock.Libraries,
-            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.Libraries, MainDock.SourceControl)
+            ActiveDockable = MainDock.ProjectFiles,
+            VisibleDockables = Global.Factory.CreateList<IDockable>(MainDock.ProjectFiles, MainDock.Libraries, MainDock.SourceControl)
         };
 
         var horizontal = new ProportionalDock

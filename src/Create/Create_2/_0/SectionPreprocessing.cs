@@ -260,7 +260,7 @@ public class SectionPreprocessing
               {
               }
 
-              mySections[index][0].Content += seqFunction[0].Content;
+              mySections[index][0].Content += strippedContent;
             }
 
             for (var a = 1; a < seqFunction.Count; a++)
@@ -593,7 +593,7 @@ public class SectionPreprocessing
       else if (ind2 > -1)
       {
         // Resumes the search just after the bracket that closes the '(' at ind2.
-        var offset = new QuickCheck(text).BracketIndex(ind2, false)[1] + 1;
+        var offset = new QuickCheck(text).BracketIndex(ind2, false, false)[1] + 1;
         startIndex = offset;
       }
 
