@@ -16,9 +16,7 @@ using System;
 using MelroFen.Data;
 using MelroFen.Models.ProjectFiles;
 using MelroFen.ViewModels.Controls;
-using MelroFen.ViewModels.Dialogs;
 using System.Threading.Tasks;
-using MelroFen.Views.Dialogs;
 using System.IO;
 using Avalonia;
 using Newtonsoft.Json;
@@ -27,7 +25,6 @@ using MelroFen.Views.Windows;
 using MelroFen.ViewModels.Windows;
 using SearchOption = System.IO.SearchOption;
 using MelroFen.Dock;
-using MelroFen.Data.Language;
 
 namespace MelroFen.ViewModels.DockViews
 {
