@@ -26,7 +26,7 @@ public class ArduinoTests
         Directory.CreateDirectory(_dir);
         Environment.SetEnvironmentVariable("ARDUINO_DIRECTORIES_DATA", Path.Combine(_dir, "data"));
         Global.Options.ArduinoCliPath = Path.Combine(NiosTests.Stubs, "arduino-cli", "arduino-cli");
-        File.Delete(Global.ArduinoCliConfig);
+        if (File.Exists(Global.ArduinoCliConfig)) File.Delete(Global.ArduinoCliConfig);
     }
 
     [AvaloniaFact]

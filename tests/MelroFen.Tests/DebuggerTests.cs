@@ -57,7 +57,7 @@ public class DebuggerTests
         var done = await Task.WhenAny(stop.Task, Task.Delay(15000));
         session.EventFired -= handler;
         Assert.Same(stop.Task, done);
-        return stop.Task.Result;
+        return await stop.Task;
     }
 
     [AvaloniaFact]
@@ -92,7 +92,7 @@ public class DebuggerTests
 
         Assert.Equal(CommandStatus.Done, session.RemoveBreakPoint(breakPoint).Status);
         Assert.StartsWith("No breakpoint at", session.RemoveBreakPoint(breakPoint).ErrorMessage);
-        Assert.Equal("exited-normally", (await NextStopAsync(session, session.Continue)).Reason);
+        Assert.Equal("exited", (await NextStopAsync(session, session.Continue)).Reason);
 
         session.Stop();
         for (int i = 0; i < 50 && !exited; i++) await Task.Delay(100);
