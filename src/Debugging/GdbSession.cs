@@ -130,6 +130,7 @@ public class GdbSession
     private void OnLine(string? line)
     {
         if (line == null) return;
+        line = line.TrimEnd();
         int pos = 0;
         while (pos < line.Length && char.IsDigit(line[pos])) pos++;
         char kind = pos < line.Length ? line[pos] : ' ';

@@ -121,6 +121,7 @@ public class DebuggerTests
         Assert.Equal(8, stop.Data.GetObject("frame")!.GetInt("line"));
         session.Stop();
         MainDock.ProjectFiles.ActiveProject = null;
+        NiosTests.StopBoard(_dir);
     }
 
     [Fact]

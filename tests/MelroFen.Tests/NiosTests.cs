@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -38,6 +39,16 @@ public class NiosTests : IDisposable
     {
         MainDock.NiosJtagMonitor.Disconnect();
         MainDock.ProjectFiles.ActiveProject = null;
+        StopBoard(_dir);
+    }
+
+    /// <summary>
+    /// Ends the program that nios2-download left running on the simulated board.
+    /// </summary>
+    internal static void StopBoard(string dir)
+    {
+        var pid = Path.Combine(dir, "board", "pid");
+        if (File.Exists(pid)) Process.Start("kill", File.ReadAllText(pid).Trim())!.WaitForExit();
     }
 
     private static string FindStubs()

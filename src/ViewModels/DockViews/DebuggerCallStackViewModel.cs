@@ -23,7 +23,7 @@ public class DebuggerCallStackViewModel : Tool
             this.RaiseAndSetIfChanged(ref _selectedItem, value);
             if (value != null)
             {
-                global::MelroFen.Dock.MainDock.ProjectFiles.OpenFromPathAsync(value.FullName, value.Line);
+                global::MelroFen.Dock.MainDock.ProjectFiles.OpenFromPathAsync(value.FullName, value.Line - 1);
                 SelectedItem = null;
             }
         }

@@ -198,7 +198,9 @@ public class DebuggerViewModel : Tool
         var frame = gdbEvent.Data.GetObject("frame");
         if (frame?.GetValue("fullname") is not { } file) return;
         Global.Breakpoints.CurrentBreakPoint = new BreakPoint(file, frame.GetInt("line"));
-        if (Global.Options.DebuggerJumpToBreak) _ = MainDock.ProjectFiles.OpenFromPathAsync(file, frame.GetInt("line"));
+        // gdb counts lines from 1, the editor from 0; sources gdb names but that are not here
+        // (the C library's) are not opened.
+        if (Global.Options.DebuggerJumpToBreak && File.Exists(file)) _ = MainDock.ProjectFiles.OpenFromPathAsync(file, frame.GetInt("line") - 1);
     }
 
     private void RunDebug()
