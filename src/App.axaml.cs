@@ -34,6 +34,9 @@ public class App : Application
         {
             desktop.MainWindow = new Views.Windows.MainWindow { DataContext = Global.MainWindowViewModel };
             desktop.ShutdownRequested += (_, _) => SaveState();
+            // Exit (the menu) and closing the main window end the program without a shutdown
+            // request, so the state is kept on exit too.
+            desktop.Exit += (_, _) => SaveState();
             // Open projects and tabs of the last session come back once the window is shown.
             desktop.MainWindow.Opened += async (_, _) => await MainDock.ProjectFiles.LoadLastProjectDataAsync();
         }

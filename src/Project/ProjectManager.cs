@@ -36,10 +36,12 @@ public static class ProjectManager
     private static void Read(ProjectRoot root, XElement doc)
     {
         var properties = doc.Element("Properties");
-        root.Properties.SelectedFpga = properties?.Element("SelectedFpga")?.Value;
-        root.Properties.HardwareStartPath = properties?.Element("HardwareStartPath")?.Value;
-        root.Properties.SoftwareStartPath = properties?.Element("SoftwareStartPath")?.Value;
-        root.TopEntity = doc.Element("TopEntity")?.Value;
+        // An unset value is written as an empty element and read back as null.
+        string? Value(XElement? e) => string.IsNullOrEmpty(e?.Value) ? null : e.Value;
+        root.Properties.SelectedFpga = Value(properties?.Element("SelectedFpga"));
+        root.Properties.HardwareStartPath = Value(properties?.Element("HardwareStartPath"));
+        root.Properties.SoftwareStartPath = Value(properties?.Element("SoftwareStartPath"));
+        root.TopEntity = Value(doc.Element("TopEntity"));
         root.Pins.AddRange(doc.Element("Pins")?.Elements("Pin").Select(x => x.Value) ?? []);
 
         foreach (var item in doc.Element("Items")?.Elements() ?? [])

@@ -83,20 +83,24 @@ public class ProjectTests
     [AvaloniaFact]
     public async Task NewProjectIsCreatedFromEachTemplate()
     {
+        // The new file opens in an editor tab, which needs the main window.
+        new MainWindow { DataContext = Global.MainWindowViewModel }.Show();
         var folder = NewFolder();
         var vm = new ProjectEditorViewModel();
         var expected = new (string Template, string File, string Start)[]
         {
-            ("VHDP Project", "T1.vhdp", "Main\n(\n\n)\n{"), ("VHDL Project", "T2.vhd", "library IEEE;"),
+            ("VHDP Project", "T1.vhdp", "Main"), ("VHDL Project", "T2.vhd", "library IEEE;"),
             ("VHDL Project with Simulation", "T3_tb.vhd", "library IEEE;"), ("Verilog Project", "T4.v", "module T4"),
             ("Verilog Project with Simulation", "T5_tb.v", ""), ("Python Project (MyHDL)", "T6.py", ""), ("Empty", "T7.vhdpproj", "")
         };
         for (int i = 0; i < expected.Length; i++)
         {
             vm = new ProjectEditorViewModel { ProjectName = "T" + (i + 1), ProjectLocation = folder, SelectedProjectType = expected[i].Template };
+            if (i == 0) vm.SelectedExtensions.Add(ProjectEditorViewModel.AvailableExtensions[1]);
             var window = new ProjectEditorWindow { DataContext = vm };
             window.Show();
             await vm.SaveAsync(window);
+            await Task.Delay(300); // the new tab saves the file without being awaited
 
             var dir = Path.Combine(folder, "T" + (i + 1));
             Assert.True(File.Exists(Path.Combine(dir, "T" + (i + 1) + ".vhdpproj")), expected[i].Template);
@@ -104,6 +108,7 @@ public class ProjectTests
             Assert.StartsWith(expected[i].Start, File.ReadAllText(Path.Combine(dir, expected[i].File)).Replace("\r", ""));
             Assert.Equal(vm.Project, MainDock.ProjectFiles.ActiveProject);
         }
+        Assert.Contains("LED : OUT STD_LOGIC_VECTOR(7 downto 0)", File.ReadAllText(Path.Combine(folder, "T1", "T1.vhdp")));
         Assert.Equal("T2.vhd", (await ProjectManager.LoadAsync(Path.Combine(folder, "T2", "T2.vhdpproj"))).Properties.HardwareStartPath);
 
         // The name becomes an identifier, so other characters are refused.
@@ -174,6 +179,7 @@ public class ProjectTests
         Assert.Equal("b1.vhdp", root.Properties.HardwareStartPath);
         await RunAsync(MenuItem(vm, renamed, "Unset top HDL File"));
         Assert.Null(root.Properties.HardwareStartPath);
+        Assert.Null((await ProjectManager.LoadAsync(root.ProjectFilePath)).Properties.HardwareStartPath);
         await RunAsync(MenuItem(vm, renamed, "Exclude from Compilation"));
         Assert.True(renamed.ExcludeCompilation);
 
