@@ -97,10 +97,10 @@ public class ProjectEditorWindow : AdvancedWindow
     
     void onKeyDown(object? o, KeyEventArgs i)
     {
-        // Enter saves the same way as the Save button, but it ignores IsLoading.
+        // Enter saves the same way as the Save button, and like it not while a save runs.
         if (i.Key == Key.Enter)
         {
-            if(DataContext is ProjectEditorViewModel viewModel)
+            if(DataContext is ProjectEditorViewModel { IsLoading: false } viewModel)
                 viewModel.SaveAsync(this);
         }
     }
