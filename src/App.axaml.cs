@@ -23,11 +23,13 @@ public class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
+        ThemeManager.Instance.Initialize();
+        if (Global.Options.LoadLibraries) _ = MainDock.Libraries.LoadDefaultLibsAsync();
         Global.Factory = new DockFactory();
         Global.MainWindowViewModel = new MainWindowViewModel
         {
             Factory = Global.Factory,
-            Layout = InterimLayout.Create()
+            Layout = LayoutManager.LoadLayout("Default", false)
         };
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
@@ -45,7 +47,7 @@ public class App : Application
     }
 
     /// <summary>
-    /// Keeps what outlives the session: the settings, the open projects and tabs.
+    /// Keeps what outlives the session: the settings, the open projects and tabs, the layout.
     /// </summary>
     private static void SaveState()
     {
@@ -53,6 +55,7 @@ public class App : Application
         {
             Global.SaveSettings();
             MainDock.ProjectFiles.SaveLastProjectData();
+            LayoutManager.SaveLayout(Global.MainWindowViewModel.Layout);
         }
         catch (Exception e)
         {

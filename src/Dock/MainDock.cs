@@ -83,9 +83,15 @@ public static class MainDock
         Global.Factory.CloseDockable(tab);
     }
 
+    public static DebuggerViewModel Debugger { get; } = new() { Id = "Debugger", Title = "Debugger" };
+
     public static NiosJtagMonitorViewModel NiosJtagMonitor { get; } = new() { Id = "NiosJtagMonitor", Title = "NIOS JTAG Terminal" };
 
     public static DebuggerLocalsViewModel DebuggerLocals { get; } = new() { Id = "DebuggerLocals", Title = "Locals" };
 
     public static DebuggerCallStackViewModel DebuggerCallStack { get; } = new() { Id = "DebuggerCallStack", Title = "Call Stack" };
+
+    public static LibrariesViewModel Libraries { get; } = new() { Id = "Libraries", Title = "Libraries" };
+
+    public static SourceControlViewModel SourceControl { get; } = new() { Id = "SourceControl", Title = "Source Control" };
 }
