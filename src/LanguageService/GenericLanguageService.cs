@@ -218,7 +218,9 @@ public class GenericLanguageService
         if (result == null || result.Type == JTokenType.Null) return null;
         var hover = result.ToObject<Hover>(Serializer);
         if (hover?.Contents == null) return null;
-        if (hover.Contents.HasMarkupContent) return hover.Contents.MarkupContent!.Value;
+        // Markdown code fences are dropped: the tooltip shows plain text.
+        if (hover.Contents.HasMarkupContent)
+            return System.Text.RegularExpressions.Regex.Replace(hover.Contents.MarkupContent!.Value, @"^```.*\n?", "", System.Text.RegularExpressions.RegexOptions.Multiline).Trim();
         return string.Join("\n", hover.Contents.MarkedStrings!.Select(x => x.Value));
     }
 
