@@ -17,7 +17,17 @@ public static class MainDock
 {
     public static OutputViewModel Output { get; } = new() { Id = "Output", Title = "Output" };
 
-    public static Document Welcome { get; } = new() { Id = "Welcome", Title = "Welcome" };
+    public static SerialMonitorViewModel SerialMonitor { get; } = new() { Id = "SerialMonitor", Title = "Serial Monitor" };
+
+    public static SerialMonitorPlotViewModel SerialMonitorPlot { get; } = new() { Id = "SerialMonitorPlot", Title = "Serial Plotter" };
+
+    public static ImageViewerViewModel ImageViewer { get; } = new() { Id = "ImageViewer", Title = "Image Viewer" };
+
+    public static ProjectFilesViewModel ProjectFiles { get; } = new() { Id = "ProjectFiles", Title = "Project Files" };
+
+    public static ErrorListViewModel ErrorList { get; } = new() { Id = "ErrorList", Title = "Error List" };
+
+    public static WelcomeDocument Welcome { get; } = new() { Id = "Welcome", Title = "Welcome" };
 
     /// <summary>
     /// The one document dock, shared by all layouts.
@@ -72,4 +82,16 @@ public static class MainDock
         tab.IsDirty = false;
         Global.Factory.CloseDockable(tab);
     }
+
+    public static DebuggerViewModel Debugger { get; } = new() { Id = "Debugger", Title = "Debugger" };
+
+    public static NiosJtagMonitorViewModel NiosJtagMonitor { get; } = new() { Id = "NiosJtagMonitor", Title = "NIOS JTAG Terminal" };
+
+    public static DebuggerLocalsViewModel DebuggerLocals { get; } = new() { Id = "DebuggerLocals", Title = "Locals" };
+
+    public static DebuggerCallStackViewModel DebuggerCallStack { get; } = new() { Id = "DebuggerCallStack", Title = "Call Stack" };
+
+    public static LibrariesViewModel Libraries { get; } = new() { Id = "Libraries", Title = "Libraries" };
+
+    public static SourceControlViewModel SourceControl { get; } = new() { Id = "SourceControl", Title = "Source Control" };
 }
