@@ -27,7 +27,10 @@ public abstract class TypeAssistance
         editor.PointerHover += OnPointerHover;
         editor.PointerHoverStopped += OnPointerHoverStopped;
         editor.KeyDown += OnKeyDown;
+        editor.TextArea.TextEntered += OnTextEnteredBase;
     }
+
+    private AvaloniaEdit.Document.TextAnchor? _autoBracket;
 
     public TextEditor CodeBox { get; }
     public ProjectFile CurrentFile { get; }
@@ -44,6 +47,7 @@ public abstract class TypeAssistance
         CodeBox.PointerHover -= OnPointerHover;
         CodeBox.PointerHoverStopped -= OnPointerHoverStopped;
         CodeBox.KeyDown -= OnKeyDown;
+        CodeBox.TextArea.TextEntered -= OnTextEnteredBase;
         if (FoldingManager != null) FoldingManager.Uninstall(FoldingManager);
     }
 
@@ -51,6 +55,32 @@ public abstract class TypeAssistance
     /// The hover text for the pointer at this offset, or null for none.
     /// </summary>
     protected virtual Task<string?> GetHoverTextAsync(int offset, PointerEventArgs e) => Task.FromResult<string?>(null);
+
+    /// <summary>
+    /// Options.AutoBracket closes a typed '(' right away; Options.AutoFormat re-indents a line
+    /// when its closing bracket is typed.
+    /// </summary>
+    private void OnTextEnteredBase(object? sender, TextInputEventArgs e)
+    {
+        var caret = CodeBox.CaretOffset;
+        if (e.Text == ")" && _autoBracket is { IsDeleted: false } auto && auto.Offset == caret && CodeBox.Document.GetCharAt(caret) == ')')
+        {
+            // The ')' put in by AutoBracket is typed over.
+            CodeBox.Document.Remove(caret, 1);
+            _autoBracket = null;
+        }
+        else if (e.Text == "(" && Global.Options.AutoBracket)
+        {
+            CodeBox.Document.Insert(caret, ")");
+            CodeBox.CaretOffset = caret;
+            _autoBracket = CodeBox.Document.CreateAnchor(caret);
+        }
+        else if (e.Text is "}" or ")" && Global.Options.AutoFormat && CodeBox.TextArea.IndentationStrategy is { } strategy)
+        {
+            var line = CodeBox.Document.GetLineByOffset(CodeBox.CaretOffset);
+            if (CodeBox.Document.GetText(line).Trim() == e.Text) strategy.IndentLine(CodeBox.Document, line);
+        }
+    }
 
     private void OnCaretPositionChanged(object? sender, EventArgs e)
     {

@@ -248,6 +248,67 @@ public class EditorTests
     }
 
     [AvaloniaFact]
+    public async Task VhdlServerStandInUnderlinesHoversAndFolds()
+    {
+        var root = await CreateProjectAsync("VhdlServerJob");
+        var file = (ProjectFile)root.Search(Path.Combine(root.FolderPath, "counter.vhd"), true)!;
+        File.WriteAllText(file.FullPath, "entity counter is\nend counter;\narchitecture rtl of counter is\n  signal cnt : integer;\n  signal unused : bit;\nbegin\n  cnt <= cnt + 1;\nend rtl;\n");
+        Global.Options.VhdlLspPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/lsp-standin/hdl-lsp"));
+        Global.Options.VhdlLspActivated = true;
+        var (window, tab) = await ShowAsync(file);
+        Assert.IsType<GenericTypeAssistanceLsp>(tab.Editor);
+        Assert.Equal("VHDL", tab.Editor!.CodeBox.SyntaxHighlighting?.Name);
+        await WaitAsync(() => file.Diagnostics.Any() && ((TypeAssistance)tab.Editor!).FoldingManager!.AllFoldings.Any());
+        var diagnostic = Assert.Single(file.Diagnostics);
+        Assert.Equal("Signal 'unused' is never used", diagnostic!.Message);
+        Assert.Equal(4, diagnostic.Range.Start.Line);
+        Assert.Equal(2, ((TypeAssistance)tab.Editor).FoldingManager!.AllFoldings.Count()); // entity, architecture
+
+        var service = LanguageServiceManager.GetLanguageService(FileType.Vhdl, root)!;
+        Assert.Equal("signal cnt : integer;", await service.HoverAsync(file, 6, 3));
+
+        // An edit reaches the server: the signal is used now, the warning goes.
+        tab.CurrentDocument.Insert(tab.CurrentDocument.Text.IndexOf("end rtl"), "  cnt <= unused;\n");
+        await WaitAsync(() => !file.Diagnostics.Any());
+        Assert.Empty(file.Diagnostics);
+        window.Close();
+        MainDock.RemoveTab(file);
+        LanguageServiceManager.RemoveProject(root);
+    }
+
+    [AvaloniaFact]
+    public async Task ClangdAndPylspAnswerForCppAndPython()
+    {
+        var root = await CreateProjectAsync("RealServersJob");
+        File.WriteAllText(Path.Combine(root.FolderPath, "main.cpp"), "int add(int a, int b) { return a + b; }\nint main() { return add(1, 2) + missing; }\n");
+        File.WriteAllText(Path.Combine(root.FolderPath, "app.py"), "def blink(count):\n    \"\"\"Blink count times.\"\"\"\n    return count\n\n\nblink(3)\n");
+        var cpp = (ProjectFile)root.AddFile("main.cpp", false)!;
+        var py = (ProjectFile)root.AddFile("app.py", false)!;
+        Global.Options.CppLspPath = "/usr/bin/clangd";
+        Global.Options.CppLspActivated = true;
+        Global.Options.PythonLspPath = "/usr/bin/pylsp";
+        Global.Options.PythonLspActivated = true;
+
+        var (window, tab) = await ShowAsync(cpp);
+        await WaitAsync(() => cpp.Diagnostics.Any(), 20000);
+        Assert.Contains(cpp.Diagnostics, x => x!.Message.Contains("missing") && x.Severity == OmniSharp.Extensions.LanguageServer.Protocol.Models.DiagnosticSeverity.Error);
+        var clangd = LanguageServiceManager.GetLanguageService(FileType.Cpp, root)!;
+        Assert.Contains("int add(int a, int b)", await clangd.HoverAsync(cpp, 1, 21) ?? "");
+        window.Close();
+
+        var (window2, tab2) = await ShowAsync(py);
+        var pylsp = LanguageServiceManager.GetLanguageService(FileType.Python, root)!;
+        await WaitAsync(() => pylsp.IsOpen(py), 20000);
+        string? hover = null;
+        for (var i = 0; i < 40 && hover == null; i++) hover = await pylsp.HoverAsync(py, 5, 1);
+        Assert.Contains("Blink count times.", hover);
+        window2.Close();
+        MainDock.RemoveTab(cpp);
+        MainDock.RemoveTab(py);
+        LanguageServiceManager.RemoveProject(root);
+    }
+
+    [AvaloniaFact]
     public async Task TomlListsTheProjectsVhdlFiles()
     {
         var root = await CreateProjectAsync("TomlJob");

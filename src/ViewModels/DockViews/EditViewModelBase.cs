@@ -25,13 +25,36 @@ public class EditViewModelBase : Document
     private bool _isReadOnly;
     private ITypeAssistance? _editor;
     private bool _loading;
+    private bool _backupPending;
 
     public EditViewModelBase()
     {
         CurrentDocument.TextChanged += (_, _) =>
         {
-            if (!_loading) IsDirty = true;
+            if (_loading) return;
+            IsDirty = true;
+            if (Global.Options.AutoSave && !_backupPending)
+            {
+                _backupPending = true;
+                _ = BackupAsync();
+            }
         };
+    }
+
+    /// <summary>
+    /// Where Options.AutoSave keeps a copy of the unsaved text: Appdata/Backups/[project_]file.
+    /// </summary>
+    public string BackupPath => Path.Combine(Global.AppdataDirectory, "Backups",
+        (CurrentFile.HasRoot && CurrentFile.Root != null ? CurrentFile.Root.Header + "_" : "") + CurrentFile.Header);
+
+    /// <summary>
+    /// Writes the backup Options.AutoSaveDelay seconds after the first change since the last one.
+    /// </summary>
+    private async Task BackupAsync()
+    {
+        await Task.Delay(TimeSpan.FromSeconds(Global.Options.AutoSaveDelay));
+        _backupPending = false;
+        if (IsDirty) await Tools.WriteTextFileAsync(BackupPath, CurrentDocument.Text);
     }
 
     public EditViewModelBase(ProjectFile file) : this()
@@ -103,6 +126,7 @@ public class EditViewModelBase : Document
             await File.WriteAllTextAsync(CurrentFile.FullPath, text, new UTF8Encoding(false));
             CurrentFile.LastSaveTime = File.GetLastWriteTime(CurrentFile.FullPath);
             IsDirty = false;
+            if (File.Exists(BackupPath)) File.Delete(BackupPath);
             FileSaved?.Invoke(this, EventArgs.Empty);
         }
         catch (Exception e)
