@@ -280,7 +280,7 @@ public class EditorTests
     public async Task ClangdAndPylspAnswerForCppAndPython()
     {
         var root = await CreateProjectAsync("RealServersJob");
-        File.WriteAllText(Path.Combine(root.FolderPath, "main.cpp"), "int add(int a, int b) { return a + b; }\nint main() { return add(1, 2) + missing; }\n");
+        File.WriteAllText(Path.Combine(root.FolderPath, "main.cpp"), "int add(int a, int b) { return a + b; }\nint main() { int s = add(1, 2); return s + missing; }\n");
         File.WriteAllText(Path.Combine(root.FolderPath, "app.py"), "def blink(count):\n    \"\"\"Blink count times.\"\"\"\n    return count\n\n\nblink(3)\n");
         var cpp = (ProjectFile)root.AddFile("main.cpp", false)!;
         var py = (ProjectFile)root.AddFile("app.py", false)!;
@@ -293,7 +293,7 @@ public class EditorTests
         await WaitAsync(() => cpp.Diagnostics.Any(), 20000);
         Assert.Contains(cpp.Diagnostics, x => x!.Message.Contains("missing") && x.Severity == OmniSharp.Extensions.LanguageServer.Protocol.Models.DiagnosticSeverity.Error);
         var clangd = LanguageServiceManager.GetLanguageService(FileType.Cpp, root)!;
-        Assert.Contains("int add(int a, int b)", await clangd.HoverAsync(cpp, 1, 21) ?? "");
+        Assert.Contains("int add(int a, int b)", await clangd.HoverAsync(cpp, 1, 22) ?? "");
         window.Close();
 
         var (window2, tab2) = await ShowAsync(py);
