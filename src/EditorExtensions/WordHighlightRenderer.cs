@@ -74,11 +74,10 @@ namespace MelroFen.EditorExtensions
 
             var geometry = geoBuilder.CreateGeometry();
 
-            // If no colors were ever applied, the defaults are set lazily on the first draw. Both
-            // fill and border then use the faint background color, not DefaultBorder.
+            // If no colors were ever applied, the defaults are set lazily on the first draw.
             if (_borderPen == null)
             {
-                UpdateColors(DefaultBackground, DefaultBackground);
+                UpdateColors(DefaultBackground, DefaultBorder);
             }
 
             // CreateGeometry can return null when every word was skipped, so drawing is guarded.
