@@ -125,14 +125,14 @@ public class GenericLanguageService
         }
     }
 
+    /// <summary>
+    /// Stops and starts the server; the open editors announce their files again on Started.
+    /// </summary>
     public async Task RestartAsync()
     {
         await StopAsync();
-        var open = _openFiles.Keys.ToList();
         _openFiles.Clear();
-        if (await StartAsync())
-            foreach (var file in open)
-                if (File.Exists(file.FullPath)) await OpenAsync(file, await File.ReadAllTextAsync(file.FullPath));
+        await StartAsync();
     }
 
     /// <summary>
