@@ -54,5 +54,10 @@ namespace MelroFen.Models
             get => _toolTipText;
             set => this.RaiseAndSetIfChanged(ref _toolTipText, value);
         }
+
+        public override string ToString()
+        {
+            return Name;
+        }
     }
 }

@@ -4,7 +4,9 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Avalonia.Input;
 using Avalonia.Threading;
 using MelroFen.Create;
@@ -176,12 +178,13 @@ public class FpgaTests : IDisposable
     {
         MakeProject();
         var window = new NewFpgaWindow();
-        var vm = (NewFpgaViewModel)window.DataContext!;
-        vm.DisplayName = "Test Board";
-        vm.FamilyName = "Cyclone IV E";
-        vm.FpgaName = "EP4CE6E22C8";
-        vm.Pins = "A, B[0-2]";
-        await vm.SaveAsync(window);
+        window.Show();
+        var boxes = window.GetVisualDescendants().OfType<TextBox>().ToList();
+        foreach (var (box, text) in boxes.Zip(new[] { "Test Board", "Cyclone IV E", "EP4CE6E22C8", "A, B[0-2]" }))
+            box.Text = text;
+        var save = window.GetVisualDescendants().OfType<Button>().First(x => (string?)x.Content == "Save");
+        save.Command!.Execute(save.CommandParameter);
+        await WaitAsync(() => !window.IsVisible);
 
         var file = Path.Combine(Global.CustomFpgaDirectory, "Test Board.xml");
         Assert.True(File.Exists(file));
@@ -257,6 +260,7 @@ public class FpgaTests : IDisposable
         Global.Options.SelectedHardware = "USB-Blaster [1-1]";
         await ProgrammerHelper.DownloadDesignAsync();
         Assert.Contains("quartus_pgm -c USB-Blaster [1-1] -m JTAG -o P;blink.sof", Log);
+        await WaitAsync(() => Global.MainWindowViewModel.StatusText == "Finished with errors");
         Assert.Contains("Programming hardware cable not detected", MainDock.Output.OutputDocument.Text);
         Assert.Equal("Finished with errors", Global.MainWindowViewModel.StatusText);
     }
@@ -299,7 +303,8 @@ public class FpgaTests : IDisposable
         Directory.CreateDirectory(bin);
         var tool = Path.Combine(bin, "quartus_pgm");
         File.WriteAllText(tool, "#!/bin/sh\necho 'Info: Running Quartus Prime Programmer'\necho ''\necho '1) USB-Blaster [1-1]'\necho 'Error (213019): Cannot scan chain 2'\n");
-        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Global.Options.QuartusPath = Path.Combine(_dir, "quartus");
         Assert.Equal(new[] { "Auto", "USB-Blaster [1-1]" }, await ProgrammerHelper.GetAvailableDevicesAsync());
         Assert.Equal(new[] { "Auto", "USB-Blaster [1-1]" }, ProgrammerHelper.LastDevices);
