@@ -18,7 +18,9 @@ public static class Global
 
     public static MainWindowViewModel MainWindowViewModel { get; set; }
 
-    public static CompileViewModel CompilationViewModel { get; } = new();
+    // Made on first use: its commands take ReactiveUI's main-thread scheduler, set when the app starts.
+    private static CompileViewModel? _compilationViewModel;
+    public static CompileViewModel CompilationViewModel => _compilationViewModel ??= new();
 
     public static string VersionString => "MelroFen IDE " + typeof(Global).Assembly.GetName().Version?.ToString(3);
 
