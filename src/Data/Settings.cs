@@ -43,7 +43,7 @@ public class Settings : ReactiveObject
     }
 
     private string _quartusPath = "";
-    private string _selectedHardware;
+    private string _selectedHardware = "Auto";
     private string _selectedSerialPort;
     private bool _detectExternalFileChange = true;
     private bool _notifyExternalFileChange;
