@@ -65,7 +65,12 @@ public static class MainDock
     {
         if (!OpenDocuments.TryGetValue(file, out var tab))
         {
-            tab = new EditViewModel(file);
+            tab = file.Type switch
+            {
+                FileType.Ghdp => new SimulatorViewModel(file),
+                FileType.Vcd => new VcdViewModel(file),
+                _ => new EditViewModel(file)
+            };
             OpenDocuments.Add(file, tab);
             await tab.LoadAsync();
         }

@@ -125,12 +125,11 @@ public static class GhdlHelper
             }
             return;
         }
-        var open = MainDock.DocumentDock.VisibleDockables?.OfType<VcdViewModel>()
-            .FirstOrDefault(x => Tools.EqualPaths(x.CurrentFile.FullPath, waveFile));
-        var entry = Path.GetRelativePath(root.ProjectPath, waveFile);
-        var projectFile = open?.CurrentFile ?? root.Search(entry, true) as ProjectFile ?? root.AddFile(entry, false);
+        // The wave is opened as a file of its own unless the user added it to the project.
+        var open = MainDock.OpenDocuments.Values.OfType<VcdViewModel>().FirstOrDefault(x => Tools.EqualPaths(x.CurrentFile.FullPath, waveFile));
+        var projectFile = open?.CurrentFile ?? root.Search(Path.GetRelativePath(root.ProjectPath, waveFile), true) as ProjectFile ?? new ProjectFile(waveFile);
         var tab = await MainDock.AddTabAsync(projectFile);
-        if (open != null && tab == open) await open.LoadAsync();
+        if (tab == open) await open.LoadAsync();
     }
 
     /// <summary>
@@ -158,7 +157,8 @@ public static class GhdlHelper
     }
 
     /// <summary>
-    /// Writes the VHDL of a GHDP testbench to Generated/&lt;name&gt;.vhd.
+    /// Writes the VHDL of a GHDP testbench to Generated/&lt;name&gt;.vhd (marked as the IDE's own
+    /// write, so the project's file watcher does not reload it).
     /// </summary>
     private static async Task BuildGhdpAsync(ProjectFileGhdp ghdpFile)
     {
@@ -167,7 +167,7 @@ public static class GhdlHelper
         analyzer.ReadFile(await File.ReadAllTextAsync(ghdpFile.FullPath));
         ghdpFile.SectionList = analyzer.GetSectionList(true);
         await Tools.WriteTextFileAsync(ghdlFile, SimulatorViewModel.SCreateDoc(ghdpFile.SectionList, ghdlFile, ghdpFile.Root, ghdpFile));
-        ghdpFile.Root.AddFile(Path.Combine("Generated", Path.GetFileName(ghdlFile)), false);
+        ghdpFile.Root.AddFile(Path.Combine("Generated", Path.GetFileName(ghdlFile)), false).LastSaveTime = DateTime.Now;
     }
 
     /// <summary>

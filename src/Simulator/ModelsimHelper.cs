@@ -363,7 +363,7 @@ namespace MelroFen.Simulator
                 await Tools.WriteTextFileAsync(ghdlFile, ghdl);
                 // The file is added to the project so that the Generated folder search in
                 // SimulateWithModelsimAsync can find it.
-                ghdpFile.Root.AddFile(Path.Combine("Generated", Path.GetFileName(ghdlFile)), false);
+                ghdpFile.Root.AddFile(Path.Combine("Generated", Path.GetFileName(ghdlFile)), false).LastSaveTime = DateTime.Now;
             }
             // Checked after generation because for GHDP files the section list is only filled in
             // above. The first section's instance name is used as the top unit.
@@ -392,7 +392,7 @@ namespace MelroFen.Simulator
                 ghdpFile.SectionList = sectionList;
                 string ghdl = SimulatorViewModel.SCreateDoc(sectionList, ghdlFile, ghdpFile.Root, ghdpFile);
                 await Tools.WriteTextFileAsync(ghdlFile, ghdl);
-                ghdpFile.Root.AddFile(Path.Combine("Generated", Path.GetFileName(ghdlFile)), false);
+                ghdpFile.Root.AddFile(Path.Combine("Generated", Path.GetFileName(ghdlFile)), false).LastSaveTime = DateTime.Now;
             }
             if (simulatingFile.SectionList.Count == 0 || !simulatingFile.IsValid())
             {

@@ -606,7 +606,7 @@ public class SimulatorViewModel : SimulatorBaseViewModel, ISignalViewModel
         var content = SCreateDoc(sectionList, ghdlFile, CurrentFile.Root, fileGhdp);
         await Tools.WriteTextFileAsync(ghdlFile, content);
 
-        CurrentFile.Root.AddFile(Path.Combine("Generated", Path.GetFileName(ghdlFile)), false);
+        CurrentFile.Root.AddFile(Path.Combine("Generated", Path.GetFileName(ghdlFile)), false).LastSaveTime = DateTime.Now;
         if (SelectedSimulatorModel == "Modelsim")
         {
             // The first section's instance name is used as the top-level unit; an empty section

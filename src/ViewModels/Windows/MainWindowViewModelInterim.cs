@@ -101,6 +101,26 @@ public class MainWindowViewModel : ViewModelBase
     // Area C: the main menu's "Create VHDL", as MainWindowViewModel.cs has it.
     public async System.Threading.Tasks.Task CreateVhdpAsync() =>
         await Create.CompileHelper.CompileVhdlAsync(Dock.MainDock.ProjectFiles.ActiveProject, createVhdpOnly: true);
+    // Area F: the main menu's "Simulation Assistant", as MainWindowViewModel.cs has it.
+    private ReactiveCommand<Unit, Unit>? _createSimulationCommand;
+    public ReactiveCommand<Unit, Unit> CreateSimulationCommand => _createSimulationCommand ??= ReactiveCommand.CreateFromTask(
+        CreateSimulationFromAnalyzableAsync, this.WhenAnyValue(x => x.CurrentEditor, editor => editor?.CurrentFile is Analyze.IAnalyzable));
+    private async Task CreateSimulationFromAnalyzableAsync()
+    {
+        var activeProject = (CurrentEditor?.CurrentFile?.HasRoot == true ? CurrentEditor.CurrentFile.Root : null) ?? Dock.MainDock.ProjectFiles.ActiveProject;
+        if (activeProject is null)
+        {
+            Tools.ThrowError("No active project!");
+            return;
+        }
+        await Create.CompileHelper.CompileVhdlAsync(activeProject, createVhdpOnly: true);
+        var window = new SimulatorSetupWindowGhdp
+        {
+            DataContext = new SimulatorSetupGhdpViewModel(activeProject) { SimulatingFile = CurrentEditor?.CurrentFile as Analyze.IAnalyzable },
+            Title = "Simulation Assistant"
+        };
+        await window.ShowDialog(App.MainWindow);
+    }
     // Area K/L members, as ViewModels/Windows/MainWindowViewModel.cs has them.
     private Branch _headBranch;
     private int _pullCommits;
