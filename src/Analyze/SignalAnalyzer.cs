@@ -59,7 +59,7 @@ namespace MelroFen.Analyze
                         i += Word(statement, i).Length;
                     }
                 }
-                else if (onlyDeclarations) continue;
+                else if (onlyDeclarations && !ports) continue;
 
                 if (itemPrefix == 4)
                 {

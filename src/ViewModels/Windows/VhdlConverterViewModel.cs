@@ -181,7 +181,7 @@ public class VhdlConverterViewModel : ViewModelBase
             var entity = fileContent.IndexOf("entity", StringComparison.OrdinalIgnoreCase);
             // Takes whichever comes first, "component" or "entity"; start stays -1 only when
             // neither word is present.
-            if (entity > -1 && entity < start) start = entity;
+            if (entity > -1 && (start == -1 || entity < start)) start = entity;
 
             if (start > -1)
             {
