@@ -153,8 +153,8 @@ public class GdbSession
         else if (kind is '*' or '=')
         {
             var gdbEvent = GdbEvent.Parse(line);
-            if (gdbEvent.Name == "stopped") _stopWaiter?.TrySetResult(true);
             Raise(() => EventFired?.Invoke(this, new GdbEventArgs(gdbEvent)));
+            if (gdbEvent.Name == "stopped") _stopWaiter?.TrySetResult(true);
         }
     }
 
