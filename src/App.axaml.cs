@@ -23,30 +23,39 @@ public class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
+        ThemeManager.Instance.Initialize();
+        if (Global.Options.LoadLibraries) _ = MainDock.Libraries.LoadDefaultLibsAsync();
         Global.Factory = new DockFactory();
         Global.MainWindowViewModel = new MainWindowViewModel
         {
             Factory = Global.Factory,
-            Layout = InterimLayout.Create()
+            Layout = LayoutManager.LoadLayout("Default", false)
         };
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.MainWindow = new Views.Windows.MainWindow { DataContext = Global.MainWindowViewModel };
             desktop.ShutdownRequested += (_, _) => SaveState();
+            // Exit (the menu) and closing the main window end the program without a shutdown
+            // request, so the state is kept on exit too.
+            desktop.Exit += (_, _) => SaveState();
+            // Open projects and tabs of the last session come back once the window is shown.
+            desktop.MainWindow.Opened += async (_, _) => await MainDock.ProjectFiles.LoadLastProjectDataAsync();
         }
 
         base.OnFrameworkInitializationCompleted();
     }
 
     /// <summary>
-    /// Keeps what outlives the session: the settings.
+    /// Keeps what outlives the session: the settings, the open projects and tabs, the layout.
     /// </summary>
     private static void SaveState()
     {
         try
         {
             Global.SaveSettings();
+            MainDock.ProjectFiles.SaveLastProjectData();
+            LayoutManager.SaveLayout(Global.MainWindowViewModel.Layout);
         }
         catch (Exception e)
         {

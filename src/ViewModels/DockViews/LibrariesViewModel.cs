@@ -16,9 +16,7 @@ using System;
 using MelroFen.Data;
 using MelroFen.Models.ProjectFiles;
 using MelroFen.ViewModels.Controls;
-using MelroFen.ViewModels.Dialogs;
 using System.Threading.Tasks;
-using MelroFen.Views.Dialogs;
 using System.IO;
 using Avalonia;
 using Newtonsoft.Json;
@@ -27,7 +25,6 @@ using MelroFen.Views.Windows;
 using MelroFen.ViewModels.Windows;
 using SearchOption = System.IO.SearchOption;
 using MelroFen.Dock;
-using MelroFen.Data.Language;
 
 namespace MelroFen.ViewModels.DockViews
 {
@@ -59,9 +56,7 @@ namespace MelroFen.ViewModels.DockViews
                     Header = "Open library folder",
                     Icon = Application.Current.FindResource("VsImageLib.OpenFolder16Xc") as IImage,
                     Command = ReactiveCommand.Create<string>(Tools.OpenExplorerPath),
-                    CommandParameter = Path.Combine(
-                        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-                        "MelroFen", "Libraries"),
+                    CommandParameter = Global.LibrariesDirectory,
                 });
             }
             else
@@ -137,8 +132,8 @@ namespace MelroFen.ViewModels.DockViews
             });
             ContextMenu = new ContextMenu
             {
-                Items = items,
-                Classes = Avalonia.Controls.Classes.Parse("BindMenu")
+                ItemsSource = items,
+                Classes = { "BindMenu" }
             };
         }
 

@@ -659,7 +659,7 @@ public class ProjectFilesViewModel : ProjectViewModelBase
             string gitIgnoreFile = Path.Combine(project.FolderPath, ".gitignore");
             if (!File.Exists(gitIgnoreFile))
                 Tools.CopyFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "Default", ".gitignore.txt"),
-                    gitIgnoreFile);
+                    gitIgnoreFile, false);
             foreach (var file in files)
             {
                 project.AddFile(file, false);
@@ -869,7 +869,7 @@ public class ProjectFilesViewModel : ProjectViewModelBase
                     
                     // The NIOS menu appears only for folders that NiosHelper accepts. Its toggle
                     // compares the folder's relative path with the stored software start path.
-                    if (NiosHelper.CanMake(projFol.FolderPath))
+                    if (NiosHelper.CanMake(projFol))
                     {
                         
                         if (!Platform.IsSamePathAs(projFol.RelativePath,projFol.Root.Properties.SoftwareStartPath))
@@ -915,6 +915,11 @@ public class ProjectFilesViewModel : ProjectViewModelBase
                             {
                                 Enabled = NiosHelper.CanDownload(projFol), Header = "Download", Command = ReactiveCommand.Create<ProjectFolder>(NiosHelper.Download), CommandParameter = projFol,
                                 Icon = Application.Current.FindResource("VsImageLib.Download16X") as IImage
+                            },
+                            new MenuItemViewModel()
+                            {
+                                Enabled = NiosHelper.CanDownload(projFol) && !MainDock.Debugger.IsDebugging, Header = "Debug", Command = ReactiveCommand.Create<ProjectFolder>(MainDock.Debugger.DebugNios), CommandParameter = projFol,
+                                Icon = Application.Current.FindResource("VsCodeLight.Debug") as IImage
                             },
                             new MenuItemViewModel()
                             {
@@ -1268,9 +1273,9 @@ public class ProjectFilesViewModel : ProjectViewModelBase
 
         CurrentContextMenu = new ContextMenu()
         {
-            Items = items,
-            Classes = Classes.Parse("BindMenu")
+            ItemsSource = items
         };
+        CurrentContextMenu.Classes.Add("BindMenu");
     }
 
     public async Task<ProjectEntry?> ReloadAsync(ProjectEntry entry)

@@ -19,14 +19,13 @@ using MelroFen.Create;
 using MelroFen.Data;
 using MelroFen.Dock;
 using MelroFen.LanguageService.VHDP.GHDP;
-using MelroFen.LanguageService.VHDP.VHD;
 using MelroFen.Models;
 using MelroFen.Models.ProjectFiles;
-using MelroFen.Projects;
+using MelroFen.Project;
 using MelroFen.Simulator;
 using MelroFen.ViewModels.Windows;
 using MelroFen.Views.Windows;
-using static MelroFen.Projects.ProjectManager;
+using static MelroFen.Project.ProjectManager;
 
 namespace MelroFen.ViewModels.DockViews;
 
@@ -607,7 +606,7 @@ public class SimulatorViewModel : SimulatorBaseViewModel, ISignalViewModel
         var content = SCreateDoc(sectionList, ghdlFile, CurrentFile.Root, fileGhdp);
         await Tools.WriteTextFileAsync(ghdlFile, content);
 
-        CurrentFile.Root.AddFile(Path.Combine("Generated", Path.GetFileName(ghdlFile)), false);
+        CurrentFile.Root.AddFile(Path.Combine("Generated", Path.GetFileName(ghdlFile)), false).LastSaveTime = DateTime.Now;
         if (SelectedSimulatorModel == "Modelsim")
         {
             // The first section's instance name is used as the top-level unit; an empty section
