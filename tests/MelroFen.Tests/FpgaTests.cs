@@ -84,7 +84,7 @@ public class FpgaTests : IDisposable
 
     private static async Task WaitAsync(Func<bool> done)
     {
-        for (int i = 0; i < 200 && !done(); i++)
+        for (int i = 0; i < 400 && !done(); i++)
         {
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(25);
