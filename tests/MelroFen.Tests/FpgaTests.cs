@@ -327,4 +327,45 @@ public class FpgaTests : IDisposable
         await WaitAsync(() => MainDock.Output.OutputDocument.Text.Contains("quartus_pgmw (stand-in"));
         Assert.Contains("started in " + Path.Combine(project.ProjectPath, "output_files"), MainDock.Output.OutputDocument.Text);
     }
+
+    [AvaloniaFact]
+    public void FitterSummaryIsPrintedInTwoColumns()
+    {
+        var project = MakeProject();
+        var output = Path.Combine(project.ProjectPath, "output_files");
+        Directory.CreateDirectory(output);
+        File.WriteAllText(Path.Combine(output, "blink.fit.summary"), "Fitter Status : Successful\r\nFamily : MAX 10\r\n");
+        Global.MainWindowViewModel.Summary();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("Family :" + new string(' ', 43) + "MAX 10", MainDock.Output.OutputDocument.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task QuartusGuisOpenOnTheProject()
+    {
+        var project = MakeCompiledProject("MAX1000");
+        File.WriteAllText(Path.Combine(project.ProjectPath, "blink.qpf"), "");
+        var vm = Global.MainWindowViewModel;
+        foreach (var command in new[] { vm.OpenProjectInQuartusCommand, vm.OpenTimingAnalyzerCommand, vm.OpenLogicAnalyzerCommand, vm.OpenIsspCommand })
+            await command.Execute();
+        await WaitAsync(() => Log.Split('\n').Length > 4);
+        Assert.Contains("quartus blink.qpf\n", Log);
+        Assert.Contains("quartus_staw \n", Log);
+        Assert.Contains("quartus_stpw \n", Log);
+        Assert.Contains("qbnl \n", Log);
+    }
+
+    [AvaloniaFact]
+    public async Task QipQsysAndBdfFilesOpenWithTheirTools()
+    {
+        var project = MakeProject();
+        foreach (var name in new[] { "pll.qip", "pll.vhd", "sys.qsys", "top.bdf" })
+            File.WriteAllText(Path.Combine(project.ProjectPath, name), "");
+        foreach (var name in new[] { "pll.qip", "sys.qsys", "top.bdf" })
+            await MainDock.ProjectFiles.OpenFileAsync(project.AddFile(name));
+        await WaitAsync(() => Log.Split('\n').Length > 3);
+        Assert.Contains("qmegawiz pll.vhd\n", Log);
+        Assert.Contains("qsys-edit sys.qsys\n", Log);
+        Assert.Contains("quartus top.bdf\n", Log);
+    }
 }
