@@ -165,6 +165,11 @@ public class FpgaTests : IDisposable
         Assert.Equal("led[0]", connection.Signal.Name);
         Assert.Same(connection.Signal, fpga.AvailableFpgaPins["A8"].Connection);
 
+        // A click on a pin of the board drawing selects it in the pin list.
+        var pinButton = window.GetVisualDescendants().OfType<Button>().First(x => x.DataContext == fpga.AvailableFpgaPins["D8"]);
+        pinButton.Command!.Execute(pinButton.CommandParameter);
+        Assert.Same(fpga.AvailableFpgaPins["D8"], fpga.SelectedPin);
+
         connection.Seperate();
         Assert.Empty(fpga.Connections);
         Assert.Null(fpga.AvailableFpgaPins["A8"].Connection);
