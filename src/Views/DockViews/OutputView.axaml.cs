@@ -25,6 +25,7 @@ public class OutputView : ReactiveUserControl<OutputViewModel>
         {
             if (this.FindControl<TextEditor>("Output") is not { } editor || ViewModel is not { } viewModel) return;
 
+            editor.Options.AllowScrollBelowDocument = false;
             var colorizer = new SegmentColorizer(viewModel);
             editor.TextArea.TextView.LineTransformers.Add(colorizer);
             Disposable.Create(() => editor.TextArea.TextView.LineTransformers.Remove(colorizer)).DisposeWith(disposables);
