@@ -240,10 +240,10 @@ public class Settings : ReactiveObject
     public bool CppLspActivated
     {
         get => _cppLspActivated;
-        // Stores true only if CppLspPath names an existing file at the moment of setting, so the
-        // path must be set before this flag. The non-short-circuit & checks the file even when
+        // Stores true only if CppLspPath names an existing file, or a program on the PATH, at the
+        // moment of setting, so the path must be set before this flag. The non-short-circuit & checks the file even when
         // value is false. The initial true is not checked against the file.
-        set => this.RaiseAndSetIfChanged(ref _cppLspActivated, File.Exists(CppLspPath) & value);
+        set => this.RaiseAndSetIfChanged(ref _cppLspActivated, Tools.Exists(CppLspPath) & value);
     }
 
     private bool _cppLspNiosMode = true;
@@ -268,7 +268,7 @@ public class Settings : ReactiveObject
     {
         get => _pythonLspActivated;
         // Same rule as CppLspActivated: stays false unless PythonLspPath exists when this is set.
-        set => this.RaiseAndSetIfChanged(ref _pythonLspActivated, File.Exists(PythonLspPath) &value);
+        set => this.RaiseAndSetIfChanged(ref _pythonLspActivated, Tools.Exists(PythonLspPath) & value);
     }
 
     private string _vhdlLspPath = "";
@@ -285,7 +285,7 @@ public class Settings : ReactiveObject
     {
         get => _vhdlLspActivated;
         // Same rule as CppLspActivated: stays false unless VhdlLspPath exists when this is set.
-        set => this.RaiseAndSetIfChanged(ref _vhdlLspActivated,File.Exists(VhdlLspPath) & value);
+        set => this.RaiseAndSetIfChanged(ref _vhdlLspActivated,Tools.Exists(VhdlLspPath) & value);
     }
 
     private bool _tomlCreator = true;
@@ -310,7 +310,7 @@ public class Settings : ReactiveObject
     {
         get => _verilogLspActivated;
         // Same rule as CppLspActivated: stays false unless VerilogLspPath exists when this is set.
-        set => this.RaiseAndSetIfChanged(ref _verilogLspActivated, File.Exists(VerilogLspPath) & value);
+        set => this.RaiseAndSetIfChanged(ref _verilogLspActivated, Tools.Exists(VerilogLspPath) & value);
     }
 
     private string _systemVerilogLspPath = "";
@@ -326,7 +326,7 @@ public class Settings : ReactiveObject
         get => _systemVerilogLspActivated;
         // Same rule as CppLspActivated: stays false unless SystemVerilogLspPath exists when this
         // is set.
-        set => this.RaiseAndSetIfChanged(ref _systemVerilogLspActivated, File.Exists(SystemVerilogLspPath) & value);
+        set => this.RaiseAndSetIfChanged(ref _systemVerilogLspActivated, Tools.Exists(SystemVerilogLspPath) & value);
     }
 
     private bool _autoFetch = true;
@@ -418,7 +418,7 @@ public class Settings : ReactiveObject
     {
         get => _simLineHeight;
         // Values below 20 are stored as 20, e.g. 12 becomes 20. Values of 20 and above are kept.
-        set => this.RaiseAndSetIfChanged(ref _simLineHeight, value>= 20?value:_simLineHeight=20);
+        set => this.RaiseAndSetIfChanged(ref _simLineHeight, value >= 20 ? value : 20);
     }
 
     public bool LoadLibraries

@@ -23,6 +23,7 @@ public class StartTests
         Assert.NotNull(menu);
         Assert.Contains(menu!.Items.OfType<MenuItem>(), x => (string?)x.Header == "File");
 
+        Global.Factory.ShowDockable(MainDock.Output);
         MainDock.Output.WriteLine("hello from the test");
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         Assert.Contains("hello from the test", MainDock.Output.OutputDocument.Text);

@@ -138,6 +138,11 @@ namespace MelroFen.Views.Windows
             }
         }
 
+        private void ResetLayout_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            LayoutManager.ApplyCleanLayout("Default");
+        }
+
         private void InitializeComponent()
         {
             AvaloniaXamlLoader.Load(this);
