@@ -54,7 +54,13 @@ public class LspIndentationStrategy : IIndentationStrategy
     public void IndentLines(TextDocument document, int beginLine, int endLine)
     {
         document.BeginUpdate();
-        for (var i = beginLine; i <= endLine; i++) IndentLine(document, document.GetLineByNumber(i));
+        for (var i = beginLine; i <= endLine; i++)
+        {
+            // Blank lines are left empty rather than indented.
+            var line = document.GetLineByNumber(i);
+            if (document.GetText(line).Trim().Length == 0) document.Remove(line.Offset, line.Length);
+            else IndentLine(document, line);
+        }
         document.EndUpdate();
     }
 

@@ -238,6 +238,16 @@ public class GenericLanguageService
         return new List<CompletionItem>();
     }
 
+    public async Task<List<TextEdit>> FormattingAsync(ProjectFile file, int tabSize)
+    {
+        var result = await RequestAsync("textDocument/formatting", new JObject
+        {
+            ["textDocument"] = new JObject { ["uri"] = Uri(file) },
+            ["options"] = new JObject { ["tabSize"] = tabSize, ["insertSpaces"] = true }
+        });
+        return result is JArray array ? array.ToObject<List<TextEdit>>(Serializer)! : new List<TextEdit>();
+    }
+
     private static JObject Position(ProjectFile file, int line, int character) => new()
     {
         ["textDocument"] = new JObject { ["uri"] = Uri(file) },

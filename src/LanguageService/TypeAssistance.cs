@@ -41,6 +41,13 @@ public abstract class TypeAssistance
     {
     }
 
+    /// <summary>
+    /// Formats the whole document; files without language help stay as they are.
+    /// </summary>
+    public virtual void Format()
+    {
+    }
+
     public virtual void Close()
     {
         CodeBox.TextArea.Caret.PositionChanged -= OnCaretPositionChanged;

@@ -58,6 +58,21 @@ public class TypeAssistanceLsp : TypeAssistance
             Dispatcher.UIThread.Post(async () => await FoldingStrategy.UpdateFoldingsAsync(FoldingManager, CodeBox.Document));
     }
 
+    /// <summary>
+    /// Applies the server's textDocument/formatting edits, last first so earlier offsets hold.
+    /// </summary>
+    public override async void Format()
+    {
+        await LanguageService.ChangeAsync(CurrentFile, CodeBox.Document.Text);
+        var edits = await LanguageService.FormattingAsync(CurrentFile, CodeBox.Options.IndentationSize);
+        var doc = CodeBox.Document;
+        var changes = edits.Select(x => (start: Offset(doc, x.Range.Start), end: Offset(doc, x.Range.End), text: x.NewText))
+            .OrderByDescending(x => x.start).ToList();
+        doc.BeginUpdate();
+        foreach (var (start, end, text) in changes) doc.Replace(start, end - start, text);
+        doc.EndUpdate();
+    }
+
     public override void Close()
     {
         base.Close();
@@ -129,6 +144,13 @@ public class TypeAssistanceLsp : TypeAssistance
         _completionWindow.CompletionList.SelectItem(CodeBox.Document.GetText(start, CodeBox.CaretOffset - start));
     }
 
+    private static int Offset(AvaloniaEdit.Document.TextDocument doc, Position p)
+    {
+        if (p.Line >= doc.LineCount) return doc.TextLength;
+        var line = doc.GetLineByNumber(p.Line + 1);
+        return line.Offset + Math.Min(p.Character, line.Length);
+    }
+
     private class LspCompletionData : ICompletionData
     {
         private readonly CompletionItem _item;
@@ -174,10 +196,5 @@ public class TypeAssistanceLsp : TypeAssistance
             }
         }
 
-        private static int Offset(AvaloniaEdit.Document.TextDocument doc, Position p)
-        {
-            var line = doc.GetLineByNumber(Math.Min(p.Line + 1, doc.LineCount));
-            return line.Offset + Math.Min(p.Character, line.Length);
-        }
     }
 }

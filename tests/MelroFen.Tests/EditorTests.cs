@@ -117,6 +117,11 @@ public class EditorTests
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(3, foldings.AllFoldings.Count());
 
+        // Formatting indents by the brackets and leaves blank lines empty.
+        tab.CurrentDocument.Replace(box.Text.IndexOf("        state <= NOT"), 8, "");
+        tab.AutoFormat();
+        Assert.Contains("\n\n    Process ()\n    {\n        state <= NOT state;\n    }\n", box.Text);
+
         Global.Options.EditorFontSize = 21;
         Assert.Equal(21, box.FontSize);
         Global.MainWindowViewModel.DecreaseFont();
@@ -280,7 +285,7 @@ public class EditorTests
     public async Task ClangdAndPylspAnswerForCppAndPython()
     {
         var root = await CreateProjectAsync("RealServersJob");
-        File.WriteAllText(Path.Combine(root.FolderPath, "main.cpp"), "int add(int a, int b) { return a + b; }\nint main() { int s = add(1, 2); return s + missing; }\n");
+        File.WriteAllText(Path.Combine(root.FolderPath, "main.cpp"), "int add(int a,int b){return a+b;}\nint main() { int s = add(1, 2); return s + missing; }\n");
         File.WriteAllText(Path.Combine(root.FolderPath, "app.py"), "def blink(count):\n    \"\"\"Blink count times.\"\"\"\n    return count\n\n\nblink(3)\n");
         var cpp = (ProjectFile)root.AddFile("main.cpp", false)!;
         var py = (ProjectFile)root.AddFile("app.py", false)!;
@@ -294,6 +299,9 @@ public class EditorTests
         Assert.Contains(cpp.Diagnostics, x => x!.Message.Contains("missing") && x.Severity == OmniSharp.Extensions.LanguageServer.Protocol.Models.DiagnosticSeverity.Error);
         var clangd = LanguageServiceManager.GetLanguageService(FileType.Cpp, root)!;
         Assert.Contains("int add(int a, int b)", await clangd.HoverAsync(cpp, 1, 22) ?? "");
+        tab.AutoFormat();
+        await WaitAsync(() => tab.CurrentDocument.Text.StartsWith("int add(int a, int b) { return a + b; }\n"));
+        Assert.StartsWith("int add(int a, int b) { return a + b; }\n", tab.CurrentDocument.Text);
         window.Close();
 
         var (window2, tab2) = await ShowAsync(py);

@@ -74,6 +74,11 @@ public class VhdpTypeAssistance : TypeAssistance, ITypeAssistance
         FoldingManager.UpdateFoldings(foldings.OrderBy(x => x.StartOffset), -1);
     }
 
+    public override void Format()
+    {
+        CodeBox.TextArea.IndentationStrategy?.IndentLines(CodeBox.Document, 1, CodeBox.Document.LineCount);
+    }
+
     public override void Close()
     {
         base.Close();

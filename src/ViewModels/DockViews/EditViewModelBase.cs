@@ -222,11 +222,10 @@ public class EditViewModelBase : Document
     }
 
     /// <summary>
-    /// Re-indents every line with the editor's indentation strategy.
+    /// Formats the whole text: VHDP by its brackets, other languages by their language server.
     /// </summary>
     public void AutoFormat()
     {
-        if (Editor?.CodeBox.TextArea.IndentationStrategy is { } strategy)
-            strategy.IndentLines(CurrentDocument, 1, CurrentDocument.LineCount);
+        (Editor as TypeAssistance)?.Format();
     }
 }
