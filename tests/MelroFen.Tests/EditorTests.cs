@@ -30,6 +30,7 @@ public class EditorTests
 
     private static async Task<ProjectRoot> CreateProjectAsync(string name)
     {
+        Global.Options.UseFolding = true;
         var folder = Path.Combine(TestAppBuilder.Home, "MelroFen", "Projects", name);
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "Blink.vhdp"), Vhdp);
@@ -49,6 +50,9 @@ public class EditorTests
     private static async Task<(Window window, EditViewModelBase tab)> ShowAsync(ProjectFile file)
     {
         var tab = await MainDock.AddTabAsync(file);
+        // A main window left open by another test would show the tab too; it shows the welcome page.
+        MainDock.DocumentDock.ActiveDockable = MainDock.Welcome;
+        Dispatcher.UIThread.RunJobs();
         var window = new Window { Content = new EditView { DataContext = tab }, Width = 800, Height = 600 };
         window.Show();
         Assert.True(await tab.WaitForEditorReadyAsync());
@@ -223,6 +227,8 @@ public class EditorTests
             // the test has no main window to bring forward
         }
         var tab = MainDock.OpenDocuments[Blink(root)];
+        MainDock.DocumentDock.ActiveDockable = MainDock.Welcome;
+        Dispatcher.UIThread.RunJobs();
         var content = new Window { Content = new EditView { DataContext = tab } };
         content.Show();
         await WaitAsync(() => tab.Editor?.CodeBox.SelectedText == "NOT state");
