@@ -30,6 +30,7 @@ public class EditorTests
 
     private static async Task<ProjectRoot> CreateProjectAsync(string name)
     {
+        Global.Options.UseFolding = true;
         var folder = Path.Combine(TestAppBuilder.Home, "MelroFen", "Projects", name);
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "Blink.vhdp"), Vhdp);
@@ -49,6 +50,9 @@ public class EditorTests
     private static async Task<(Window window, EditViewModelBase tab)> ShowAsync(ProjectFile file)
     {
         var tab = await MainDock.AddTabAsync(file);
+        // A main window left open by another test would show the tab too; it shows the welcome page.
+        MainDock.DocumentDock.ActiveDockable = MainDock.Welcome;
+        Dispatcher.UIThread.RunJobs();
         var window = new Window { Content = new EditView { DataContext = tab }, Width = 800, Height = 600 };
         window.Show();
         Assert.True(await tab.WaitForEditorReadyAsync());
@@ -116,6 +120,11 @@ public class EditorTests
         await Task.Delay(700);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(3, foldings.AllFoldings.Count());
+
+        // Formatting indents by the brackets and leaves blank lines empty.
+        tab.CurrentDocument.Replace(box.Text.IndexOf("        state <= NOT"), 8, "");
+        tab.AutoFormat();
+        Assert.Contains("\n\n    Process ()\n    {\n        state <= NOT state;\n    }\n", box.Text);
 
         Global.Options.EditorFontSize = 21;
         Assert.Equal(21, box.FontSize);
@@ -218,6 +227,8 @@ public class EditorTests
             // the test has no main window to bring forward
         }
         var tab = MainDock.OpenDocuments[Blink(root)];
+        MainDock.DocumentDock.ActiveDockable = MainDock.Welcome;
+        Dispatcher.UIThread.RunJobs();
         var content = new Window { Content = new EditView { DataContext = tab } };
         content.Show();
         await WaitAsync(() => tab.Editor?.CodeBox.SelectedText == "NOT state");
@@ -280,7 +291,7 @@ public class EditorTests
     public async Task ClangdAndPylspAnswerForCppAndPython()
     {
         var root = await CreateProjectAsync("RealServersJob");
-        File.WriteAllText(Path.Combine(root.FolderPath, "main.cpp"), "int add(int a, int b) { return a + b; }\nint main() { int s = add(1, 2); return s + missing; }\n");
+        File.WriteAllText(Path.Combine(root.FolderPath, "main.cpp"), "int add(int a,int b){return a+b;}\nint main() { int s = add(1, 2); return s + missing; }\n");
         File.WriteAllText(Path.Combine(root.FolderPath, "app.py"), "def blink(count):\n    \"\"\"Blink count times.\"\"\"\n    return count\n\n\nblink(3)\n");
         var cpp = (ProjectFile)root.AddFile("main.cpp", false)!;
         var py = (ProjectFile)root.AddFile("app.py", false)!;
@@ -294,6 +305,9 @@ public class EditorTests
         Assert.Contains(cpp.Diagnostics, x => x!.Message.Contains("missing") && x.Severity == OmniSharp.Extensions.LanguageServer.Protocol.Models.DiagnosticSeverity.Error);
         var clangd = LanguageServiceManager.GetLanguageService(FileType.Cpp, root)!;
         Assert.Contains("int add(int a, int b)", await clangd.HoverAsync(cpp, 1, 22) ?? "");
+        tab.AutoFormat();
+        await WaitAsync(() => tab.CurrentDocument.Text.StartsWith("int add(int a, int b) { return a + b; }\n"));
+        Assert.StartsWith("int add(int a, int b) { return a + b; }\n", tab.CurrentDocument.Text);
         window.Close();
 
         var (window2, tab2) = await ShowAsync(py);
