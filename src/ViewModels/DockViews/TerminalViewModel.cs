@@ -30,7 +30,7 @@ public class TerminalViewModel : Document
     public override bool OnClose()
     {
         Session.Dispose();
-        Dock.MainDock.Terminals.Remove(this);
+        global::MelroFen.Dock.MainDock.Terminals.Remove(this);
         return base.OnClose();
     }
 }
