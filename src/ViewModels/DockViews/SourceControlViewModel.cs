@@ -173,6 +173,7 @@ public class SourceControlViewModel : Tool
         foreach (var b in status.Item5) Branches.Add(b);
         SelectedBranch = HeadBranch;
         UpdateMainWindow(status.head);
+        foreach (var compared in MainDock.OpenComparisons.Keys.ToList()) Compare(compared);
     }
 
     private static void ResetStatus(ProjectEntry entry)
