@@ -15,6 +15,6 @@ public class TerminalView : UserControl
         control.Bind(TerminalControl.SessionProperty, new Binding("Session"));
         control.Bind(TerminalControl.FontFamilyProperty, this.GetResourceObservable("EditorFont"));
         Content = control;
-        AttachedToVisualTree += (_, _) => control.Focus();
+        AttachedToVisualTree += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => control.Focus(), Avalonia.Threading.DispatcherPriority.Loaded);
     }
 }
