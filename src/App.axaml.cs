@@ -29,13 +29,16 @@ public class App : Application
         Global.MainWindowViewModel = new MainWindowViewModel
         {
             Factory = Global.Factory,
-            Layout = InterimLayout.Create()
+            Layout = LayoutManager.LoadLayout("Default", false)
         };
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.MainWindow = new Views.Windows.MainWindow { DataContext = Global.MainWindowViewModel };
             desktop.ShutdownRequested += (_, _) => SaveState();
+            // Exit (the menu) and closing the main window end the program without a shutdown
+            // request, so the state is kept on exit too.
+            desktop.Exit += (_, _) => SaveState();
             // Open projects and tabs of the last session come back once the window is shown.
             desktop.MainWindow.Opened += async (_, _) => await MainDock.ProjectFiles.LoadLastProjectDataAsync();
         }
@@ -44,7 +47,7 @@ public class App : Application
     }
 
     /// <summary>
-    /// Keeps what outlives the session: the settings, the open projects and tabs.
+    /// Keeps what outlives the session: the settings, the open projects and tabs, the layout.
     /// </summary>
     private static void SaveState()
     {
@@ -52,6 +55,7 @@ public class App : Application
         {
             Global.SaveSettings();
             MainDock.ProjectFiles.SaveLastProjectData();
+            LayoutManager.SaveLayout(Global.MainWindowViewModel.Layout);
         }
         catch (Exception e)
         {

@@ -25,6 +25,13 @@ public class DockFactory : Factory
         MainDock.ErrorList,
         MainDock.SearchList,
         MainDock.Sections,
+        MainDock.SerialMonitor,
+        MainDock.SerialMonitorPlot,
+        MainDock.ImageViewer,
+        MainDock.NiosJtagMonitor,
+        MainDock.Debugger,
+        MainDock.DebuggerLocals,
+        MainDock.DebuggerCallStack,
         MainDock.Libraries,
         MainDock.SourceControl,
     }.ToDictionary(x => x.Id);

@@ -17,6 +17,12 @@ public static class MainDock
 {
     public static OutputViewModel Output { get; } = new() { Id = "Output", Title = "Output" };
 
+    public static SerialMonitorViewModel SerialMonitor { get; } = new() { Id = "SerialMonitor", Title = "Serial Monitor" };
+
+    public static SerialMonitorPlotViewModel SerialMonitorPlot { get; } = new() { Id = "SerialMonitorPlot", Title = "Serial Plotter" };
+
+    public static ImageViewerViewModel ImageViewer { get; } = new() { Id = "ImageViewer", Title = "Image Viewer" };
+
     public static ProjectFilesViewModel ProjectFiles { get; } = new() { Id = "ProjectFiles", Title = "Project Files" };
 
     public static ErrorListViewModel ErrorList { get; } = new() { Id = "ErrorList", Title = "Error List" };
@@ -37,10 +43,6 @@ public static class MainDock
     };
 
     public static ObservableCollection<IDockable> Terminals { get; } = new();
-
-    public static LibrariesViewModel Libraries { get; } = new() { Id = "Libraries", Title = "Libraries" };
-
-    public static SourceControlViewModel SourceControl { get; } = new() { Id = "SourceControl", Title = "Source Control" };
 
     public static SearchListViewModel SearchList { get; } = new() { Id = "SearchList", Title = "Search" };
 
@@ -63,7 +65,12 @@ public static class MainDock
     {
         if (!OpenDocuments.TryGetValue(file, out var tab))
         {
-            tab = new EditViewModel(file);
+            tab = file.Type switch
+            {
+                FileType.Ghdp => new SimulatorViewModel(file),
+                FileType.Vcd => new VcdViewModel(file),
+                _ => new EditViewModel(file)
+            };
             OpenDocuments.Add(file, tab);
             await tab.LoadAsync();
         }
@@ -80,4 +87,16 @@ public static class MainDock
         tab.IsDirty = false;
         Global.Factory.CloseDockable(tab);
     }
+
+    public static DebuggerViewModel Debugger { get; } = new() { Id = "Debugger", Title = "Debugger" };
+
+    public static NiosJtagMonitorViewModel NiosJtagMonitor { get; } = new() { Id = "NiosJtagMonitor", Title = "NIOS JTAG Terminal" };
+
+    public static DebuggerLocalsViewModel DebuggerLocals { get; } = new() { Id = "DebuggerLocals", Title = "Locals" };
+
+    public static DebuggerCallStackViewModel DebuggerCallStack { get; } = new() { Id = "DebuggerCallStack", Title = "Call Stack" };
+
+    public static LibrariesViewModel Libraries { get; } = new() { Id = "Libraries", Title = "Libraries" };
+
+    public static SourceControlViewModel SourceControl { get; } = new() { Id = "SourceControl", Title = "Source Control" };
 }

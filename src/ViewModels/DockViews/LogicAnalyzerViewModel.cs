@@ -151,9 +151,9 @@ public class LogicAnalyzerViewModel : VcdViewModel
 
         OlsInterface.SetSamples(samples, prevSamples);
 
-        // Divider rounds to the nearest whole number: 150 MHz / 30 MHz gives 5. A SampleFrequency
-        // above twice MaxFrequency rounds to 0, and the division below would then throw.
-        var divider = (int)Math.Round((double)MaxFrequency / (double)SampleFrequency, 0);
+        // Divider rounds to the nearest whole number: 150 MHz / 30 MHz gives 5. It is at least 1,
+        // so a SampleFrequency above MaxFrequency samples at MaxFrequency.
+        var divider = Math.Max(1, (int)Math.Round((double)MaxFrequency / (double)SampleFrequency, 0));
         OlsInterface.SetDivider(divider);
 
         // Writes back the rate actually achieved, so 40 MHz requested becomes 150 MHz / 4 =
@@ -176,6 +176,7 @@ public class LogicAnalyzerViewModel : VcdViewModel
     public void Update(List<VcdDynamicLine> lines)
     {
         SignalModels.Clear();
+        Max = 0;
 
         foreach (var line in lines)
         {
@@ -203,6 +204,7 @@ public class LogicAnalyzerViewModel : VcdViewModel
         // instance.
         _vcdLines = lines;
         IsLoading = false;
+        Redraw();
     }
     
     private static List<VcdDynamicLine> _vcdLines;
@@ -214,9 +216,10 @@ public class LogicAnalyzerViewModel : VcdViewModel
         if (file != null)
         {
             OlsDecoder.ConvertToVcdFile(_vcdLines, file);
-            // Removing the reference first keeps a re-saved file from being listed twice.
-            MainDock.ProjectFiles.ActiveProject.RemoveReference(file);
-            MainDock.ProjectFiles.ActiveProject.AddReference(file);
+            // Removing the reference first keeps a re-saved file from being listed twice. Without an
+            // open project the file is only written.
+            MainDock.ProjectFiles.ActiveProject?.RemoveReference(file);
+            MainDock.ProjectFiles.ActiveProject?.AddReference(file);
         }
     }
 }
