@@ -27,6 +27,7 @@ public class DockFactory : Factory
         MainDock.Sections,
         MainDock.SerialMonitor,
         MainDock.SerialMonitorPlot,
+        MainDock.LogicAnalyzer,
         MainDock.ImageViewer,
         MainDock.NiosJtagMonitor,
         MainDock.Debugger,

@@ -94,4 +94,7 @@ public static class MainDock
     public static LibrariesViewModel Libraries { get; } = new() { Id = "Libraries", Title = "Libraries" };
 
     public static SourceControlViewModel SourceControl { get; } = new() { Id = "SourceControl", Title = "Source Control" };
+
+    // Last: its ProjectFile reads OpenDocuments, which must be set up before.
+    public static LogicAnalyzerViewModel LogicAnalyzer { get; } = new() { Id = "LogicAnalyzer", Title = "Logic Analyzer" };
 }

@@ -9,6 +9,9 @@ using Avalonia.Threading;
 using MelroFen.Data;
 using MelroFen.Dock;
 using MelroFen.ImageViewer;
+using MelroFen.LogicAnalyzer;
+using MelroFen.Models;
+using MelroFen.Simulator;
 using MelroFen.ViewModels.DockViews;
 using OxyPlot;
 using OxyPlot.Series;
@@ -171,5 +174,45 @@ public class SerialTests
         await SerialDevice.WaitUntilAsync(() => run.IsCompleted, 3);
         Assert.True(run.IsCompleted);
         Assert.False(viewer.IsLoading);
+    }
+
+    [AvaloniaFact]
+    public async Task CapturesWithTriggerAndSavesVcd()
+    {
+        using var device = new SerialDevice();
+        var analyzer = MainDock.LogicAnalyzer;
+        analyzer.SampleSize = 100;
+        analyzer.SampleUnit = 0;
+        analyzer.PercentSamples = 10;
+        analyzer.SampleFrequency = 30000000;
+        foreach (var channel in analyzer.Channels) channel.Enabled = false;
+        analyzer.Channels[0].Enabled = true;
+        analyzer.Channels[3].Enabled = true;
+        analyzer.Channels[8].Enabled = true;
+        analyzer.Channels[3].SetTriggerMode(1);
+
+        var run = analyzer.RunAsync();
+        await SerialDevice.WaitUntilAsync(() => run.IsCompleted, 20);
+        Assert.True(run.IsCompleted);
+
+        // 100 samples, 90 after the trigger, rising edge on channel 4, 150 MHz / 5, groups 2 and 3 off.
+        foreach (var command in new[] { "8364000000", "845a000000", "c324000000", "8004000000", "8230000000", "sump 01" })
+            Assert.Contains(command, device.Log);
+        Assert.Equal(new[] { "Channel_1", "Channel_4", "Channel_9" }, analyzer.SignalModels.Select(x => x.Name));
+
+        // The device's inputs count 150 MHz ticks, sampled every 5th: channel 4 (bit 3) first
+        // rises at device sample 12, after the 10 samples before the trigger; channel 9 (bit 8, second
+        // group) rises 40 samples later (5 × 52 = 260).
+        const long period = 33333333;
+        var ch4 = analyzer.SignalModels[1].SignalLine;
+        var rise = Array.FindIndex(ch4, x => x.Time == 10 * period);
+        Assert.Equal(new[] { "0", "1" }, new[] { ch4[rise - 1].Data, ch4[rise].Data });
+        Assert.Equal(new[] { new SignalPart(0, "0"), new SignalPart(50 * period, "1") }, analyzer.SignalModels[2].SignalLine[..2]);
+
+        var file = Path.Combine(device.Dir, "capture.vcd");
+        OlsDecoder.ConvertToVcdFile(OlsDecoder.ConvertToVcdLines(OlsInterface.DataBuffer.ToArray(), period), file);
+        var read = new VcdAnalyzer().GetSimLinesStream(file);
+        Assert.Equal(analyzer.SignalModels.Select(x => x.Name), read.Select(x => x.Name));
+        Assert.Equal(ch4.SkipLast(1).Select(x => x.Time), read[1].Times);
     }
 }

@@ -14,6 +14,7 @@ using MelroFen.Converters;
 using MelroFen.Data;
 using MelroFen.Dock;
 using MelroFen.ImageViewer;
+using MelroFen.LogicAnalyzer;
 
 namespace MelroFen.ViewModels.DockViews;
 
@@ -208,6 +209,11 @@ public class SerialMonitorViewModel : OutputViewModel
     /// </summary>
     public void Received(byte[] data)
     {
+        if (OlsInterface.ReceiveEnable)
+        {
+            OlsInterface.Received(data);
+            return;
+        }
         if (ImageReceiver.ReceiveEnable)
         {
             ImageReceiver.Received(data);
@@ -294,8 +300,7 @@ public class SerialMonitorViewModel : OutputViewModel
         if (_lastCommands.Count > _lastCommandIndex) CommandText = _lastCommands[_lastCommandIndex];
     }
 
-    // The logic analyzer pane comes with area F's VcdViewModel.
-    public void LogicAnalyzer() => throw new NotImplementedException("area G");
+    public void LogicAnalyzer() => Global.Factory.ShowDockable(MainDock.LogicAnalyzer);
 
     public void PlotWindow() => Global.Factory.ShowDockable(MainDock.SerialMonitorPlot);
 
