@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -151,7 +152,7 @@ public class FpgaTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task EnterLinksAndDeleteSeparatesInCompileWindow()
+    public async Task BoardPinClickAndEnterLinkAndSeparateSplits()
     {
         var project = MakeProject();
         var vm = await LoadAsync(project);
@@ -159,20 +160,20 @@ public class FpgaTests : IDisposable
         window.Show();
         var fpga = vm.SelectedFpga!;
         fpga.SelectedSignal = fpga.AvailableSignals["led[0]"];
-        fpga.SelectedPin = fpga.AvailableFpgaPins["A8"];
+        // A click on the pin in the board drawing selects it; Enter then links it.
+        var pinButton = window.GetVisualDescendants().OfType<Button>().First(x => x.DataContext == fpga.AvailableFpgaPins["D8"]);
+        var point = pinButton.TranslatePoint(new Point(3, 3), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        Assert.Same(fpga.AvailableFpgaPins["D8"], fpga.SelectedPin);
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         var connection = Assert.Single(fpga.Connections);
-        Assert.Equal("led[0]", connection.Signal.Name);
-        Assert.Same(connection.Signal, fpga.AvailableFpgaPins["A8"].Connection);
-
-        // A click on a pin of the board drawing selects it in the pin list.
-        var pinButton = window.GetVisualDescendants().OfType<Button>().First(x => x.DataContext == fpga.AvailableFpgaPins["D8"]);
-        pinButton.Command!.Execute(pinButton.CommandParameter);
-        Assert.Same(fpga.AvailableFpgaPins["D8"], fpga.SelectedPin);
+        Assert.Equal("led[0] + D8", connection.ToString());
+        Assert.Same(connection.Signal, fpga.AvailableFpgaPins["D8"].Connection);
 
         connection.Seperate();
         Assert.Empty(fpga.Connections);
-        Assert.Null(fpga.AvailableFpgaPins["A8"].Connection);
+        Assert.Null(fpga.AvailableFpgaPins["D8"].Connection);
         Assert.Equal(3, fpga.Signals.Count);
         vm.IsDirty = false;
         window.Close();
