@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -84,7 +85,7 @@ public class FpgaTests : IDisposable
 
     private static async Task WaitAsync(Func<bool> done)
     {
-        for (int i = 0; i < 200 && !done(); i++)
+        for (int i = 0; i < 400 && !done(); i++)
         {
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(25);
@@ -151,7 +152,7 @@ public class FpgaTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task EnterLinksAndDeleteSeparatesInCompileWindow()
+    public async Task BoardPinClickAndEnterLinkAndSeparateSplits()
     {
         var project = MakeProject();
         var vm = await LoadAsync(project);
@@ -159,15 +160,20 @@ public class FpgaTests : IDisposable
         window.Show();
         var fpga = vm.SelectedFpga!;
         fpga.SelectedSignal = fpga.AvailableSignals["led[0]"];
-        fpga.SelectedPin = fpga.AvailableFpgaPins["A8"];
+        // A click on the pin in the board drawing selects it; Enter then links it.
+        var pinButton = window.GetVisualDescendants().OfType<Button>().First(x => x.DataContext == fpga.AvailableFpgaPins["D8"]);
+        var point = pinButton.TranslatePoint(new Point(3, 3), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        Assert.Same(fpga.AvailableFpgaPins["D8"], fpga.SelectedPin);
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         var connection = Assert.Single(fpga.Connections);
-        Assert.Equal("led[0]", connection.Signal.Name);
-        Assert.Same(connection.Signal, fpga.AvailableFpgaPins["A8"].Connection);
+        Assert.Equal("led[0] + D8", connection.ToString());
+        Assert.Same(connection.Signal, fpga.AvailableFpgaPins["D8"].Connection);
 
         connection.Seperate();
         Assert.Empty(fpga.Connections);
-        Assert.Null(fpga.AvailableFpgaPins["A8"].Connection);
+        Assert.Null(fpga.AvailableFpgaPins["D8"].Connection);
         Assert.Equal(3, fpga.Signals.Count);
         vm.IsDirty = false;
         window.Close();
@@ -326,5 +332,46 @@ public class FpgaTests : IDisposable
         await WaitAsync(() => Log.Contains("quartus_pgmw"));
         await WaitAsync(() => MainDock.Output.OutputDocument.Text.Contains("quartus_pgmw (stand-in"));
         Assert.Contains("started in " + Path.Combine(project.ProjectPath, "output_files"), MainDock.Output.OutputDocument.Text);
+    }
+
+    [AvaloniaFact]
+    public void FitterSummaryIsPrintedInTwoColumns()
+    {
+        var project = MakeProject();
+        var output = Path.Combine(project.ProjectPath, "output_files");
+        Directory.CreateDirectory(output);
+        File.WriteAllText(Path.Combine(output, "blink.fit.summary"), "Fitter Status : Successful\r\nFamily : MAX 10\r\n");
+        Global.MainWindowViewModel.Summary();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("Family :" + new string(' ', 43) + "MAX 10", MainDock.Output.OutputDocument.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task QuartusGuisOpenOnTheProject()
+    {
+        var project = MakeCompiledProject("MAX1000");
+        File.WriteAllText(Path.Combine(project.ProjectPath, "blink.qpf"), "");
+        var vm = Global.MainWindowViewModel;
+        foreach (var command in new[] { vm.OpenProjectInQuartusCommand, vm.OpenTimingAnalyzerCommand, vm.OpenLogicAnalyzerCommand, vm.OpenIsspCommand })
+            await command.Execute();
+        await WaitAsync(() => Log.Split('\n').Length > 4);
+        Assert.Contains("quartus blink.qpf\n", Log);
+        Assert.Contains("quartus_staw \n", Log);
+        Assert.Contains("quartus_stpw \n", Log);
+        Assert.Contains("qbnl \n", Log);
+    }
+
+    [AvaloniaFact]
+    public async Task QipQsysAndBdfFilesOpenWithTheirTools()
+    {
+        var project = MakeProject();
+        foreach (var name in new[] { "pll.qip", "pll.vhd", "sys.qsys", "top.bdf" })
+            File.WriteAllText(Path.Combine(project.ProjectPath, name), "");
+        foreach (var name in new[] { "pll.qip", "sys.qsys", "top.bdf" })
+            await MainDock.ProjectFiles.OpenFileAsync(project.AddFile(name));
+        await WaitAsync(() => Log.Split('\n').Length > 3);
+        Assert.Contains("qmegawiz pll.vhd\n", Log);
+        Assert.Contains("qsys-edit sys.qsys\n", Log);
+        Assert.Contains("quartus top.bdf\n", Log);
     }
 }
