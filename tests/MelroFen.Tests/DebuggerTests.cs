@@ -101,25 +101,34 @@ public class DebuggerTests
     }
 
     [AvaloniaFact]
-    public async Task DebugsNiosProgramOnTheBoardThroughTheGdbServer()
+    public async Task DebugsNiosProgramOnTheBoardInTheDebuggingLayout()
     {
         Environment.SetEnvironmentVariable("NIOS2_BOARD_DIR", Path.Combine(_dir, "board"));
         Global.Options.QuartusPath = Path.Combine(NiosTests.Stubs, "intelFPGA_lite", "18.1", "quartus");
         Global.Options.SelectedHardware = "Auto";
         Global.Options.CppLspActivated = false;
+        Global.Options.DebuggerAutoRun = true;
+        Directory.CreateDirectory(Global.AppdataDirectory);
         var project = NiosTests.MakeProject(_dir);
         var folder = await NiosTests.CreateSoftwareAsync(project, "Dbg", false);
         Assert.True((await NiosHelper.ExecuteNiosCommandAsync(folder.FolderPath, "make all", "make")).Item1);
+        var source = Path.Combine(folder.FolderPath, "Dbg.cpp");
+        Global.Breakpoints.Breakpoints.Add(new BreakPoint(source, 8));
 
-        var elf = NiosHelper.GetElfFile(folder.FolderPath)!;
-        var session = new NiosGdbSession(elf);
-        Assert.True(await session.RunAsync(true));
+        var debugger = MainDock.Debugger;
+        debugger.DebugNios(folder);
+        for (int i = 0; i < 150 && Global.Breakpoints.CurrentBreakPoint?.Line != 8; i++) await Task.Delay(100);
+        Assert.True(debugger.IsDebugging);
+        Assert.Equal("Debugging", Global.MainWindowViewModel.Layout.Id);
         Assert.True(File.Exists(Path.Combine(_dir, "board", "program.elf")));
-        Assert.Equal(CommandStatus.Done, session.InsertBreakPoint(new BreakPoint(Path.Combine(folder.FolderPath, "Dbg.cpp"), 8)).Status);
-        var stop = await NextStopAsync(session, session.Continue);
-        Assert.Equal("main", stop.Data.GetObject("frame")!.GetValue("func"));
-        Assert.Equal(8, stop.Data.GetObject("frame")!.GetInt("line"));
-        session.Stop();
+        Assert.Equal(source, Global.Breakpoints.CurrentBreakPoint?.File);
+        Assert.Equal("main():8", MainDock.DebuggerCallStack.Children.First().Header);
+        Assert.Contains(MainDock.DebuggerLocals.Children, x => x.DisplayName == "count");
+
+        debugger.StopDebug();
+        Assert.False(debugger.IsDebugging);
+        Assert.Equal("Default", Global.MainWindowViewModel.Layout.Id);
+        Global.Breakpoints.Breakpoints.Clear();
         MainDock.ProjectFiles.ActiveProject = null;
         NiosTests.StopBoard(_dir);
     }
