@@ -40,6 +40,8 @@ public class ProcessOutputCollector
         _process.ErrorDataReceived += (_, e) => Append(_error, e.Data);
         _process.Exited += (_, _) =>
         {
+            // Output can still be in the pipes when the process has exited; this waits for its end.
+            _process.WaitForExit();
             _timer?.Dispose();
             Flush();
             Tools.WriteLine(_title + " exited", ConsoleColor.Gray);
