@@ -17,8 +17,9 @@ namespace MelroFen.Create
     /// <summary>
     /// Converts every VHDP file of a project to VHDL: Main files become Generated/&lt;project&gt;.vhd,
     /// Components and Packages Generated/&lt;name&gt;.vhd, added to the project's Generated folder.
-    /// Conversion errors go to the Error List at the line of the .vhdp file they name. Nothing else
-    /// (no Quartus step) runs here, whatever createVhdpOnly says.
+    /// Conversion errors go to the Error List at the line of the .vhdp file they name, and the compile
+    /// window learns whether creation succeeded. Nothing else (no Quartus step) runs here, whatever
+    /// createVhdpOnly says.
     /// </summary>
     public static class CompileHelper
     {
@@ -57,6 +58,7 @@ namespace MelroFen.Create
             catch (Exception e)
             {
                 Tools.ThrowError("Creating VHDL failed: " + e.Message, e);
+                await Global.CompilationViewModel.VhdlCreatedAsync(project, false);
                 return;
             }
 
@@ -66,7 +68,7 @@ namespace MelroFen.Create
             {
                 var relativePath = Path.Combine("Generated", creator.VhdlFileNames[i] + ".vhd");
                 await Tools.WriteTextFileAsync(Path.Combine(project.ProjectPath, relativePath), output[i]);
-                project.AddFile(relativePath);
+                project.AddFile(relativePath).LastSaveTime = DateTime.Now;
                 MainDock.Output.WriteLine("Created " + relativePath);
             }
 
@@ -78,6 +80,8 @@ namespace MelroFen.Create
                     MainDock.ErrorList.Add(item);
                 MainDock.Output.WriteLine("VHDL creation: " + error);
             }
+
+            await Global.CompilationViewModel.VhdlCreatedAsync(project, creator.ErrorList.Count == 0);
         }
 
         /// <summary>

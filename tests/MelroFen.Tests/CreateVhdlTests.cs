@@ -8,6 +8,7 @@ using Avalonia.Headless.XUnit;
 using MelroFen.Create;
 using MelroFen.Create.Create_2._0;
 using MelroFen.Create.Sections;
+using MelroFen.Data;
 using MelroFen.Dock;
 using MelroFen.Models.ProjectFiles;
 using Xunit;
@@ -187,8 +188,11 @@ public class CreateVhdlTests
         foreach (var file in new[] { "Main.vhdp", "Counter.vhdp", "Pkg.vhdp" })
             root.AddFile(file);
 
+        MainDock.ProjectFiles.ActiveProject = root;
         await CompileHelper.CompileVhdlAsync(root, true);
+        MainDock.ProjectFiles.ActiveProject = null;
 
+        Assert.True(Global.CompilationViewModel.CreationFailed);
         foreach (var name in new[] { "Top", "Counter", "MyPkg" })
         {
             Assert.True(File.Exists(Path.Combine(dir, "Generated", name + ".vhd")));

@@ -218,6 +218,26 @@ public class SimulationTests
     }
 
     [AvaloniaFact]
+    public async Task AssistantTestbenchOfAMainIsSimulatedWithGhdl()
+    {
+        var root = await ProjectAsync("Counter", ("Counter.vhdp", Counter.Replace("Component Counter", "Main")));
+        var setup = new SimulatorSetupGhdpViewModel(root) { SimulatingFile = (ProjectFileVhdp)root.Search("Counter.vhdp")!, Frequency = 10000000, TimeToSimulate = 2000000 };
+        setup.SelectAllInputs = true;
+        await setup.SaveAsync(new Window());
+        var sim = (SimulatorViewModel)MainDock.OpenDocuments[(ProjectFile)root.Search("Counter_Sim.ghdp")!];
+        sim.SelectedSignalModel = sim.SignalModels.Single(x => x.Name == "en");
+        sim.HighSignal();
+        await sim.SaveAsync();
+        sim.SelectedSimulatorModel = "GHDL";
+
+        await sim.RunAsync();
+
+        // The Main counts the 21 rising edges of the testbench's 10 MHz clock (the last at 2.05 us).
+        var wave = Assert.IsType<VcdViewModel>(MainDock.OpenDocuments.Values.Single(x => x.CurrentFile.FullPath == Path.Combine(root.ProjectPath, "Generated", "Counter_tb.vcd")));
+        Assert.Equal("b10101", wave.SignalModels.Single(x => x.Path == "/counter_tb/counter1" && x.Name == "cnt").SignalLine[^1].Data);
+    }
+
+    [AvaloniaFact]
     public async Task GhdlSimulatesATestbenchAndShowsItsWaveInTheViewer()
     {
         var root = await ProjectAsync("Ghdl", ("blink.vhd", Blink), ("tb.vhd", Testbench));

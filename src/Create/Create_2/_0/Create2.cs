@@ -67,7 +67,13 @@ public class Create2 : ICreate
             SectionLists[i] = list;
 
             var text = "";
-            var toVhdl = new SectionsToVhdl { SectionLists = SectionLists, ErrorList = ErrorList, FileName = names[i] };
+            var testbench = thisFile is ProjectFileGhdp;
+            var toVhdl = new SectionsToVhdl
+            {
+                // A testbench places the components and the Main of its project.
+                SectionLists = testbench && _root != null ? SectionLists.Concat(_root.AnalyzableFiles.Select(x => x.SectionList)).ToList() : SectionLists,
+                ErrorList = ErrorList, FileName = names[i], Testbench = testbench, MainName = _root?.Header ?? ""
+            };
             for (var f = 0; f < list.Count; f++)
             {
                 if (list[f].SectionId == 26)

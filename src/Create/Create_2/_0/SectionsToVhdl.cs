@@ -30,6 +30,14 @@ public class SectionsToVhdl
     /// <summary>The entity name of a Main file.</summary>
     public string FileName { get; set; } = "";
 
+    /// <summary>
+    /// A GHDP testbench: its entity has no ports, its processes run on their own waits, and it
+    /// places the project's Main (named MainName) like a component.
+    /// </summary>
+    public bool Testbench { get; set; }
+
+    public string MainName { get; set; } = "";
+
     public bool IsProcedureSection(int sectionId) => sectionId is 0 or 15 or 16 or 18 or 19 or 20 or 21 or 22 or 26;
 
     public string GetSectionString(int id)
@@ -56,7 +64,7 @@ public class SectionsToVhdl
         SectionList = sectionList;
         CurrentIndex = currentSection;
         var s = sectionList[currentSection];
-        var id = s.SectionId == 10 && s.Parameter.Trim() == "null" ? 101 : s.SectionId;
+        var id = s.SectionId == 10 && s.Parameter.Trim() == "null" ? 101 : Testbench && s.SectionId == 8 ? 81 : s.SectionId;
         var template = InsertSectionNumber(sectionList, currentSection, GetSectionString(id));
         var parent = Parent(currentSection);
         switch (s.SectionId)
@@ -136,10 +144,13 @@ public class SectionsToVhdl
 
     /// <summary>
     /// A process holding its own clock edge (If(rising_edge(x)) or If(null)) gets template 61 with
-    /// that clock; others run on the clock of the entity.
+    /// that clock; others run on the clock of the entity. A testbench's processes have no
+    /// sensitivity list (template 62), so their waits are legal.
     /// </summary>
     private string ProcessTemplate(List<Section> sectionList, int currentSection, string template)
     {
+        if (Testbench)
+            return InsertSectionNumber(sectionList, currentSection, GetSectionString(62));
         for (var i = currentSection + 1; i < sectionList.Count && sectionList[i].Layer > sectionList[currentSection].Layer; i++)
         {
             var word = sectionList[i].Parameter;
@@ -193,7 +204,7 @@ public class SectionsToVhdl
     private string[] GetComponentPorts(string name, out bool qsys)
     {
         qsys = false;
-        var files = SectionLists.Where(x => x.Count > 0 && x[0].SectionId == 8 && x[0].InstanceName == name).ToList();
+        var files = SectionLists.Where(x => x.Count > 0 && (x[0].SectionId == 8 ? x[0].InstanceName : Testbench && x[0].SectionId == 3 ? MainName : null) == name).ToList();
         if (files.Count != 1)
         {
             var error = (files.Count == 0 ? "Couldn't find Component " : "Found multiple definitions of ") + name + " - " + FileName;
