@@ -115,7 +115,7 @@ public class VhdpTypeAssistance : TypeAssistance, ITypeAssistance
         if (e.Text != ";" || !Global.Options.AutoCorrect) return;
         var caret = CodeBox.CaretOffset;
         var qc = new QuickCheck(CodeBox.Document.Text);
-        var section = qc.Prev_section(caret);
+        var section = qc.Prev_section(caret - 1);
         if (section[0] < 0) return;
         var sectionId = section[0];
         var parameter = VhdpHelpers.IsParameter(_file, -1, caret, 0, qc, (int[])section.Clone(), caret);
