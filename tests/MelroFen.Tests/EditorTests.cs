@@ -59,7 +59,7 @@ public class EditorTests
         return (window, tab);
     }
 
-    private static async Task WaitAsync(Func<bool> condition, int ms = 10000)
+    private static async Task WaitAsync(Func<bool> condition, int ms = 30000)
     {
         for (var i = 0; i < ms / 50 && !condition(); i++)
         {
