@@ -582,7 +582,7 @@ namespace MelroFen.Analyze
                             }
                         }
                     }
-                    // Names scoped to ParFor, Generate or Function (their parameter words and the
+                    // Names scoped to ParFor, For, Generate or Function (their parameter words and the
                     // function's declared variables) are removed once a section at or above that
                     // layer appears. RemoveAt inside a forward loop can skip the next entry in the
                     // same pass.
@@ -594,7 +594,7 @@ namespace MelroFen.Analyze
                             subprogsIO.RemoveAt(io);
                         }
                     }
-                    if (section.SectionId == (int)Se.ParFor || section.SectionId == (int)Se.Generate)
+                    if (section.SectionId == (int)Se.ParFor || section.SectionId == (int)Se.For || section.SectionId == (int)Se.Generate)
                     {
                         subprogsIO.Add(AnalyzerTools.CreateWordList(section.Parameter));
                         subprogsIoLayer.Add(section.Layer);

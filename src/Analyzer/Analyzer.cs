@@ -40,8 +40,8 @@ public static class Analyzer
     }
 
     /// <summary>
-    /// "Component Name (ports) { }" becomes a component named Name; a Main file is the component
-    /// named after the file. The ports are read from the bracket.
+    /// "Component Name (ports) { }" becomes a component named Name; Main is the component named
+    /// after the project, as the converter names its entity. The ports are read from the bracket.
     /// </summary>
     private static void Index(AnalyzerContext context)
     {
@@ -54,8 +54,8 @@ public static class Analyzer
             if (words[0].Equals("Component", StringComparison.OrdinalIgnoreCase) && words.Length > 1 || words[0].Equals("Main", StringComparison.OrdinalIgnoreCase) && segment.Parent == context.TopSegment)
             {
                 segment.SegmentType = SegmentType.Component;
-                var name = words.Length > 1 ? words[1] : Path.GetFileNameWithoutExtension(context.Path);
-                if (segment.Parameter.Count > 0) AddPorts(context, segment, segment.Parameter[0].Name);
+                var name = words.Length > 1 ? words[1] : context.ProjectContext is { Name.Length: > 0 } project ? project.Name : Path.GetFileNameWithoutExtension(context.Path);
+                if (segment.Parameter.Count > 0) AddPorts(context, segment, segment.Parameter[0]);
                 context.AddLocalComponent(name.ToLower(), segment);
             }
             else if (words[0].Equals("NewComponent", StringComparison.OrdinalIgnoreCase) && words.Length > 1)
@@ -66,15 +66,22 @@ public static class Analyzer
         }
     }
 
-    private static void AddPorts(AnalyzerContext context, Segment component, string ports)
+    /// <summary>
+    /// The ports, the generics of a "Generic (...)" bracket among them, and the CLK port that the
+    /// converter gives every VHDP Main and Component.
+    /// </summary>
+    private static void AddPorts(AnalyzerContext context, Segment component, Segment ports)
     {
         component.Variables.Clear();
-        foreach (var port in new SignalAnalyzer().GetSignalList(ports, true))
+        var generics = ports.Parameter.Where(x => context.Code.AsSpan(0, x.Offset - 1).TrimEnd().EndsWith("generic", StringComparison.OrdinalIgnoreCase))
+            .SelectMany(x => new SignalAnalyzer().GetSignalList(x.Name).Select(g => (g, VariableType.Constant)));
+        foreach (var (port, type) in new SignalAnalyzer().GetSignalList(ports.Name, true).Select(p => (p, VariableType.Port)).Concat(generics)
+                     .Append((new Analyze.Attribute("CLK", "STD_LOGIC", "IN", "", "", 0, -1), VariableType.Port)))
         {
             var key = port.Name.ToLower();
             if (!component.Variables.ContainsKey(key))
                 component.Variables.Add(key, new DefinedIo(component, port.Name, ParserHelper.GetDeclaredDataType(context, port.Type),
-                    VariableType.Port, port.IoType, port.Index));
+                    type, port.IoType, port.Index));
         }
     }
 

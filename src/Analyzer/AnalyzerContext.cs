@@ -101,6 +101,11 @@ public class AnalyzerContext
 public class ProjectContext
 {
     /// <summary>
+    /// The project's name, which is the name of its Main entity.
+    /// </summary>
+    public string Name { get; init; } = "";
+
+    /// <summary>
     /// The contexts of the other files of the project.
     /// </summary>
     public List<AnalyzerContext> Files { get; } = new();

@@ -186,17 +186,41 @@ public class ProjectAnalysisTests
     [Fact]
     public void SegmentAnalysisResolvesComponentsAcrossFiles()
     {
-        var counter = Analyzer.Analyzer.Analyze("/p/counter.vhdp", "Component Counter ( CLK : IN STD_LOGIC; Q : OUT STD_LOGIC; ) { }",
+        // Generics are mapped like ports, and every VHDP component has a CLK port of its own.
+        var counter = Analyzer.Analyzer.Analyze("/p/counter.vhdp", "Component Counter ( Generic ( Max : NATURAL := 5 ); Q : OUT STD_LOGIC; ) { }",
             AnalyzerMode.Symbols, new ProjectContext());
         var project = new ProjectContext();
         project.Files.Add(counter);
-        var top = Analyzer.Analyzer.Analyze("/p/top.vhdp", "Main ()\n{\n  NewComponent Counter ( CLK => a, NOPE => b );\n  NewComponent Other ();\n  Process () {\n",
+        var top = Analyzer.Analyzer.Analyze("/p/top.vhdp", "Main ()\n{\n  NewComponent Counter ( CLK => a, Max => 10, NOPE => b );\n  NewComponent Other ();\n  Process () {\n",
             AnalyzerMode.React, project);
 
         var messages = top.Diagnostics.Select(x => $"{x.StartLine}:{x.StartCol} {x.Message}").ToList();
-        Assert.Contains("2:35 Counter has no port NOPE", messages);
+        Assert.Contains("2:46 Counter has no port NOPE", messages);
         Assert.Contains("3:15 Component Other not found in the project", messages);
         Assert.Contains(messages, x => x.StartsWith("4:2 '}' expected for Process"));
-        Assert.DoesNotContain(messages, x => x.Contains("CLK"));
+        Assert.DoesNotContain(messages, x => x.Contains("port CLK") || x.Contains("port Max"));
+    }
+
+    [AvaloniaFact]
+    public async Task GeneratedTestbenchesAndForLoopsAnalyseClean()
+    {
+        var root = NewProject(("top.vhdp", "Main ( BTN : IN STD_LOGIC; ) { }"), ("counter.vhdp",
+            "Component Counter ( Generic ( Max : NATURAL := 5 ); Q : OUT NATURAL; )\n{\n Process ()\n {\n  For(i IN 0 to 7)\n  {\n   Q <= i + lost;\n  }\n }\n}"));
+        await root.AnalyzeAllAsync();
+        // The testbench of the Main file names the component after the project (p), as the
+        // converter names the entity, and maps CLK and the generic Max.
+        foreach (var file in root.VhdpFiles.ToList())
+        {
+            var path = Path.Combine(root.ProjectPath, Path.GetFileNameWithoutExtension(file.Header) + "_Sim.ghdp");
+            File.WriteAllText(path, new MelroFen.LanguageService.VHDP.GHDP.GhdpCodeCreator().InitialCode(file, [], 1000, 100000));
+            root.AddFile(Path.GetFileName(path));
+        }
+        Assert.Contains("NewComponent p", File.ReadAllText(Path.Combine(root.ProjectPath, "top_Sim.ghdp")));
+        await root.AnalyzeAllAsync();
+
+        // The loop variable is known inside the loop; an undeclared name there is still reported.
+        var error = Assert.Single(MainDock.ErrorList.AllErrors, x => x.File.Root == root);
+        Assert.Equal(("counter.vhdp", 7), (error.File.Header, error.StartLine));
+        Assert.Contains("\"lost\"", error.Description);
     }
 }

@@ -179,7 +179,10 @@ public class ProjectTests
         Assert.Equal("b1.vhdp", root.Properties.HardwareStartPath);
         await RunAsync(MenuItem(vm, renamed, "Unset top HDL File"));
         Assert.Null(root.Properties.HardwareStartPath);
-        Assert.Null((await ProjectManager.LoadAsync(root.ProjectFilePath)).Properties.HardwareStartPath);
+        // Unset values are saved empty and come back unset (the NIOS library item tests for null).
+        var reloaded = await ProjectManager.LoadAsync(root.ProjectFilePath);
+        Assert.Null(reloaded.Properties.HardwareStartPath);
+        Assert.Null(reloaded.Properties.SoftwareStartPath);
         await RunAsync(MenuItem(vm, renamed, "Exclude from Compilation"));
         Assert.True(renamed.ExcludeCompilation);
 

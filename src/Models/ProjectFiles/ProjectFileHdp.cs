@@ -75,7 +75,7 @@ public abstract class ProjectFileHdp(string file, ProjectFolder? top) : ProjectF
                 // columns.
                 text = text.Replace("\t", "    ");
 
-                var pC = new ProjectContext();
+                var pC = new ProjectContext { Name = Root.Header };
                 // This file is left out so its own previous context does not appear as another
                 // project file.
                 pC.Files.AddRange(Root.AnalyzableFiles.Where(aF => aF != this).Select(x => x.AnalyzerContext));
