@@ -177,6 +177,7 @@ public class EditorTests
         var (window, tab) = await ShowAsync(Blink(root));
         tab.OnSelected();
         Assert.Same(tab.CurrentFile, MainDock.Sections.CurrentFile);
+        await WaitAsync(() => MainDock.Sections.CurrentFile!.Sections.Count > 0);
         var main = Assert.Single(MainDock.Sections.CurrentFile!.Sections);
         var process = Assert.Single(main.Sections);
         Assert.Equal("Process", process.Header);
