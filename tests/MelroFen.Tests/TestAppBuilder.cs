@@ -7,6 +7,9 @@ using MelroFen.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestAppBuilder))]
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+// One App for the whole run: a language server or timer left by one test could otherwise make
+// the next test's dispatcher before its App is set up.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace MelroFen.Tests;
 
