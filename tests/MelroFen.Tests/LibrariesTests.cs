@@ -123,6 +123,48 @@ public class LibrariesTests
         Assert.Equal("Main ()\n{\n}\n", File.ReadAllText(path));
         Assert.Empty(git.Changes);
     }
+
+    [AvaloniaFact]
+    public async Task GitPushesToAndPullsFromItsRemote()
+    {
+        var remote = NewFolder();
+        Repository.Init(remote, true);
+        var folder = NewFolder();
+        Repository.Init(folder);
+        File.WriteAllText(Path.Combine(folder, "top.vhdp"), "Main ()\n{\n}\n");
+        using (var repo = new Repository(folder))
+        {
+            repo.Config.Set("user.name", "Tester");
+            repo.Config.Set("user.email", "tester@localhost");
+            repo.Network.Remotes.Add("origin", remote);
+        }
+        await NewActiveProjectAsync(folder);
+        var git = MainDock.SourceControl;
+        await git.RefreshAsync();
+        await git.StageAllAsync();
+        git.CommitMessage = "first";
+        await git.CommitAsync();
+        await git.PushAsync();
+        using (var bare = new Repository(remote))
+            Assert.Equal("first", bare.Head.Tip.MessageShort);
+
+        // Another clone pushes a commit; fetch counts it and pull brings it in.
+        var other = Repository.Clone(remote, NewFolder());
+        using (var repo = new Repository(other))
+        {
+            File.WriteAllText(Path.Combine(repo.Info.WorkingDirectory, "second.vhdp"), "");
+            Commands.Stage(repo, "second.vhdp");
+            var me = new Signature("Other", "other@localhost", DateTimeOffset.Now);
+            repo.Commit("second", me, me);
+            repo.Network.Push(repo.Head);
+        }
+        await git.FetchAsync();
+        Assert.Equal(1, git.PullCommits);
+        await git.PullAsync();
+        Assert.Equal(0, git.PullCommits);
+        Assert.True(File.Exists(Path.Combine(folder, "second.vhdp")));
+    }
+
     private static string NewPackageServerFolder(string versions)
     {
         var folder = NewFolder();
