@@ -84,7 +84,8 @@ public class ProjectTests
     public async Task NewProjectIsCreatedFromEachTemplate()
     {
         // The new file opens in an editor tab, which needs the main window.
-        new MainWindow { DataContext = Global.MainWindowViewModel }.Show();
+        var main = new MainWindow { DataContext = Global.MainWindowViewModel };
+        main.Show();
         var folder = NewFolder();
         var vm = new ProjectEditorViewModel();
         var expected = new (string Template, string File, string Start)[]
@@ -115,6 +116,7 @@ public class ProjectTests
         vm = new ProjectEditorViewModel { ProjectName = "bad-name", ProjectLocation = folder };
         await vm.SaveAsync(new ProjectEditorWindow { DataContext = vm });
         Assert.False(Directory.Exists(Path.Combine(folder, "bad-name")));
+        main.Close();
     }
 
     [AvaloniaFact]

@@ -37,12 +37,27 @@ public sealed class SerialDevice : IDisposable
         for (var i = 0; i < 100 && !File.Exists(Path.Combine(Dir, "ttyV1")); i++) System.Threading.Thread.Sleep(20);
         var script = Path.Combine(FindRepo(), "stubs", "serial-device", "device.py");
         _device = Process.Start("python3", $"\"{script}\" {Dir}/ttyV1 --log {LogFile}")!;
-        System.Threading.Thread.Sleep(300);
+        // What is sent before the device holds its end open is lost; on a busy machine python
+        // takes a while to get there.
+        var end = File.ResolveLinkTarget(Path.Combine(Dir, "ttyV1"), true)!.FullName;
+        for (var i = 0; i < 500 && !OpenedBy(_device.Id, end); i++) System.Threading.Thread.Sleep(20);
         MainDock.SerialMonitor.Connect(Port);
         Assert.True(MainDock.SerialMonitor.IsConnected);
     }
 
     public string Log => File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
+
+    private static bool OpenedBy(int pid, string path)
+    {
+        try
+        {
+            return Directory.GetFiles($"/proc/{pid}/fd").Any(x => File.ResolveLinkTarget(x, false)?.FullName == path);
+        }
+        catch (IOException)
+        {
+            return false;
+        }
+    }
 
     private static string FindRepo()
     {
