@@ -39,16 +39,12 @@ public class DockFactory : Factory
 
     /// <summary>
     /// Prepares a layout: one that was just built or read (isNew) gets the program's pane
-    /// instances in place of its copies; clean drops every document but the welcome page.
+    /// instances in place of its copies; clean drops every document.
     /// </summary>
     public void InitLayout(IRootDock layout, bool isNew, bool clean)
     {
         if (isNew) ReplacePanes(layout, Panes);
-        if (clean)
-        {
-            foreach (var document in MainDock.DocumentDock.VisibleDockables?.ToList() ?? new())
-                if (document != MainDock.Welcome) MainDock.DocumentDock.VisibleDockables!.Remove(document);
-        }
+        if (clean) MainDock.DocumentDock.VisibleDockables?.Clear();
         InitLayout(layout);
     }
 

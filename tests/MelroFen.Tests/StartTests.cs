@@ -31,4 +31,11 @@ public class StartTests
         Assert.NotNull(window.GetVisualDescendants().OfType<OutputView>().FirstOrDefault());
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void ResetLayoutLeavesTheWelcomePageOnce()
+    {
+        LayoutManager.ApplyCleanLayout("Default");
+        Assert.Equal(new object[] { MainDock.Welcome }, MainDock.DocumentDock.VisibleDockables!);
+    }
 }
