@@ -1122,7 +1122,7 @@ namespace MelroFen.Create
 		/// to sit after an already indented placeholder. Leading whitespace before the first
 		/// visible character is dropped.
 		/// </summary>
-		internal static string AddIndent(string text, int layer)
+		private string AddIndent(string text, int layer)
 		{
 			var result = "";
 			var start = false;
@@ -1160,7 +1160,7 @@ namespace MelroFen.Create
 			return result;
 		}
 
-		internal static int NextWord(string content, string word, int startIndex)
+		private int NextWord(string content, string word, int startIndex)
 		{
 			var next = content.IndexOf(word, startIndex, StringComparison.OrdinalIgnoreCase);
 			if(next == -1)

@@ -3,8 +3,7 @@ using AvaloniaEdit.Highlighting;
 namespace MelroFen.EditorExtensions;
 
 /// <summary>
-/// Holds the highlighting definition an editor currently shows, so further rules can be laid over
-/// the loaded theme.
+/// Holds the highlighting definition an editor currently shows.
 /// </summary>
 public class CustomHighlightManager
 {

@@ -10,9 +10,7 @@ using MelroFen.Highlighting;
 namespace MelroFen.EditorExtensions
 {
     /// <summary>
-    /// The highlighting themes of each language, read from Assets/syntax beside the program: a
-    /// language's themes are the files Assets/syntax/&lt;file&gt;.xshd (Default) and
-    /// Assets/syntax/&lt;file&gt;.&lt;Theme&gt;.xshd.
+    /// The highlighting of each language, read from Assets/syntax/&lt;file&gt;.xshd beside the program.
     /// </summary>
     public class EditorThemeManager
     {
@@ -30,16 +28,8 @@ namespace MelroFen.EditorExtensions
                          ("C++", "cpp"), ("Arduino", "cpp"), ("Python", "python")
                      })
             {
-                var themes = new LanguageThemes(language);
-                if (Directory.Exists(SyntaxDirectory))
-                    foreach (var path in Directory.GetFiles(SyntaxDirectory, file + ".*xshd"))
-                    {
-                        var name = Path.GetFileNameWithoutExtension(path);
-                        if (name == file) themes.Themes.Insert(0, new SyntaxTheme("Default", path));
-                        else if (name.StartsWith(file + ".")) themes.Themes.Add(new SyntaxTheme(name[(file.Length + 1)..], path));
-                    }
-                if (themes.Themes.Count > 0) themes.SelectedTheme = themes.Themes[0];
-                Languages[language] = themes;
+                var path = Path.Combine(SyntaxDirectory, file + ".xshd");
+                Languages[language] = new LanguageThemes { SelectedTheme = File.Exists(path) ? new SyntaxTheme(path) : null };
             }
         }
     }
@@ -48,21 +38,13 @@ namespace MelroFen.EditorExtensions
 namespace MelroFen.Highlighting
 {
     /// <summary>
-    /// The themes of one language and the one editors show.
+    /// The highlighting theme editors of one language show.
     /// </summary>
     public class LanguageThemes : ReactiveObject
     {
-        private SyntaxTheme _selectedTheme;
+        private SyntaxTheme? _selectedTheme;
 
-        public LanguageThemes(string language)
-        {
-            Language = language;
-        }
-
-        public string Language { get; }
-        public List<SyntaxTheme> Themes { get; } = new();
-
-        public SyntaxTheme SelectedTheme
+        public SyntaxTheme? SelectedTheme
         {
             get => _selectedTheme;
             set => this.RaiseAndSetIfChanged(ref _selectedTheme, value);
@@ -76,13 +58,11 @@ namespace MelroFen.Highlighting
     {
         private IHighlightingDefinition? _definition;
 
-        public SyntaxTheme(string name, string path)
+        public SyntaxTheme(string path)
         {
-            Name = name;
             Path = path;
         }
 
-        public string Name { get; }
         public string Path { get; }
 
         public IHighlightingDefinition Load()

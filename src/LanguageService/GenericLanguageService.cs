@@ -47,10 +47,9 @@ public class GenericLanguageService
     public string LanguageId { get; }
     public Func<string?> Executable { get; }
     public Func<bool> Activated { get; }
-    public string Arguments { get; set; }
+    public string Arguments { get; }
     public string? RootPath { get; }
     public bool IsRunning { get; private set; }
-    public JToken? Capabilities { get; private set; }
 
     /// <summary>
     /// Raised on the UI thread when the server publishes diagnostics for a file it has open.
@@ -70,8 +69,7 @@ public class GenericLanguageService
     {
         if (IsRunning) return true;
         var exe = Executable();
-        if (!Activated() || string.IsNullOrWhiteSpace(exe)) return false;
-        if (!File.Exists(exe) && !Tools.Exists(exe)) return false;
+        if (!Activated() || !Tools.Exists(exe)) return false;
         try
         {
             var info = new ProcessStartInfo(exe, Arguments)
@@ -111,7 +109,6 @@ public class GenericLanguageService
                 Stop();
                 return false;
             }
-            Capabilities = result["capabilities"];
             await NotifyAsync("initialized", new JObject());
             Tools.WriteLine(Name + " language server started", ConsoleColor.Gray);
             Started?.Invoke(this, EventArgs.Empty);

@@ -144,7 +144,7 @@ public abstract class TypeAssistance
 }
 
 /// <summary>
-/// Help for files no language service knows: highlighting by extension and folding off.
+/// Editor help without a language server: line comments only.
 /// </summary>
 public class PlainTypeAssistance : TypeAssistance, ITypeAssistance
 {

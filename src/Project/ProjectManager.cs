@@ -85,7 +85,6 @@ public static class ProjectManager
             new XElement("Pins", root.Pins.Select(x => new XElement("Pin", x))),
             references, items));
         await Tools.WriteTextFileAsync(root.ProjectFilePath, doc.ToString());
-        root.LastSaveTime = DateTime.Now;
     }
 
     /// <summary>

@@ -81,7 +81,7 @@ public class DownloadManager
             Directory.CreateDirectory(folder);
             ZipFile.ExtractToDirectory(zipPath, folder);
             progress?.Report(1);
-            return new ExtractedPackage { Folder = folder, RelativePath = version.EntryPoint, Version = new Version(version.Version) };
+            return new ExtractedPackage { RelativePath = version.EntryPoint };
         }
         finally
         {

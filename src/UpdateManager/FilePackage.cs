@@ -62,7 +62,6 @@ public abstract class FilePackage : PackageBase
             {
                 InstalledVersion = Version;
                 SaveRecord(new PackageDatabase { PackageName = PackageName, Version = Version, EntryPoint = EntryPoint });
-                previous = PackageState.Installed;
             }
         }
         catch (Exception e)
@@ -100,7 +99,7 @@ public abstract class FilePackage : PackageBase
     /// </summary>
     public void UpdateButtons()
     {
-        if (State is not (PackageState.Installing or PackageState.Removing))
+        if (State != PackageState.Installing)
             State = InstalledVersion == null ? PackageState.NotInstalled
                 : System.Version.TryParse(Version, out var v) && System.Version.TryParse(InstalledVersion, out var i) && v > i ? PackageState.UpdateAvailable
                 : PackageState.Installed;

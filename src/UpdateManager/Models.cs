@@ -34,11 +34,9 @@ public class UpdateCheckResult
 }
 
 /// <summary>
-/// What a download unpacked: the folder, and the entry point relative to it.
+/// What a download unpacked: the entry point relative to its folder.
 /// </summary>
 public class ExtractedPackage
 {
-    public string Folder { get; init; } = "";
     public string RelativePath { get; init; } = "";
-    public Version Version { get; init; } = new();
 }

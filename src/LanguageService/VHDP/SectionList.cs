@@ -338,10 +338,10 @@ internal class SectionListFilter
                             if (!hasConnectionList || connectionList.Contains(item.Attributes[i].InstanceName))
                             {
                                 // A package file whose first section is a package and whose
-                                // package attribute is directly followed by a VHDL attribute keeps
+                                // package attribute is directly followed by an AttributeDeclaration keeps
                                 // its types in that following attribute, so the index moves one
                                 // step forward and the types are read from there instead. Because
-                                // the loop also increments i, the VHDL attribute is not visited
+                                // the loop also increments i, that attribute is not visited
                                 // again as a separate entry.
                                 if (item.SectionList.Count > 0
                                     && item.SectionList[0].SectionId == (int)SectionKind.Package
@@ -363,9 +363,10 @@ internal class SectionListFilter
                         }
                 }
 
-                // Types declared in the current file come from VHDL and SeqFunction attributes and
-                // from the attribute whose Id equals processId. With processId of -1, no attribute
-                // is matched by Id, so only the VHDL and SeqFunction ones contribute.
+                // Types declared in the current file come from AttributeDeclaration and SeqFunction
+                // attributes and from the attribute whose Id equals processId. With processId of -1,
+                // no attribute is matched by Id, so only the AttributeDeclaration and SeqFunction
+                // ones contribute.
                 foreach (var item in ((ProjectFileHdp)CurrentFile).Attributes)
                     if (item.SectionId == (int)SectionKind.AttributeDeclaration ||
                         item.SectionId == (int)SectionKind.SeqFunction ||

@@ -91,13 +91,12 @@ public class VhdpTypeAssistance : TypeAssistance, ITypeAssistance
 
     protected override Task<string?> GetHoverTextAsync(int offset, PointerEventArgs e)
     {
-        var word = CodeBox.GetWordAtMousePos(e);
         // Only the identifier is looked up: punctuation around it ("led;", "(a,") is cut off.
         var start = offset;
         while (start > 0 && IsWordChar(CodeBox.Document.GetCharAt(start - 1))) start--;
         var end = offset;
         while (end < CodeBox.Document.TextLength && IsWordChar(CodeBox.Document.GetCharAt(end))) end++;
-        if (end > start && word.Contains(CodeBox.Document.GetText(start, end - start))) word = CodeBox.Document.GetText(start, end - start);
+        var word = CodeBox.Document.GetText(start, end - start);
         if (word == "" || _evm.Analyze == null) return Task.FromResult<string?>(null);
         _evm.Analyze.ReadFile(CodeBox.Document.Text);
         return Task.FromResult<string?>(new VhdpHover(CodeBox, _file, _evm).GetTypeInfo(word, offset));

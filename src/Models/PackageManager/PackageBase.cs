@@ -10,8 +10,7 @@ public enum PackageState
     NotInstalled,
     Installed,
     UpdateAvailable,
-    Installing,
-    Removing
+    Installing
 }
 
 /// <summary>

@@ -155,8 +155,7 @@ public class ProjectFolder : ProjectEntry
     private static void Forget(ProjectEntry entry)
     {
         foreach (var child in entry.Items.ToList()) Forget(child);
-        if (entry is ProjectFolder folder and not ProjectRoot) folder.CleanResources();
-        if (entry.HasRoot && entry.TopFolder != null && FindRoot(entry) is { } root) root.RemoveFile(entry);
+        if (entry.HasRoot && entry.TopFolder != null && entry.IsValid()) entry.Root!.RemoveFile(entry);
         if (entry is ProjectFile file)
         {
             MainDock.ErrorList?.Clear(file);
@@ -164,15 +163,7 @@ public class ProjectFolder : ProjectEntry
         }
     }
 
-    private static ProjectRoot? FindRoot(ProjectEntry entry)
-    {
-        for (var f = entry.TopFolder; f != null; f = f.TopFolder)
-            if (f is ProjectRoot root) return root;
-        return null;
-    }
-
     public virtual void CleanResources()
     {
-        foreach (var folder in Items.OfType<ProjectFolder>()) folder.CleanResources();
     }
 }

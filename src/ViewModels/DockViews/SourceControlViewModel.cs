@@ -158,8 +158,9 @@ public class SourceControlViewModel : Tool
         foreach (var entry in status.entries)
         {
             var fullPath = Path.GetFullPath(Path.Combine(RepositoryPath, entry.FilePath));
-            var file = project!.Search(fullPath, true) as ProjectFile;
-            if (project.Search(fullPath, true) is { } projectEntry) projectEntry.GitChangeStatus = entry.State;
+            var projectEntry = project!.Search(fullPath, true);
+            if (projectEntry != null) projectEntry.GitChangeStatus = entry.State;
+            var file = projectEntry as ProjectFile;
             if ((entry.State & (FileStatus.NewInIndex | FileStatus.ModifiedInIndex | FileStatus.DeletedFromIndex | FileStatus.RenamedInIndex | FileStatus.TypeChangeInIndex)) != 0)
                 StagedChanges.Add(new SourceControlModel(entry, file));
             if ((entry.State & (FileStatus.NewInWorkdir | FileStatus.ModifiedInWorkdir | FileStatus.DeletedFromWorkdir | FileStatus.RenamedInWorkdir | FileStatus.TypeChangeInWorkdir | FileStatus.Conflicted)) != 0)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.XPath;
+using MelroFen.Analyze;
 using MelroFen.Create.Sections;
 
 namespace MelroFen.Create.Create_2._0;
@@ -156,7 +157,7 @@ public class SectionsToVhdl
             var word = sectionList[i].Parameter;
             if (sectionList[i].Layer != sectionList[currentSection].Layer + 1)
                 continue;
-            var edge = Math.Max(CreateVhdl.NextWord(word, "rising_edge", 0), CreateVhdl.NextWord(word, "falling_edge", 0));
+            var edge = Math.Max(AnalyzerTools.NextWord(word, "rising_edge", 0), AnalyzerTools.NextWord(word, "falling_edge", 0));
             if (word.Trim() == "null" || edge > -1)
             {
                 var clock = "";
@@ -185,7 +186,7 @@ public class SectionsToVhdl
         var s = sectionList[currentSection];
         var ports = GetComponentPorts(s.InstanceName, out var qsys);
         var generics = CreateVhdl.SeparateGeneric(s.Parameter, ports[1]);
-        var instance = GetSectionString(qsys || CreateVhdl.NextWord(generics[0], "CLK", 0) > -1 ? 211 : 2);
+        var instance = GetSectionString(qsys || AnalyzerTools.NextWord(generics[0], "CLK", 0) > -1 ? 211 : 2);
         var count = sectionList.Take(currentSection + 1).Count(x => x.SectionId == 2 && x.InstanceName == s.InstanceName);
         instance = InsertPart(InsertPart(instance, s.InstanceName, VhdlInputType.Name, true), count + "", VhdlInputType.Rev, true);
         if (CreateVhdl.HasContent(generics[1]))
@@ -221,7 +222,7 @@ public class SectionsToVhdl
     private string InsertFunction(string text, List<Section> sectionList, int currentSection, string template)
     {
         var s = sectionList[currentSection];
-        var returnIndex = CreateVhdl.NextWord(s.Parameter, "return", 0);
+        var returnIndex = AnalyzerTools.NextWord(s.Parameter, "return", 0);
         var end = returnIndex > -1 ? s.Parameter.IndexOf(';', returnIndex) : -1;
         if (returnIndex == -1)
             ErrorList.Add("Found no return value for function " + s.InstanceName + " - " + FileName);
