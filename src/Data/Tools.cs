@@ -149,7 +149,7 @@ public static class Tools
         }
     }
 
-    public static void CopyFile(string source, string destination, bool overwrite)
+    public static void CopyFile(string source, string destination, bool overwrite = false)
     {
         try
         {

@@ -72,7 +72,7 @@ public class GdbEvent
 }
 
 /// <summary>
-/// A breakpoint at a line of a source file; Number is the one GDB gave it in this session.
+/// A breakpoint at a line of a source file.
 /// </summary>
 public class BreakPoint
 {
@@ -85,8 +85,6 @@ public class BreakPoint
     public string File { get; }
 
     public int Line { get; }
-
-    public int Number { get; set; }
 
     public string Location => "\"" + File.Replace("\\", "/") + ":" + Line + "\"";
 }

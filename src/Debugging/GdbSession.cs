@@ -188,9 +188,7 @@ public class GdbSession
 
     public GdbCommandResult InsertBreakPoint(BreakPoint breakPoint)
     {
-        var result = RunCommand("-break-insert " + breakPoint.Location);
-        if (result.Status == CommandStatus.Done) breakPoint.Number = result.GetObject("bkpt")?.GetInt("number") ?? 0;
-        return result;
+        return RunCommand("-break-insert " + breakPoint.Location);
     }
 
     public GdbCommandResult RemoveBreakPoint(BreakPoint breakPoint) => RunCommand("clear " + breakPoint.Location);

@@ -102,16 +102,6 @@ public class DockFactory : Factory
     private IDock? FindToolDock()
     {
         var root = Global.MainWindowViewModel?.Layout;
-        return root == null ? null : Find(root, x => x is IToolDock).OfType<IDock>().FirstOrDefault();
-    }
-
-    private static IEnumerable<IDockable> Find(IDock dock, System.Func<IDockable, bool> predicate)
-    {
-        foreach (var dockable in dock.VisibleDockables ?? Enumerable.Empty<IDockable>())
-        {
-            if (predicate(dockable)) yield return dockable;
-            if (dockable is IDock child)
-                foreach (var found in Find(child, predicate)) yield return found;
-        }
+        return root == null ? null : FindDockable(root, x => x is IToolDock) as IDock;
     }
 }

@@ -47,5 +47,4 @@ public class ErrorListItemModel
 
     public string FileName => File?.Header ?? "";
     public string ProjectName => File is { HasRoot: true } f && f.IsValid() ? f.Root!.Header : "";
-    public string Location => File == null ? "" : Path.GetFileName(File.FullPath) + ":" + StartLine;
 }

@@ -78,7 +78,6 @@ public sealed class PseudoTerminal : IDisposable
         if (_master >= 0) write(_master, data, data.Length);
     }
 
-    public void Write(string text) => Write(Encoding.UTF8.GetBytes(text));
 
     /// <summary>Sets the window size; the kernel tells the process (SIGWINCH).</summary>
     public void Resize(int columns, int rows)

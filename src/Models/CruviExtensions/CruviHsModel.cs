@@ -17,21 +17,6 @@ public class CruviHsModel : CruviModelBase
         DefaultButtons();
     }
 
-    public void Connect(ICruviExtension extension)
-    {
-        extension.Initialize(this);
-        Extension = extension;
-
-        // Keeps the disconnect item first and prevents a duplicate when connecting repeatedly.
-        if (InterfaceMenu.FirstOrDefault() != DisconnectMenuItem)
-        {
-            InterfaceMenu.Insert(0, DisconnectMenuItem);
-        }
-
-        // Attaching an extension changes the build, so recompilation is required.
-        Global.CompilationViewModel.IsDirty = true;
-    }
-
     public override void ConnectNewExtension(string extension)
     {
         // Names other than CameraExtension are ignored.

@@ -48,12 +48,7 @@ public class CruviLsModel : CruviModelBase
             "GenericCruviLsExtension" => new GenericCruviLsExtensionViewModel(),
             _ => null
         };
-        if (model is null)
-            return;
-        model.Initialize(this);
-        Extension = model;
-        if (InterfaceMenu.FirstOrDefault() != DisconnectMenuItem)
-            InterfaceMenu.Insert(0, DisconnectMenuItem);
-        Global.CompilationViewModel.IsDirty = true;
+        if (model is not null)
+            Connect(model);
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Threading.Tasks;
 using ReactiveUI;
 using MelroFen.Data;
@@ -51,6 +52,21 @@ public abstract class CruviModelBase : FpgaInterfaceModel
             return;
         var owner = CompileWindow.LastInstance is { IsVisible: true } w ? w : App.MainWindow;
         await new ConnectCruviWindow { DataContext = model }.ShowDialog(owner);
+    }
+
+    public void Connect(ICruviExtension extension)
+    {
+        extension.Initialize(this);
+        Extension = extension;
+
+        // Keeps the disconnect item first and prevents a duplicate when connecting repeatedly.
+        if (InterfaceMenu.FirstOrDefault() != DisconnectMenuItem)
+        {
+            InterfaceMenu.Insert(0, DisconnectMenuItem);
+        }
+
+        // Attaching an extension changes the build, so recompilation is required.
+        Global.CompilationViewModel.IsDirty = true;
     }
 
     public virtual void ConnectNewExtension(string extension)

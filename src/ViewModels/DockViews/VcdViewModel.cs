@@ -26,9 +26,6 @@ public class VcdViewModel : SimulatorBaseViewModel, ISignalViewModel
 
     public VcdViewModel(ProjectFile file) : base(file)
     {
-        Id = file.FullPath;
-        Title = file.Header;
-        CurrentFile = file;
         DecoderSettings.CollectionChanged += (_, _) => Redraw();
     }
 

@@ -164,7 +164,7 @@ public class CompileViewModel : ViewModelBase
     /// Loads the built-in and the custom boards, picks the project's board and reads the
     /// settings of its .qsf. The signals follow from the top entity's VHDL: they are taken from
     /// the files there now, and again once VHDL creation has written it anew (it reports through
-    /// VhdlCreatedAsync; without a report, a newer file is looked for during a minute).
+    /// VhdlCreatedAsync).
     /// </summary>
     public async Task LoadAsync()
     {
@@ -194,11 +194,8 @@ public class CompileViewModel : ViewModelBase
                 ConfigurationModeIndex = Math.Max(0, ConfigurationModes.FindIndex(x => x.Key == Tools.GetQsfProperty(qsf, "CONFIGURATION_MODE")));
             }
 
-            var since = DateTime.Now;
             if (project != null && FindTopEntity(project) is { } top)
                 FillSignals(project, top.Ports);
-            if (project != null)
-                _ = WaitForVhdlAsync(project, since);
         }
         finally
         {
@@ -224,17 +221,6 @@ public class CompileViewModel : ViewModelBase
         }
         IsLoading = false;
         return Task.CompletedTask;
-    }
-
-    private async Task WaitForVhdlAsync(ProjectRoot project, DateTime since)
-    {
-        for (int i = 0; i < 120 && IsLoading && project == Project; i++)
-        {
-            await Task.Delay(500);
-            if (FindTopEntity(project) is { } top && File.GetLastWriteTime(top.File) >= since.AddSeconds(-1) && IsLoading)
-                await VhdlCreatedAsync(project, true);
-        }
-        IsLoading = false;
     }
 
     /// <summary>

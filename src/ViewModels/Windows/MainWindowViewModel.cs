@@ -195,8 +195,8 @@ public class MainWindowViewModel : ViewModelBase
         OpenInNiosCommand = ReactiveCommand.Create(OpenInNios, quartusOk);
         OpenIsspCommand = ReactiveCommand.Create(OpenIssp, quartusOk);
             
-        // The hardware menu is rebuilt whenever the selected hardware or serial port changes, so
-        // the check mark stays in step with the options. This runs once right away on
+        // The hardware and Arduino menus are rebuilt whenever the selected hardware or serial port
+        // changes, so the check marks stay in step with the options. This runs once right away on
         // subscription.
         Global.Options.WhenAnyValue(x => x.SelectedHardware, x => x.SelectedSerialPort).Subscribe(ab =>
         {

@@ -651,7 +651,7 @@ public class ProjectEditorViewModel : ViewModelBase
             var gitIgnore = System.IO.Path.Combine(Project.FolderPath , ".gitignore");
             if (!System.IO.File.Exists(gitIgnore))
             {
-                Tools.CopyFile(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "Default" , ".gitignore.txt"), gitIgnore, false);
+                Tools.CopyFile(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "Default" , ".gitignore.txt"), gitIgnore);
             }
             
             if (SelectedProjectType != "Empty")
