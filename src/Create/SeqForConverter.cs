@@ -189,12 +189,12 @@ internal class SeqForConverter
             int i = forIndex - 1;
             
             // Walks back over siblings and their children to find the enclosing section, counting
-            // siblings on the same layer as the loop that hold a marker (else and when branches hold
+            // siblings on the same layer as the loop that hold a marker (Elsif and Else branches hold
             // none).
             for (; i > -1 && sections[i].Layer >= forInternalLayer; i--)
             {
 
-                if (sections[i].Layer == forInternalLayer && sections[i].SectionId is not (11 or 12 or 14 or 19 or 20 or 22))
+                if (sections[i].Layer == forInternalLayer && sections[i].SectionId is not (11 or 12 or 19 or 20))
                 {
                     
                     listCount++;

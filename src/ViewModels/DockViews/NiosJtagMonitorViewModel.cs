@@ -24,8 +24,6 @@ public class NiosJtagMonitorViewModel : OutputViewModel
     /// </summary>
     public List<string> AvailableLineEndings { get; } = new List<string>() { "\\r\\n", "\\n", "None" };
 
-    private readonly List<string> _lastCommands = new List<string>();
-
     public string CommandBoxText
     {
         get => _commandBoxText;
@@ -33,8 +31,6 @@ public class NiosJtagMonitorViewModel : OutputViewModel
     }
     private string _commandBoxText = string.Empty;
     private string _lineEnding = "\\r\\n";
-    private bool _firstInsert;
-    private int _lastCommandIndex;
     
     public bool IsConnected
     {
@@ -139,13 +135,7 @@ public class NiosJtagMonitorViewModel : OutputViewModel
             WriteLine("Sending failed" + ex.Message, Brushes.Red);
         }
 
-        // Newest command goes to index 0; sending the same text twice in a row keeps one entry.
-        if (_lastCommands.Count == 0 || _lastCommands[0] != text)
-            _lastCommands.Insert(0, text);
-
-        _lastCommandIndex = 0;
-        // After a send, the first Up shows entry 0 itself rather than skipping it.
-        _firstInsert = true;
+        RememberCommand(text);
         CommandBoxText = string.Empty;
     }
 
@@ -172,31 +162,13 @@ public class NiosJtagMonitorViewModel : OutputViewModel
         Avalonia.Threading.Dispatcher.UIThread.Post(Disconnect);
     }
 
-    /// <summary>
-    /// The first Up after a send shows the newest command; each later Up moves one step older and
-    /// stops at the oldest.
-    /// </summary>
     public void InsertUp()
     {
-        if (!_firstInsert && _lastCommands.Count > _lastCommandIndex + 1)
-        {
-            _lastCommandIndex++;
-            CommandBoxText = _lastCommands[_lastCommandIndex];
-            return;
-        }
-
-        if (_firstInsert && _lastCommands.Count > _lastCommandIndex)
-        {
-            _firstInsert = false;
-            CommandBoxText = _lastCommands[_lastCommandIndex];
-        }
+        if (OlderCommand() is { } text) CommandBoxText = text;
     }
 
     public void InsertDown()
     {
-        // Down stops at index 0 and keeps showing the newest command.
-        if (_lastCommandIndex > 0) _lastCommandIndex--;
-        if (_lastCommands.Count > _lastCommandIndex)
-            CommandBoxText = _lastCommands[_lastCommandIndex];
+        if (NewerCommand() is { } text) CommandBoxText = text;
     }
 }

@@ -25,9 +25,6 @@ namespace MelroFen.ViewModels.DockViews;
 /// </summary>
 public class SerialMonitorViewModel : OutputViewModel
 {
-    private readonly List<string> _lastCommands = new();
-    private int _lastCommandIndex;
-    private bool _firstInsert;
     private string _commandText = string.Empty;
     private string? _selectedSerialPort;
     private bool _isConnected;
@@ -268,36 +265,18 @@ public class SerialMonitorViewModel : OutputViewModel
             return;
         }
 
-        // Newest command first; the same text twice in a row is kept once.
-        if (text.Length > 0 && (_lastCommands.Count == 0 || _lastCommands[0] != text)) _lastCommands.Insert(0, text);
-        _lastCommandIndex = 0;
-        _firstInsert = true;
+        RememberCommand(text);
         CommandText = string.Empty;
     }
 
-    /// <summary>
-    /// The first Up after a send shows the newest command, each further Up an older one.
-    /// </summary>
     public void InsertUp()
     {
-        if (!_firstInsert && _lastCommands.Count > _lastCommandIndex + 1)
-        {
-            _lastCommandIndex++;
-            CommandText = _lastCommands[_lastCommandIndex];
-            return;
-        }
-
-        if (_firstInsert && _lastCommands.Count > _lastCommandIndex)
-        {
-            _firstInsert = false;
-            CommandText = _lastCommands[_lastCommandIndex];
-        }
+        if (OlderCommand() is { } text) CommandText = text;
     }
 
     public void InsertDown()
     {
-        if (_lastCommandIndex > 0) _lastCommandIndex--;
-        if (_lastCommands.Count > _lastCommandIndex) CommandText = _lastCommands[_lastCommandIndex];
+        if (NewerCommand() is { } text) CommandText = text;
     }
 
     public void LogicAnalyzer() => Global.Factory.ShowDockable(MainDock.LogicAnalyzer);
