@@ -64,7 +64,7 @@ public static class LanguageServiceManager
         {
             "VHDL" => new GenericLanguageService(language, "vhdl", () => o.VhdlLspPath, () => o.VhdlLspActivated, "", rootPath),
             "Verilog" => new GenericLanguageService(language, "verilog", () => o.VerilogLspPath, () => o.VerilogLspActivated, "", rootPath),
-            "SystemVerilog" => new GenericLanguageService(language, "systemverilog", () => o.SystemVerilogLspPath, () => o.SystemVerilogLspActivated, "", rootPath),
+            "SystemVerilog" => new GenericLanguageService(language, "systemverilog", () => o.VerilogLspPath, () => o.VerilogLspActivated, "", rootPath),
             "C++" => new GenericLanguageService(language, "cpp", () => o.CppLspPath, () => o.CppLspActivated,
                 o.CppLspNiosMode ? "--query-driver=**/nios2-elf-*" : "", rootPath),
             "Arduino" => new GenericLanguageService(language, "arduino", () => o.ArduinoLsPath, () => o.ArduinoLspActivated,

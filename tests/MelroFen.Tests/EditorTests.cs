@@ -289,6 +289,27 @@ public class EditorTests
     }
 
     [AvaloniaFact]
+    public async Task VerilogServerSetOnTheSettingsPageServesVerilogAndSystemVerilogFiles()
+    {
+        var root = await CreateProjectAsync("VerilogServerJob");
+        Global.Options.VerilogLspPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/lsp-standin/hdl-lsp"));
+        Global.Options.VerilogLspActivated = true;
+        foreach (var (name, type) in new[] { ("top.v", FileType.Verilog), ("top.sv", FileType.Systemverilog) })
+        {
+            File.WriteAllText(Path.Combine(root.FolderPath, name), "module top(input clk, output reg q);\n  always @(posedge clk) begin\n    q <= ~q;\n  end\nendmodule\n");
+            var file = (ProjectFile)root.AddFile(name, false)!;
+            var (window, tab) = await ShowAsync(file);
+            await WaitAsync(() => ((TypeAssistance)tab.Editor!).FoldingManager!.AllFoldings.Any());
+            Assert.NotEmpty(((TypeAssistance)tab.Editor!).FoldingManager!.AllFoldings);
+            var service = LanguageServiceManager.GetLanguageService(type, root)!;
+            Assert.Contains("output reg q", await service.HoverAsync(file, 2, 4));
+            window.Close();
+            MainDock.RemoveTab(file);
+        }
+        LanguageServiceManager.RemoveProject(root);
+    }
+
+    [AvaloniaFact]
     public async Task ClangdAndPylspAnswerForCppAndPython()
     {
         var root = await CreateProjectAsync("RealServersJob");
