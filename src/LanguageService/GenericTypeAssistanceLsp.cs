@@ -23,5 +23,5 @@ internal class GenericTypeAssistanceLsp : TypeAssistanceLsp, ITypeAssistance
             
         FoldingStrategy = new LspFoldingStrategy(languageServicec, file);
     }
-    public string LineCommentSequence => "//";
+    public string LineCommentSequence => LanguageService.LanguageId switch { "vhdl" => "--", "python" => "#", _ => "//" };
 }

@@ -310,6 +310,24 @@ public class EditorTests
     }
 
     [AvaloniaFact]
+    public async Task CtrlKCommentsALineInTheCommentOfItsLanguage()
+    {
+        var root = await CreateProjectAsync("CommentJob");
+        foreach (var (name, comment) in new[] { ("counter.vhd", "--"), ("app.py", "#"), ("top.v", "//") })
+        {
+            File.WriteAllText(Path.Combine(root.FolderPath, name), "x\n");
+            var file = (ProjectFile)(root.Search(Path.Combine(root.FolderPath, name), true) ?? root.AddFile(name, false))!;
+            var (window, tab) = await ShowAsync(file);
+            tab.Editor!.CodeBox.TextArea.Focus();
+            window.KeyPressQwerty(PhysicalKey.K, RawInputModifiers.Control);
+            Assert.Equal(comment + "x\n", tab.CurrentDocument.Text);
+            window.Close();
+            MainDock.RemoveTab(file);
+        }
+        LanguageServiceManager.RemoveProject(root);
+    }
+
+    [AvaloniaFact]
     public async Task ClangdAndPylspAnswerForCppAndPython()
     {
         var root = await CreateProjectAsync("RealServersJob");
