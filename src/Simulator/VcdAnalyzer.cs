@@ -21,6 +21,11 @@ namespace MelroFen.Simulator
         public string TimeScale { get; private set; }
 
         /// <summary>
+        /// The last timestamp read by GetSelectedSimLines: where the dump ends.
+        /// </summary>
+        public long EndTime { get; private set; }
+
+        /// <summary>
         /// Reads the header and then all value changes, and returns one VcdLine per declared
         /// signal. A missing file gives an empty list. An exception is reported and also gives an
         /// empty list.
@@ -475,6 +480,8 @@ namespace MelroFen.Simulator
                                 }
                             }
                         }
+
+                        EndTime = lastTime;
 
                         foreach (var item in allSignals.Values)
                         {

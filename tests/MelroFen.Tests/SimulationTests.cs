@@ -141,6 +141,16 @@ public class SimulationTests
     }
 
     [AvaloniaFact]
+    public async Task VcdViewRunsToTheLastTimestampOfTheFile()
+    {
+        // The data line changes last at 320 ns; the clock goes on to the file's end at 400 ns.
+        var clk = string.Join(" ", Enumerable.Range(0, 41).Select(i => $"{i * 10}:{i % 2}"));
+        var vm = await OpenVcdAsync(WriteVcd("end.vcd", ("clk", clk), ("data", "0:0 100:1 320:0")));
+        Assert.True(vm.SignalModels.Single(x => x.Name == "clk").Clk);
+        Assert.Equal(400000000, vm.Max);
+    }
+
+    [AvaloniaFact]
     public async Task DecodersAddedThroughTheDialogDecodeUartSpiAndI2C()
     {
         // UART 'A' (0x41) at 1 Mbaud, SPI 0xA5 sampled on rising clock, I2C address 0x50 write.

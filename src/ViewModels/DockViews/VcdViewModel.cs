@@ -52,25 +52,24 @@ public class VcdViewModel : SimulatorBaseViewModel, ISignalViewModel
         if (!File.Exists(CurrentFile.FullPath)) return;
         IsLoading = true;
         var path = CurrentFile.FullPath;
-        var (lines, scale) = await Task.Run(() =>
+        var (lines, scale, end) = await Task.Run(() =>
         {
             var analyzer = new VcdAnalyzer();
             var names = analyzer.GetSimLineNames(path);
             // Identifiers declared twice (the same net in two scopes) share their changes.
             var unique = names.GroupBy(x => x.Ident).Select(x => x.First()).ToList();
-            return (analyzer.GetSelectedSimLines(path, unique), TimeScaleToFs(analyzer.TimeScale));
+            return (analyzer.GetSelectedSimLines(path, unique), TimeScaleToFs(analyzer.TimeScale), analyzer.EndTime);
         });
         SignalModels.Clear();
         DecoderSettings.Clear();
-        long max = 0;
         foreach (var line in lines)
         {
             var parts = line.Times.Select((t, i) => new SignalPart(t * scale, line.Values[i])).ToArray();
-            if (parts.Length > 0) max = Math.Max(max, parts[^1].Time);
             SignalModels.Add(new SignalModel(this, line.Name, line.Path, parts,
                 line.Type == "reg" ? SignalLineType.Bit : SignalLineType.Line, line.Clock) { VcdLine = line });
         }
-        Max = max;
+        // The view runs to the last timestamp of the file, past the last kept change.
+        Max = end * scale;
         IsLoading = false;
         Redraw();
     }
