@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using MelroFen.Data;
 using MelroFen.Dock;
@@ -225,6 +226,41 @@ public class SimulationTests
 
         await sim.BuildAsync();
         Assert.Contains("ENTITY Counter_tb IS", File.ReadAllText(Path.Combine(root.ProjectPath, "Generated", "Counter_Sim.vhd")));
+    }
+
+    [AvaloniaFact]
+    public async Task PreviewDrawsEveryValueOfANumberAsABox()
+    {
+        var root = await ProjectAsync("Select", ("Select.vhdp", "Component Select\n(\n  sel : IN NATURAL range 0 to 3;\n  q : OUT STD_LOGIC;\n)\n{\n  q <= '1' when sel = 2 else '0';\n}\n"));
+        var setup = new SimulatorSetupGhdpViewModel(root) { SimulatingFile = (ProjectFileVhdp)root.Search("Select.vhdp")!, TimeToSimulate = 9000000 };
+        setup.SelectAllInputs = true;
+        await setup.SaveAsync(new Window());
+        var sim = (SimulatorViewModel)MainDock.OpenDocuments[(ProjectFile)root.Search("Select_Sim.ghdp")!];
+        sim.SelectedSignalModel = sim.SignalModels.Single(x => x.Name == "sel");
+        sim.TimePeriod = 3;
+        sim.TimeUnit = "us";
+        foreach (var value in new[] { "2", "1" })
+        {
+            sim.InputData = value;
+            sim.AddSignal();
+        }
+        var sel = sim.SignalModels.Single(x => x.Name == "sel");
+        Assert.Equal(new[] { "2", "1" }, sel.SignalLine.Take(2).Select(x => x.Data));
+
+        // 9 us over 900 px: "1" runs from x 300 on; a value box has a bottom edge, a high level has none.
+        var window = new Window { Content = new Views.Controls.SimulatorRenderer { DataContext = sim }, Width = 900, Height = 300 };
+        window.Show();
+        var frame = window.CaptureRenderedFrame()!;
+        var bottom = (int)(Views.Controls.SimulatorRenderer.AxisHeight + (sim.SignalModels.IndexOf(sel) + 0.8) * Views.Controls.SimulatorRenderer.RowHeight);
+        var pixels = new byte[4 * 900 * 300];
+        var buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(pixels.Length);
+        frame.CopyPixels(new Avalonia.PixelRect(0, 0, 900, 300), buffer, pixels.Length, 4 * 900);
+        System.Runtime.InteropServices.Marshal.Copy(buffer, pixels, 0, pixels.Length);
+        System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+        bool Green(int x, int y) => pixels[4 * (y * 900 + x) + 1] > 100;
+        Assert.True(Green(150, bottom) || Green(150, bottom - 1), "the box of 2");
+        Assert.True(Green(450, bottom) || Green(450, bottom - 1), "the box of 1");
+        window.Close();
     }
 
     [AvaloniaFact]

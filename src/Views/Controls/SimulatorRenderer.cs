@@ -148,7 +148,7 @@ public class SimulatorRenderer : Control
             if (x2 < x1) continue;
             var level = DecoderSettings.Level(data);
             var single = data.Trim('\'', '"').Length <= 1 || level >= 0;
-            if (!single || model.Type == SignalLineType.Bool && level < 0)
+            if (!single || model.Type == SignalLineType.Bool)
             {
                 DrawBus(context, x1, x2, top, bottom, Format(data, model.DataType), WavePen);
                 lastY = double.NaN;
