@@ -133,6 +133,41 @@ public class DebuggerTests
         NiosTests.StopBoard(_dir);
     }
 
+    [AvaloniaFact]
+    public async Task ProgramExitEndsTheSessionAndKeepsOtherProgramsBreakpoints()
+    {
+        Environment.SetEnvironmentVariable("NIOS2_BOARD_DIR", Path.Combine(_dir, "board"));
+        Global.Options.QuartusPath = Path.Combine(NiosTests.Stubs, "intelFPGA_lite", "18.1", "quartus");
+        Global.Options.SelectedHardware = "Auto";
+        Global.Options.CppLspActivated = false;
+        Global.Options.DebuggerAutoRun = false;
+        Directory.CreateDirectory(Global.AppdataDirectory);
+        var project = NiosTests.MakeProject(_dir);
+        var folder = await NiosTests.CreateSoftwareAsync(project, "Ends", false);
+        File.WriteAllText(Path.Combine(folder.FolderPath, "Ends.cpp"), "int main()\n{\n    return 0;\n}\n");
+        Assert.True((await NiosHelper.ExecuteNiosCommandAsync(folder.FolderPath, "make all", "make")).Item1);
+        var before = new BreakPoint(Path.Combine(_dir, "other", "Other.cpp"), 8);
+        var during = new BreakPoint(before.File, 9);
+        Global.Breakpoints.Breakpoints.Add(before);
+
+        var debugger = MainDock.Debugger;
+        debugger.DebugNios(folder);
+        for (int i = 0; i < 150 && !debugger.Output.OutputDocument.Text.Contains("No source file named"); i++) await Task.Delay(100);
+        Assert.Equal("Debugging", Global.MainWindowViewModel.Layout.Id);
+        Global.Breakpoints.Breakpoints.Add(during);
+        debugger.ContinueDebug();
+        for (int i = 0; i < 150 && debugger.IsDebugging; i++) await Task.Delay(100);
+        Assert.False(debugger.IsDebugging);
+        Assert.Equal("Default", Global.MainWindowViewModel.Layout.Id);
+        for (int i = 0; i < 50 && !debugger.Output.OutputDocument.Text.Contains("exited normally"); i++) await Task.Delay(100);
+        Assert.Contains("exited normally", debugger.Output.OutputDocument.Text);
+        Assert.Equal(new[] { before, during }, Global.Breakpoints.Breakpoints);
+
+        Global.Breakpoints.Breakpoints.Clear();
+        MainDock.ProjectFiles.ActiveProject = null;
+        NiosTests.StopBoard(_dir);
+    }
+
     [Fact]
     public void ParsesNestedValuesIntoTrees()
     {

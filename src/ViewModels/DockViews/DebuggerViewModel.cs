@@ -23,7 +23,7 @@ public class DebuggerViewModel : Tool
     {
         Output = new OutputViewModel { DockableOwner = this };
         // Breakpoints set or removed in the editor while debugging go to gdb at once; one that gdb
-        // refuses is dropped again.
+        // refuses is dropped again (one in another program's file is kept, see InsertBreakpoint).
         Global.Breakpoints.Breakpoints.CollectionChanged += (_, e) =>
         {
             if (!IsDebugging) return;
@@ -90,7 +90,9 @@ public class DebuggerViewModel : Tool
                 "running" => true,
                 _ => Running
             };
-            if (i.GdbEvent.Name == "stopped") ShowStop(i.GdbEvent);
+            // The program's exit ends the session as Stop does; gdb's exit lines stay in the output.
+            if (i.GdbEvent.Name == "stopped" && i.GdbEvent.Reason?.StartsWith("exited") == true) StopDebug();
+            else if (i.GdbEvent.Name == "stopped") ShowStop(i.GdbEvent);
         };
 
         _session.OutputReceived += (_, i) =>
@@ -139,14 +141,14 @@ public class DebuggerViewModel : Tool
 
         if (downloaded)
         {
-            // Breakpoints that GDB rejects are dropped from the shared list. The index steps back
-            // because RemoveAt shifts the later items down.
+            // Breakpoints that GDB rejects are dropped from the shared list (those of other programs'
+            // files stay, see InsertBreakpoint). The index steps back because RemoveAt shifts the
+            // later items down.
             for (var i = 0; i < Global.Breakpoints.Breakpoints.Count; i++)
             {
                 var bp = Global.Breakpoints.Breakpoints[i];
 
-                var insertResult = _session.InsertBreakPoint(bp);
-                if (insertResult.Status != CommandStatus.Done)
+                if (!InsertBreakpoint(bp))
                 {
                     Global.Breakpoints.Breakpoints.RemoveAt(i);
                     i--;
@@ -271,8 +273,11 @@ public class DebuggerViewModel : Tool
 
     public bool InsertBreakpoint(BreakPoint bp)
     {
-        // Returns false when there is no session.
-        return _session?.InsertBreakPoint(bp).Status == CommandStatus.Done;
+        var result = _session?.InsertBreakPoint(bp);
+        // Returns false when there is no session. "No source file named" counts as inserted: the
+        // breakpoint is in a file of another program and stays in the list for its debugging.
+        return result?.Status == CommandStatus.Done ||
+               result?.ErrorMessage?.StartsWith("No source file named") == true;
     }
 
     public bool RemoveBreakpoint(BreakPoint bp)
