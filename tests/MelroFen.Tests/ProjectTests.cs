@@ -200,6 +200,23 @@ public class ProjectTests
     }
 
     [AvaloniaFact]
+    public async Task PythonRunShowsInTheStatusAndStops()
+    {
+        var root = ProjectAnalysisTests.NewProject(("wait.py", "import time\nprint('started', flush=True)\ntime.sleep(300)\n"));
+        var vm = MainDock.ProjectFiles;
+        vm.Insert(root);
+        await RunAsync(MenuItem(vm, root.Search("wait.py")!, "Run with Python"));
+        var state = ApplicationStateManager.Active.States.Last();
+        Assert.Equal("Running wait.py", state.Status);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.True(Global.MainWindowViewModel.CanTerminate);
+
+        await ApplicationStateManager.Active.TerminateActiveAsync();
+        Assert.True(state.Process!.HasExited);
+        Assert.DoesNotContain(state, ApplicationStateManager.Active.States);
+    }
+
+    [AvaloniaFact]
     public void ErrorListFiltersByProjectAndSource()
     {
         var list = new ErrorListViewModel();

@@ -29,12 +29,15 @@ public static class PythonHelper
         var collector = new ProcessOutputCollector(process, TimeSpan.FromMilliseconds(100), "Python " + file.Header);
         collector.OutputReceived += (_, e) => MainDock.Output.WriteLine(e.Text);
         collector.ErrorReceived += (_, e) => MainDock.Output.WriteLine(e.Text, Brushes.Red);
+        var state = ApplicationStateManager.Active.AddState("Running " + file.Header, AppState.Loading, process);
+        process.Exited += (_, _) => ApplicationStateManager.Active.RemoveState(state, "Done");
         try
         {
             collector.Start();
         }
         catch (Exception e)
         {
+            ApplicationStateManager.Active.RemoveState(state, "Failed");
             Tools.ThrowError("Could not start " + python + ": " + e.Message, e);
         }
     }
