@@ -30,7 +30,7 @@ namespace MelroFen.NIOS
 
         public void CreateAll(bool[] selectedHardware, int[] ioNumber, string name, string board)
         {
-            NiosDuinoCoreCreator(selectedHardware, ioNumber, name, board);
+            if (!NiosDuinoCoreCreator(selectedHardware, ioNumber, name, board)) return;
             VhdpInterfaceCreator(selectedHardware, ioNumber, name, board);
             // Runs last because the search only finds _Core.vhdp after VhdpInterfaceCreator has
             // added it to the project.

@@ -120,6 +120,12 @@ public class NiosTests : IDisposable
         Assert.DoesNotContain("uart1_", vhdp);
         Assert.True(File.Exists(Path.Combine(folder, "avalon_pwm.v")));
         Assert.NotNull(project.Search(Path.Combine("Libraries", "Cpu", "Cpu_Core.vhdp"), true));
+
+        // The same name again leaves the existing system as it was.
+        var again = new NiosConfigurationViewModel { Name = "Cpu" };
+        again.Board.Items.First(x => x.Name == "I/Os").IsChecked = false;
+        again.Create(new Window());
+        Assert.Equal(vhdp, File.ReadAllText(Path.Combine(folder, "Cpu_Core.vhdp")));
     }
 
     [AvaloniaFact]
