@@ -51,11 +51,15 @@ public static class Tools
             if (window == App.MainWindow)
             {
                 _notificationManager ??= new WindowNotificationManager(window) { Position = NotificationPosition.BottomRight, MaxItems = 3 };
+                // A new manager drops what it is shown until its template is applied.
+                _notificationManager.ApplyTemplate();
                 _notificationManager.Show(new Notification(title, message, type));
             }
             else
             {
-                new WindowNotificationManager(window) { MaxItems = 1 }.Show(new Notification(title, message, type));
+                var manager = new WindowNotificationManager(window) { MaxItems = 1 };
+                manager.ApplyTemplate();
+                manager.Show(new Notification(title, message, type));
             }
         });
     }

@@ -185,10 +185,14 @@ public class FpgaTests : IDisposable
         MakeProject();
         var window = new NewFpgaWindow();
         window.Show();
+        var save = window.GetVisualDescendants().OfType<Button>().First(x => (string?)x.Content == "Save");
+        // Empty fields: the message shows on the dialog, the first time too.
+        save.Command!.Execute(save.CommandParameter);
+        await WaitAsync(() => window.GetVisualDescendants().OfType<Avalonia.Controls.Notifications.NotificationCard>().Any());
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), x => x.Text == "Display Name missing");
         var boxes = window.GetVisualDescendants().OfType<TextBox>().ToList();
         foreach (var (box, text) in boxes.Zip(new[] { "Test Board", "Cyclone IV E", "EP4CE6E22C8", "A, B[0-2]" }))
             box.Text = text;
-        var save = window.GetVisualDescendants().OfType<Button>().First(x => (string?)x.Content == "Save");
         save.Command!.Execute(save.CommandParameter);
         await WaitAsync(() => !window.IsVisible);
 
