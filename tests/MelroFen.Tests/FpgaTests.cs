@@ -18,6 +18,7 @@ using MelroFen.Models.CruviExtensions;
 using MelroFen.Models.ProjectFiles;
 using MelroFen.ViewModels.Controls.CruviExtensions;
 using MelroFen.ViewModels.Windows;
+using MelroFen.Views.Controls.CruviExtensions;
 using MelroFen.Views.Windows;
 using Xunit;
 
@@ -244,12 +245,26 @@ public class FpgaTests : IDisposable
         connect.Connect(window);
         Assert.Equal(new[] { "Shift_H1 + M4", "Shift_H2 + N4" }, fpga.Connections.Select(x => x.ToString()));
 
+        // The extension's own pins are drawn and a click selects one for linking.
+        ls.ConnectNewExtension("WifiExtension");
+        var compileWindow = new CompileWindow();
+        compileWindow.Show();
+        Dispatcher.UIThread.RunJobs();
+        var txd = compileWindow.GetVisualDescendants().OfType<WifiExtensionView>().Single()
+            .GetVisualDescendants().OfType<Button>().Single(x => x.DataContext == ls.AvailablePins["D0"]);
+        Assert.Equal(new Size(10, 10), txd.Bounds.Size);
+        var point = txd.TranslatePoint(new Point(5, 5), compileWindow)!.Value;
+        compileWindow.MouseDown(point, MouseButton.Left);
+        compileWindow.MouseUp(point, MouseButton.Left);
+        Assert.Same(ls.AvailablePins["D0"], fpga.SelectedPin);
+
         fpga.CruviHsInterfaces[0].ConnectNewExtension("CameraExtension");
         Assert.IsType<CameraExtensionViewModel>(fpga.CruviHsInterfaces[0].Extension);
         ls.Disconnect();
         Assert.Null(ls.Extension);
         Assert.DoesNotContain(ls.DisconnectMenuItem, ls.InterfaceMenu);
         vm.IsDirty = false;
+        compileWindow.Close();
     }
 
     private ProjectRoot MakeCompiledProject(string fpga)
