@@ -123,13 +123,16 @@ public class ProjectTests
     public async Task OpenProjectsAndTabsComeBackAtTheNextStart()
     {
         var folder = NewFolder();
-        File.WriteAllText(Path.Combine(folder, "a.vhdp"), "Main () { }");
+        File.WriteAllText(Path.Combine(folder, "a.vhdp"), "Main ()\n{\n  NewComponent Adder ( c => x );\n}");
+        File.WriteAllText(Path.Combine(folder, "adder.vhdp"), "Component Adder ( a : IN STD_LOGIC; ) { }\n" + new string('-', 1000000));
         var root = new ProjectRoot(Path.Combine(folder, "open.vhdpproj"), false);
         root.AddFile("a.vhdp");
+        root.AddFile("adder.vhdp");
         await ProjectManager.SaveAsync(root);
 
         var opened = await MainDock.ProjectFiles.LoadProjectAsync(root.ProjectFilePath);
         await MainDock.AddTabAsync((ProjectFile)opened!.Search("a.vhdp")!);
+        await MainDock.AddTabAsync((ProjectFile)opened.Search("adder.vhdp")!);
         MainDock.ProjectFiles.SaveLastProjectData();
 
         var next = new ProjectFilesViewModel();
@@ -137,6 +140,10 @@ public class ProjectTests
         var restored = Assert.Single(next.ProjectEntries.OfType<ProjectRoot>(), x => x.ProjectFilePath == root.ProjectFilePath);
         Assert.True(restored.IsExpanded);
         Assert.Contains(MainDock.OpenDocuments.Keys, x => x.HasRoot && x.Root == restored && x.Header == "a.vhdp");
+        // The open files are analysed with their text (a long one loads slowly), so the error is
+        // listed at its line.
+        var error = Assert.Single(MainDock.ErrorList.AllErrors, x => x.File?.Root == restored);
+        Assert.Equal(("a.vhdp", 3, "Adder has no port c"), (error.File.Header, error.StartLine, error.Description));
     }
 
     [AvaloniaFact]

@@ -184,7 +184,7 @@ public class ProjectFilesViewModel : ProjectViewModelBase
             foreach (var path in lastData.OpenTabPaths)
             {
                 if (DeepSearch(path) is ProjectFile pf)
-                    MainDock.AddTabAsync(pf);
+                    await MainDock.AddTabAsync(pf);
             }
 
             await Task.WhenAll(projects.Select(x => x.AnalyzeAllAsync()));
