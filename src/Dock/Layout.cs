@@ -369,11 +369,12 @@ namespace MelroFen.Dock
 
         public static void ApplyCleanLayout(string name)
         {
-            // This forces a rebuilt default, re-adds the welcome page to the shared document dock
-            // and clears the terminals. Open windows are closed before the new layout is swapped
-            // in.
+            // This forces a rebuilt default, re-adds the welcome page and the open files to the
+            // shared document dock and clears the terminals. Open windows are closed before the
+            // new layout is swapped in.
             var layout = LoadLayout(name, true, true);
             MainDock.DocumentDock.VisibleDockables.Add(MainDock.Welcome);
+            foreach (var tab in MainDock.OpenDocuments.Values) MainDock.DocumentDock.VisibleDockables.Add(tab);
             MainDock.Terminals.Clear();
 
             if (Global.MainWindowViewModel != null)

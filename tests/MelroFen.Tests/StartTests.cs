@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -33,9 +35,12 @@ public class StartTests
     }
 
     [AvaloniaFact]
-    public void ResetLayoutLeavesTheWelcomePageOnce()
+    public async Task ResetLayoutLeavesTheWelcomePageAndTheOpenDocumentsOnce()
     {
+        var path = Path.Combine(TestAppBuilder.Home, "reset.vhd");
+        File.WriteAllText(path, "");
+        await MainDock.AddTabAsync(MainDock.ProjectFiles.GetTemporaryFile(path));
         LayoutManager.ApplyCleanLayout("Default");
-        Assert.Equal(new object[] { MainDock.Welcome }, MainDock.DocumentDock.VisibleDockables!);
+        Assert.Equal(new object[] { MainDock.Welcome }.Concat(MainDock.OpenDocuments.Values), MainDock.DocumentDock.VisibleDockables!);
     }
 }
