@@ -1,17 +1,20 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using MelroFen.Dock;
+using MelroFen.Views.DockViews;
 
 namespace MelroFen;
 
 /// <summary>
 /// Finds the view of a pane or document: MelroFen.ViewModels.X.NameViewModel is shown by
-/// MelroFen.Views.X.NameView.
+/// MelroFen.Views.X.NameView; the welcome page by WelcomeView.
 /// </summary>
 public class ViewLocator : IDataTemplate
 {
     public Control? Build(object? data)
     {
+        if (data is WelcomeDocument) return new WelcomeView();
         var name = data!.GetType().FullName!.Replace(".ViewModels.", ".Views.");
         name = name[..^"Model".Length];
         var type = Type.GetType(name);
@@ -21,6 +24,6 @@ public class ViewLocator : IDataTemplate
     public bool Match(object? data)
     {
         var type = data?.GetType();
-        return type?.FullName is { } name && name.StartsWith("MelroFen.ViewModels.") && name.EndsWith("ViewModel");
+        return data is WelcomeDocument || type?.FullName is { } name && name.StartsWith("MelroFen.ViewModels.") && name.EndsWith("ViewModel");
     }
 }

@@ -1,12 +1,19 @@
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dock.Avalonia.Controls;
 using MelroFen.Data;
 using MelroFen.Dock;
+using MelroFen.Models.ProjectFiles;
+using MelroFen.Project;
+using MelroFen.ViewModels.DockViews;
 using MelroFen.Views.DockViews;
 using MelroFen.Views.Windows;
 using Xunit;
@@ -42,5 +49,38 @@ public class StartTests
         await MainDock.AddTabAsync(MainDock.ProjectFiles.GetTemporaryFile(path));
         LayoutManager.ApplyCleanLayout("Default");
         Assert.Equal(new object[] { MainDock.Welcome }.Concat(MainDock.OpenDocuments.Values), MainDock.DocumentDock.VisibleDockables!);
+    }
+
+    [AvaloniaFact]
+    public async Task WelcomePageListsTheLastProjectsAndOpensOneOnAClick()
+    {
+        var folder = Path.Combine(TestAppBuilder.Home, "welcome");
+        foreach (var name in new[] { "WelcomeOld", "WelcomeNew" })
+        {
+            await ProjectManager.SaveAsync(new ProjectRoot(Path.Combine(folder, name + ".vhdpproj"), false));
+            await MainDock.ProjectFiles.LoadProjectAsync(Path.Combine(folder, name + ".vhdpproj"));
+        }
+
+        // At the next start the list is filled from the saved open projects, newest first.
+        MainDock.Welcome.LastProjects.Clear();
+        await new ProjectFilesViewModel().LoadLastProjectDataAsync();
+        Assert.Equal(new[] { "WelcomeNew", "WelcomeOld" }, MainDock.Welcome.LastProjects.Select(x => x.Header).Where(x => x.StartsWith("Welcome")));
+
+        // The page is shown after a file's tab was shown in its place.
+        var path = Path.Combine(folder, "top.vhd");
+        File.WriteAllText(path, "");
+        await MainDock.AddTabAsync(MainDock.ProjectFiles.GetTemporaryFile(path));
+        var window = new MainWindow { DataContext = Global.MainWindowViewModel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        MainDock.DocumentDock.ActiveDockable = MainDock.Welcome;
+        Dispatcher.UIThread.RunJobs();
+        var old = window.GetVisualDescendants().OfType<Button>().Single(x => x.Content as string == "WelcomeOld");
+        var point = old.TranslatePoint(new Point(3, 3), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        await Task.Delay(200);
+        Assert.Equal(Path.Combine(folder, "WelcomeOld.vhdpproj"), MainDock.ProjectFiles.ActiveProject!.ProjectFilePath);
+        window.Close();
     }
 }

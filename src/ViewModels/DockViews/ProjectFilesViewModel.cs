@@ -164,6 +164,7 @@ public class ProjectFilesViewModel : ProjectViewModelBase
                 if (project == null) continue;
                 project.IsExpanded = entry.Expanded;
                 projects.Add(project);
+                MainDock.Welcome.Add(project);
                 Insert(project);
                 if (ProjectEntries.Count > 0 && entry.Active)
                     ActiveProject = project;
