@@ -582,6 +582,8 @@ public class ProjectFilesViewModel : ProjectViewModelBase
     {
         var file = await Tools.SelectFileAsync(App.MainWindow, "Select Quartus File", Global.ProjectsDirectory, Global.QuartusFile);
         if(file is null) return;
+        // A .qpf holds no file assignments; they are in the .qsf of the same name.
+        if (file.EndsWith(".qpf")) file = Path.ChangeExtension(file, ".qsf");
         string text = await File.ReadAllTextAsync(file);
         string projectName = Path.GetFileNameWithoutExtension(file);
         string projectPath = Path.GetDirectoryName(file);
