@@ -164,6 +164,7 @@ public class ProjectFilesViewModel : ProjectViewModelBase
                 if (project == null) continue;
                 project.IsExpanded = entry.Expanded;
                 projects.Add(project);
+                MainDock.Welcome.Add(project);
                 Insert(project);
                 if (ProjectEntries.Count > 0 && entry.Active)
                     ActiveProject = project;
@@ -184,7 +185,7 @@ public class ProjectFilesViewModel : ProjectViewModelBase
             foreach (var path in lastData.OpenTabPaths)
             {
                 if (DeepSearch(path) is ProjectFile pf)
-                    MainDock.AddTabAsync(pf);
+                    await MainDock.AddTabAsync(pf);
             }
 
             await Task.WhenAll(projects.Select(x => x.AnalyzeAllAsync()));
@@ -581,6 +582,8 @@ public class ProjectFilesViewModel : ProjectViewModelBase
     {
         var file = await Tools.SelectFileAsync(App.MainWindow, "Select Quartus File", Global.ProjectsDirectory, Global.QuartusFile);
         if(file is null) return;
+        // A .qpf holds no file assignments; they are in the .qsf of the same name.
+        if (file.EndsWith(".qpf")) file = Path.ChangeExtension(file, ".qsf");
         string text = await File.ReadAllTextAsync(file);
         string projectName = Path.GetFileNameWithoutExtension(file);
         string projectPath = Path.GetDirectoryName(file);
