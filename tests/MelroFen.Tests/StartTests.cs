@@ -9,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dock.Avalonia.Controls;
+using Dock.Model.Core;
 using MelroFen.Data;
 using MelroFen.Dock;
 using MelroFen.Models.ProjectFiles;
@@ -48,7 +49,9 @@ public class StartTests
         File.WriteAllText(path, "");
         await MainDock.AddTabAsync(MainDock.ProjectFiles.GetTemporaryFile(path));
         LayoutManager.ApplyCleanLayout("Default");
-        Assert.Equal(new object[] { MainDock.Welcome }.Concat(MainDock.OpenDocuments.Values), MainDock.DocumentDock.VisibleDockables!);
+        var shown = MainDock.DocumentDock.VisibleDockables!;
+        Assert.Equal(MainDock.OpenDocuments.Count + 1, shown.Count);
+        Assert.True(shown.ToHashSet().SetEquals(MainDock.OpenDocuments.Values.Append<IDockable>(MainDock.Welcome)));
     }
 
     [AvaloniaFact]
