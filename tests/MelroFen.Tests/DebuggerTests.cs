@@ -8,6 +8,7 @@ using MelroFen.Data;
 using MelroFen.Debugging;
 using MelroFen.Dock;
 using MelroFen.Models;
+using MelroFen.Models.ProjectFiles;
 using MelroFen.NIOS;
 using Xunit;
 
@@ -100,16 +101,21 @@ public class DebuggerTests
         Assert.Equal(CommandStatus.Error, session.Continue().Status);
     }
 
-    [AvaloniaFact]
-    public async Task DebugsNiosProgramOnTheBoardInTheDebuggingLayout()
+    private ProjectRoot UseBoard(bool autoRun)
     {
         Environment.SetEnvironmentVariable("NIOS2_BOARD_DIR", Path.Combine(_dir, "board"));
         Global.Options.QuartusPath = Path.Combine(NiosTests.Stubs, "intelFPGA_lite", "18.1", "quartus");
         Global.Options.SelectedHardware = "Auto";
         Global.Options.CppLspActivated = false;
-        Global.Options.DebuggerAutoRun = true;
+        Global.Options.DebuggerAutoRun = autoRun;
         Directory.CreateDirectory(Global.AppdataDirectory);
-        var project = NiosTests.MakeProject(_dir);
+        return NiosTests.MakeProject(_dir);
+    }
+
+    [AvaloniaFact]
+    public async Task DebugsNiosProgramOnTheBoardInTheDebuggingLayout()
+    {
+        var project = UseBoard(true);
         var folder = await NiosTests.CreateSoftwareAsync(project, "Dbg", false);
         Assert.True((await NiosHelper.ExecuteNiosCommandAsync(folder.FolderPath, "make all", "make")).Item1);
         var source = Path.Combine(folder.FolderPath, "Dbg.cpp");
@@ -136,13 +142,7 @@ public class DebuggerTests
     [AvaloniaFact]
     public async Task ProgramExitEndsTheSessionAndKeepsOtherProgramsBreakpoints()
     {
-        Environment.SetEnvironmentVariable("NIOS2_BOARD_DIR", Path.Combine(_dir, "board"));
-        Global.Options.QuartusPath = Path.Combine(NiosTests.Stubs, "intelFPGA_lite", "18.1", "quartus");
-        Global.Options.SelectedHardware = "Auto";
-        Global.Options.CppLspActivated = false;
-        Global.Options.DebuggerAutoRun = false;
-        Directory.CreateDirectory(Global.AppdataDirectory);
-        var project = NiosTests.MakeProject(_dir);
+        var project = UseBoard(false);
         var folder = await NiosTests.CreateSoftwareAsync(project, "Ends", false);
         File.WriteAllText(Path.Combine(folder.FolderPath, "Ends.cpp"), "int main()\n{\n    return 0;\n}\n");
         Assert.True((await NiosHelper.ExecuteNiosCommandAsync(folder.FolderPath, "make all", "make")).Item1);
