@@ -35,7 +35,8 @@ namespace MelroFen.Analyze
         /// The declarations in text, separated by ';': "a, b : IN STD_LOGIC := '0'" (ports),
         /// "SIGNAL x : T", "VARIABLE v : T", "CONSTANT c : T := 1", "TYPE t IS (...)". A declaration
         /// keyword sets the prefix, otherwise prefix is used. With onlyDeclarations (e.g. a VHDL
-        /// package) statements without such a keyword are skipped. Index is the name's position in
+        /// package) statements without such a keyword are skipped. Type is the type's name and Range
+        /// what follows it ("(3 downto 0)", "range 0 to 3"). Index is the name's position in
         /// text plus indexOffset.
         /// </summary>
         public List<Attribute> GetSignalList(string text, bool ports = false, int prefix = 1, int indexOffset = 0,
@@ -90,13 +91,14 @@ namespace MelroFen.Analyze
                     rest = rest[first.Length..].Trim();
                 }
 
+                var type = Word(rest, 0);
                 int nameIndex = i;
                 foreach (var part in statement[i..colon].Split(','))
                 {
                     var name = part.Trim();
                     int at = statement.IndexOf(name, nameIndex, StringComparison.Ordinal);
                     if (name.Length > 0 && (char.IsLetter(name[0]) || name[0] == '_') && name.All(x => char.IsLetterOrDigit(x) || x == '_'))
-                        list.Add(new Attribute(name, rest, io, "", def, itemPrefix, start + Math.Max(at, 0) + indexOffset));
+                        list.Add(new Attribute(name, type, io, rest[type.Length..].Trim(), def, itemPrefix, start + Math.Max(at, 0) + indexOffset));
                     nameIndex = Math.Max(nameIndex, at + name.Length);
                 }
             }

@@ -12,7 +12,8 @@ namespace MelroFen.Project;
 /// <summary>
 /// Reads and writes the .vhdpproj file: an XML document with the project properties, the top
 /// entity, the pins, the shared (referenced) files by absolute path and the project tree by paths
-/// relative to the project folder. An empty file is a project without entries.
+/// relative to the project folder. An empty file is a project without entries; a missing one
+/// is reported and gives null.
 /// </summary>
 public static class ProjectManager
 {
@@ -21,7 +22,7 @@ public static class ProjectManager
         try
         {
             path = Path.GetFullPath(path);
-            var text = File.Exists(path) ? await File.ReadAllTextAsync(path) : "";
+            var text = await File.ReadAllTextAsync(path);
             var root = new ProjectRoot(path, false);
             if (!string.IsNullOrWhiteSpace(text)) Read(root, XDocument.Parse(text).Root!);
             return root;

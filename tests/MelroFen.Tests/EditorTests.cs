@@ -254,6 +254,11 @@ public class EditorTests
         window.KeyPressQwerty(PhysicalKey.Tab, RawInputModifiers.Control | RawInputModifiers.Shift);
         Assert.Same(second, MainDock.DocumentDock.ActiveDockable);
         Assert.Same(second, Global.MainWindowViewModel.CurrentEditor);
+        // Ctrl+S saves from the start, before the File menu was ever opened.
+        second.CurrentDocument!.Insert(0, "-- saved\n");
+        window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
+        await Task.Delay(200);
+        Assert.StartsWith("-- saved", File.ReadAllText(second.CurrentFile.FullPath));
         window.Close();
         MainDock.RemoveTab(first.CurrentFile);
         MainDock.RemoveTab(second.CurrentFile);

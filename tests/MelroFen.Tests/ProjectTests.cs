@@ -73,11 +73,12 @@ public class ProjectTests
             loaded.Properties.SoftwareStartPath, loaded.Properties.SelectedFpga, loaded.TopEntity));
         Assert.Equal(new[] { "LED" }, loaded.Pins);
 
-        // A file that went missing stays in the tree, marked; an empty project file loads.
+        // A file that went missing stays in the tree, marked; an empty project file loads, a missing one doesn't.
         File.Delete(Path.Combine(folder, "top.vhd"));
         Assert.True((await ProjectManager.LoadAsync(root.ProjectFilePath)).Search("top.vhd")!.LoadingFailed);
         File.WriteAllText(root.ProjectFilePath, "");
         Assert.Empty((await ProjectManager.LoadAsync(root.ProjectFilePath)).Items);
+        Assert.Null(await ProjectManager.LoadAsync(Path.Combine(folder, "gone.vhdpproj")));
     }
 
     [AvaloniaFact]

@@ -266,13 +266,21 @@ public class SimulationTests
     [AvaloniaFact]
     public async Task AssistantTestbenchOfAMainIsSimulatedWithGhdl()
     {
-        var root = await ProjectAsync("Counter", ("Counter.vhdp", Counter.Replace("Component Counter", "Main")));
+        var root = await ProjectAsync("Counter", ("Counter.vhdp", Counter.Replace("Component Counter", "Main")
+            .Replace("rst : IN STD_LOGIC;", "rst : IN STD_LOGIC;\n  vec : IN STD_LOGIC_VECTOR(3 downto 0);")));
         var setup = new SimulatorSetupGhdpViewModel(root) { SimulatingFile = (ProjectFileVhdp)root.Search("Counter.vhdp")!, Frequency = 10000000, TimeToSimulate = 2000000 };
         setup.SelectAllInputs = true;
         await setup.SaveAsync(new Window());
         var sim = (SimulatorViewModel)MainDock.OpenDocuments[(ProjectFile)root.Search("Counter_Sim.ghdp")!];
-        sim.SelectedSignalModel = sim.SignalModels.Single(x => x.Name == "en");
-        sim.HighSignal();
+        // Typed data takes the form of the signal's type: a bit is quoted, a number becomes bits.
+        foreach (var (signal, data) in new[] { ("en", "1"), ("vec", "5") })
+        {
+            sim.SelectedSignalModel = sim.SignalModels.Single(x => x.Name == signal);
+            sim.InputData = data;
+            sim.AddSignal();
+        }
+        Assert.Contains("en <= '1';", sim.CurrentDocument.Text);
+        Assert.Contains("vec <= \"0101\";", sim.CurrentDocument.Text);
         await sim.SaveAsync();
         sim.SelectedSimulatorModel = "GHDL";
 
@@ -281,6 +289,7 @@ public class SimulationTests
         // The Main counts the 21 rising edges of the testbench's 10 MHz clock (the last at 2.05 us).
         var wave = Assert.IsType<VcdViewModel>(MainDock.OpenDocuments.Values.Single(x => x.CurrentFile.FullPath == Path.Combine(root.ProjectPath, "Generated", "Counter_tb.vcd")));
         Assert.Equal("b10101", wave.SignalModels.Single(x => x.Path == "/counter_tb/counter1" && x.Name == "cnt").SignalLine[^1].Data);
+        Assert.Equal("b0101", wave.SignalModels.Single(x => x.Path == "/counter_tb/counter1" && x.Name == "vec[3:0]").SignalLine[^1].Data);
     }
 
     [AvaloniaFact]

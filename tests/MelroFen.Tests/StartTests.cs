@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -58,10 +59,11 @@ public class StartTests
     public async Task WelcomePageListsTheLastProjectsAndOpensOneOnAClick()
     {
         var folder = Path.Combine(TestAppBuilder.Home, "welcome");
+        var open = new List<ProjectRoot?>();
         foreach (var name in new[] { "WelcomeOld", "WelcomeNew" })
         {
             await ProjectManager.SaveAsync(new ProjectRoot(Path.Combine(folder, name + ".vhdpproj"), false));
-            await MainDock.ProjectFiles.LoadProjectAsync(Path.Combine(folder, name + ".vhdpproj"));
+            open.Add(await MainDock.ProjectFiles.LoadProjectAsync(Path.Combine(folder, name + ".vhdpproj")));
         }
 
         // At the next start the list is filled from the saved open projects, newest first.
@@ -83,7 +85,8 @@ public class StartTests
         window.MouseDown(point, MouseButton.Left);
         window.MouseUp(point, MouseButton.Left);
         await Task.Delay(200);
-        Assert.Equal(Path.Combine(folder, "WelcomeOld.vhdpproj"), MainDock.ProjectFiles.ActiveProject!.ProjectFilePath);
+        // The open project is made active, not loaded a second time.
+        Assert.Same(open[0], MainDock.ProjectFiles.ActiveProject);
         window.Close();
     }
 }

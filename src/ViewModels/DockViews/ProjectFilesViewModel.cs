@@ -238,6 +238,13 @@ public class ProjectFilesViewModel : ProjectViewModelBase
     public async Task<ProjectRoot?> LoadProjectAsync(string path)
     {
         path = Path.GetFullPath(path);
+        // An open project is not loaded again: the listed one is selected and made active.
+        if (Search(path) is ProjectRoot open)
+        {
+            ExpandToRoot(open);
+            ActiveProject = open;
+            return open;
+        }
         var project = await ProjectManager.LoadAsync(path);
 
         if (project == null)

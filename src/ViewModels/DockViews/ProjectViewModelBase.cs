@@ -61,7 +61,8 @@ public class ProjectViewModelBase : Tool
     }
 
     /// <summary>
-    /// A project is listed once; opening it again only brings the listed one to the front.
+    /// A project is listed once: a listed root of the same path gives way to this one. Opening a
+    /// listed project again (LoadProjectAsync) selects the listed one and loads nothing.
     /// </summary>
     public void Insert(ProjectRoot root)
     {

@@ -386,7 +386,7 @@ public class SimulatorViewModel : SimulatorBaseViewModel, ISignalViewModel
 
         // The checks use the signal list of the file, matched by name, rather than the
         // SignalModel. Only the first signal with a matching name decides the result.
-        foreach (var attr in (CurrentFile as ProjectFileHdp)!.GetSignalList(-1).SignalList)
+        foreach (var attr in _fileGhdp!.GetSignalList(-1).SignalList)
         {
             if (attr.Name == SelectedSignalModel!.Name)
             {
@@ -493,7 +493,7 @@ public class SimulatorViewModel : SimulatorBaseViewModel, ISignalViewModel
     private bool CheckIfNumber()
     {
         bool isNumber = false;
-        foreach (var attr in (CurrentFile as ProjectFileHdp)!.GetSignalList(-1).SignalList)
+        foreach (var attr in _fileGhdp!.GetSignalList(-1).SignalList)
         {
             if (attr.Name == SelectedSignalModel!.Name)
             {
@@ -516,7 +516,7 @@ public class SimulatorViewModel : SimulatorBaseViewModel, ISignalViewModel
     private bool CheckIfBit()
     {
         bool isBit = false;
-        foreach (var attr in (CurrentFile as ProjectFileHdp)!.GetSignalList(-1).SignalList)
+        foreach (var attr in _fileGhdp!.GetSignalList(-1).SignalList)
         {
             if (attr.Name == SelectedSignalModel!.Name)
             {
