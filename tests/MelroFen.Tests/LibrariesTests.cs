@@ -73,17 +73,25 @@ public class LibrariesTests
         Assert.True(tab.IsReadOnly);
     }
 
-    [AvaloniaFact]
-    public async Task GitChangesStageCommitBranchCompareAndDiscard()
+    /// <summary>
+    /// A repository in a new folder with a top.vhdp and a committer, and the remote as origin if one is given.
+    /// </summary>
+    private static string NewRepository(string? remote = null)
     {
         var folder = NewFolder();
         Repository.Init(folder);
         File.WriteAllText(Path.Combine(folder, "top.vhdp"), "Main ()\n{\n}\n");
-        using (var repo = new Repository(folder))
-        {
-            repo.Config.Set("user.name", "Tester");
-            repo.Config.Set("user.email", "tester@localhost");
-        }
+        using var repo = new Repository(folder);
+        repo.Config.Set("user.name", "Tester");
+        repo.Config.Set("user.email", "tester@localhost");
+        if (remote != null) repo.Network.Remotes.Add("origin", remote);
+        return folder;
+    }
+
+    [AvaloniaFact]
+    public async Task GitChangesStageCommitBranchCompareAndDiscard()
+    {
+        var folder = NewRepository();
         var project = await NewActiveProjectAsync(folder);
         project.AddFile("top.vhdp");
         var git = MainDock.SourceControl;
@@ -129,15 +137,7 @@ public class LibrariesTests
     {
         var remote = NewFolder();
         Repository.Init(remote, true);
-        var folder = NewFolder();
-        Repository.Init(folder);
-        File.WriteAllText(Path.Combine(folder, "top.vhdp"), "Main ()\n{\n}\n");
-        using (var repo = new Repository(folder))
-        {
-            repo.Config.Set("user.name", "Tester");
-            repo.Config.Set("user.email", "tester@localhost");
-            repo.Network.Remotes.Add("origin", remote);
-        }
+        var folder = NewRepository(remote);
         await NewActiveProjectAsync(folder);
         var git = MainDock.SourceControl;
         await git.RefreshAsync();
