@@ -122,7 +122,7 @@ namespace MelroFen.Analyze
                             signalAnalyzer.Analyze.ReadFile(generic);
                             // Generics are inserted at index 0, so they come before the ports in
                             // the component's signal list.
-                            attributeList[0].SignalList.InsertRange(0, signalAnalyzer.GetSignalList(signalAnalyzer.Analyze.WholeText, false, 3, 0, false));
+                            attributeList[attributeList.Count - 1].SignalList.InsertRange(0, signalAnalyzer.GetSignalList(signalAnalyzer.Analyze.WholeText, false, 3, 0, false));
 
                             foreach (string[] ar in packages)
                             {
