@@ -99,9 +99,8 @@ namespace MelroFen.Analyze
                 }
 
                 // Adjacent case, where find2 starts right where find1 ends. The character before
-                // find1 must be whitespace or a control character, so a match at index 0 reads
-                // code[-1] and throws.
-                if ((temp + find1.Length == endIndex) && code[temp - 1] < '!')
+                // find1 must be whitespace or a control character, unless find1 starts the code.
+                if ((temp + find1.Length == endIndex) && (temp == 0 || code[temp - 1] < '!'))
                 {
                     return endIndex + find2.Length;
                 }
@@ -113,7 +112,7 @@ namespace MelroFen.Analyze
                     // find1. If that is the start of find2 the pair is accepted, otherwise the
                     // search resumes right after this find1.
                     while (code[j] < '!') { j++; }
-                    if (j == endIndex && code[temp - 1] < '!')
+                    if (j == endIndex && (temp == 0 || code[temp - 1] < '!'))
                     {
                         return endIndex + find2.Length;
                     }
@@ -332,14 +331,18 @@ namespace MelroFen.Analyze
             for (int i = 0; i < text.Length; i++)
             {
                 // For an s" prefix, i jumps to the nearer of the closing quote and the end of the
-                // line. When no '\n' follows, index is -1 and the loop restarts at 0, which can
-                // repeat forever when the prefix is found again.
+                // line. When neither follows, the rest of the text is skipped.
                 if (!ignoreString && text[i] == 's' && i < text.Length - 1 && text[i + 1] == '"')
                 {
                     int index = text.IndexOf('"', i + 2);
                     if (index == -1 || index < text.IndexOf('\n', i + 2))
                     {
                         index = text.IndexOf('\n', i + 2);
+                    }
+
+                    if (index == -1)
+                    {
+                        index = text.Length;
                     }
 
                     i = index;
@@ -451,7 +454,7 @@ namespace MelroFen.Analyze
                     {
                         changeableLine += Analyze.CommentLine[i][1];
                     }
-                    if (i == Analyze.CommentLine.Count())
+                    if (i > 0)
                     {
                         i--;
                     }
@@ -543,9 +546,9 @@ namespace MelroFen.Analyze
                 {
                     startindex = 0;
                 }
-                // Without a visible character between startindex and the end of subText this walks
-                // past the end and throws.
-                while (subText[startindex] < '!') { startindex++; }
+                // Without a visible character between startindex and the end of subText this stops
+                // at the end.
+                while (startindex < subText.Length && subText[startindex] < '!') { startindex++; }
 
                 var endindex = subText.IndexOf('\n', subIndex);
                 if (endindex == -1)
