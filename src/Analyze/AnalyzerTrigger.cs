@@ -119,11 +119,12 @@ namespace MelroFen.Analyze
 
         /// <summary>
         /// Starts re-analysis once for every file waiting on a name that is now provided, and
-        /// awaits all of them. It reads the dictionaries without taking _syncLock.
+        /// awaits all of them. It reads the dictionaries while holding _syncLock.
         /// </summary>
         public async Task AnalyzeMissingAsync(AnalyzerMode mode = AnalyzerMode.Quick)
         {
             List<IAnalyzable> missingFiles = new List<IAnalyzable>();
+            lock (_syncLock)
             foreach (var component in _components)
             {
                 if (_missingComponents.ContainsKey(component.Key))
