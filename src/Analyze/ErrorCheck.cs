@@ -720,6 +720,8 @@ namespace MelroFen.Analyze
                     {
                         quoteIndex = content.IndexOf('"', quoteIndex + 1);
                     } while (quoteIndex > 0 && content[quoteIndex - 1] == '\\');
+                    if (quoteIndex < 0)
+                        break;
                     equalIndex = content.IndexOf('=', quoteIndex + 1);
                     quoteIndex = content.IndexOf('"', quoteIndex + 1);
                 }
@@ -768,6 +770,8 @@ namespace MelroFen.Analyze
                     {
                         quoteIndex = content.IndexOf('"', quoteIndex + 1);
                     } while (quoteIndex > 0 && content[quoteIndex - 1] == '\\');
+                    if (quoteIndex < 0)
+                        break;
                     notIndex = content.IndexOf('!', quoteIndex + 1);
                     quoteIndex = content.IndexOf('"', quoteIndex + 1);
                 }
