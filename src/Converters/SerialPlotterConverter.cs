@@ -2,6 +2,7 @@ using OxyPlot;
 using OxyPlot.Series;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using MelroFen.Data;
 using MelroFen.Dock;
@@ -61,7 +62,7 @@ namespace MelroFen.Converters {
                     if (end > start) {
                         // A failed parse such as "-" or "1.2.3" leaves value at 0 rather than
                         // skipping the line.
-                        double.TryParse(line[start..end], out value);
+                        double.TryParse(line[start..end], NumberStyles.Float, CultureInfo.InvariantCulture, out value);
                     }
 
                     //Read unit UNIT
@@ -86,7 +87,7 @@ namespace MelroFen.Converters {
                         while (end < line.Length && IsNumberChar(line[end])) end++;
 
                         if (end > start) {
-                            double.TryParse(line[start..end], out time);
+                            double.TryParse(line[start..end], NumberStyles.Float, CultureInfo.InvariantCulture, out time);
                         }
                         
                         // Whatever follows the time number becomes the x unit verbatim, without
@@ -98,7 +99,7 @@ namespace MelroFen.Converters {
                         time = 0;
                         xUnit = "ms";
 
-                        List<PlotterCollection> plotterCollections = ReceivedCollections.Where(x => x.OriginalSeries.Title == collectionName).ToList();
+                        List<PlotterCollection> plotterCollections = ReceivedCollections.Where(x => x.OriginalSeries.Title == collectionName && x.Series.LineStyle != LineStyle.Dash).ToList();
                         if (plotterCollections.Count > 0) {
                             if (plotterCollections[0].OriginalSeries.Points.Count > 0) {
                                 // Elapsed milliseconds since the series was created; the first
@@ -134,7 +135,7 @@ namespace MelroFen.Converters {
                     } else {
                         xUnit = "";
 
-                        List<PlotterCollection> plotterCollections = ReceivedCollections.Where(x => x.OriginalSeries.Title == collectionName).ToList();
+                        List<PlotterCollection> plotterCollections = ReceivedCollections.Where(x => x.OriginalSeries.Title == collectionName && x.Series.LineStyle != LineStyle.Dash).ToList();
                         time = 0;
                         if (plotterCollections.Count > 0 && plotterCollections[0].OriginalSeries.Points.Count > 0) {
                             DataPoint lastPoint = plotterCollections[0].OriginalSeries.Points.Last();
@@ -144,7 +145,7 @@ namespace MelroFen.Converters {
                         }
                     }
 
-                    List<PlotterCollection> collections = ReceivedCollections.Where(x => x.OriginalSeries.Title == collectionName).ToList();
+                    List<PlotterCollection> collections = ReceivedCollections.Where(x => x.OriginalSeries.Title == collectionName && x.Series.LineStyle != LineStyle.Dash).ToList();
                     if (collections.Count > 0) {
                             //Remove data if this plot has the amount of data to be deleted after
                             while (collections[0].OriginalSeries.Points.Count >= MainDock.SerialMonitorPlot!.DeleteAfter && collections[0].OriginalSeries.Points.Count > 0) {
