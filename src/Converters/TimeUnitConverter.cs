@@ -56,8 +56,8 @@ namespace MelroFen.Converters {
                 return 0;
             }
 
-            // Every non-digit, including '-' and '.', is removed, so "-1.5 ms" reads as 15.
-            if (!long.TryParse(Regex.Replace(str, "[^0-9]", ""), out long result)) {
+            // Everything except digits, '-' and '.' is removed, so "-1.5 ms" reads as -1.5.
+            if (!decimal.TryParse(Regex.Replace(str, @"[^0-9.\-]", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal result)) {
                 return 0;
             }
 
@@ -75,7 +75,7 @@ namespace MelroFen.Converters {
                 result *= 1000000000000000;
             }
 
-            return result;
+            return (long)result;
         }
     }
 }
