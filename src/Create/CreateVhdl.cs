@@ -341,6 +341,13 @@ namespace MelroFen.Create
 								var section = mySections.ElementAt(i).ElementAt(j);
 								var paraList = GetParameterList(section, true);
 								var functionSections = GetFunction(paraList.ElementAt(0), _mySectionsBackup);
+								if (functionSections.Count == 0)
+								{
+									var error = "Couldn't find function " + paraList.ElementAt(0) + " - " + _currentFileName;
+									if(!ContainsString(ErrorList, error))
+									ErrorList.Add(error);
+									continue;
+								}
 
 								var subParaList = GetParameterList(functionSections.ElementAt(0), false);
 
@@ -697,8 +704,8 @@ namespace MelroFen.Create
 
 		/// <summary>
 		/// Replaces whole-word occurrences only. A match next to a letter, digit or '_' is left
-		/// alone. The search restarts at index+1, so a replacement that contains oldString can be
-		/// matched again.
+		/// alone. After a replacement the search continues behind the inserted text, so a
+		/// replacement that contains oldString is not matched again.
 		/// </summary>
 		private string ReplaceSignal(string input, string oldString, string newString)
 		{
@@ -713,6 +720,7 @@ namespace MelroFen.Create
 						{
 							input = input.Remove(index, oldString.Length);
 							input = input.Insert(index, newString);
+							index += newString.Length - 1;
 						}
 					}
 					index = input.IndexOf(oldString, index + 1);
@@ -1344,6 +1352,7 @@ namespace MelroFen.Create
 			{
 				var lastLayer = _procedureList.Last().Layer;
 				text = AddProcedureCounter(text, mySection.Layer + 1, lastLayer);
+				result = text;
 			}
 			
 			//Double StepList Update
@@ -1659,11 +1668,10 @@ namespace MelroFen.Create
 					text = InsertPart(text, "", VhdlInputType.Variables, true);
 					if(mySection.Layer > 1)
 					{
-						var j = currentSection - 1;
-						// This uses the section-list index as the InnerProcess number, while case
-						// 2 uses the _nextLayer index. The two agree only when every earlier
-						// section added an entry to _nextLayer.
-						while(sectionList[j].Layer >= mySection.Layer)
+						var j = _nextLayer.Count - 1;
+						// Finds the most recent enclosing section by layer, and uses its
+						// InnerProcess slot, numbered by its _nextLayer index as in case 2.
+						while(_nextLayer[j][0] >= mySection.Layer)
 							j--;
 						
 						text = text.Replace("[%$InnerProcess" + j + "$%]", AddIndent(insertString.Replace("[%$Process$%]", "") + "\n[%$InnerProcess" + j + "$%]", mySection.Layer));
