@@ -164,9 +164,9 @@ public class SectionPreprocessing
               GetParameterList(section, true); // Name of desired seqFunction and declared Variable-names
 
             var seqFunction = new List<Section>();
-            // instanceParameter[0] is the called function name. Element 0 throws when the call has
-            // no instance name and no parameters, so the Count check below cannot catch that case.
-            var tmp = GetFunction(instanceParameter[0], function);
+            // instanceParameter[0] is the called function name. When the call has no instance name
+            // and no parameters, an empty name is looked up and the Count check below reports it.
+            var tmp = GetFunction(instanceParameter.Count > 0 ? instanceParameter[0] : "", function);
                
             if (instanceParameter.Count > 0)
               seqFunction = tmp.functionSections;
@@ -346,9 +346,9 @@ public class SectionPreprocessing
                   seqFunction[a].Parameter =
                     seqFunction.ElementAt(a).Parameter.Replace("______Replace______", "");
                   seqFunction[a].Content = seqFunction.ElementAt(a).Content.Replace("______Replace______", "");
-                  // New Ids are taken from the current list length, so inlined sections get Ids
+                  // New Ids are one above the highest Id in the list, so inlined sections get Ids
                   // not in use at that moment.
-                  seqFunction[a].Id = mySections[fileIndex].Count;
+                  seqFunction[a].Id = mySections[fileIndex].Max(s => s.Id) + 1;
                   usedFunction.Ds.Add(seqFunction.ElementAt(a).Id);
                   mySections[fileIndex].Insert(secIdx + itt2, seqFunction.ElementAt(a));
                   itt2++;
@@ -376,7 +376,7 @@ public class SectionPreprocessing
 
                 seqFunction.ElementAt(a).Layer = mySections[index][endIndex].Layer +
                                                  (seqFunction.ElementAt(a).Layer - seqFunctionLayer);
-                seqFunction[a].Id = mySections[fileIndex].Count;
+                seqFunction[a].Id = mySections[fileIndex].Max(s => s.Id) + 1;
                 usedFunction.Ds.Add(seqFunction.ElementAt(a).Id);
 
                 seqFunction.ElementAt(a).Parameter =
@@ -578,14 +578,12 @@ public class SectionPreprocessing
       if (ind2 > ind1 && ind1 > -1 || ind2 == -1 && ind1 > -1) //skip all "..." strings that appear before
       {
         index = ind1;
-        var isFirst = true;
         do
         {
           ind1 = text.IndexOf('"', ind1 + 1);
           // An opening quote with no closing quote means no separator can be found, so the search
           // ends.
-          if (isFirst && ind1 == -1) return -1;
-          isFirst = false;
+          if (ind1 == -1) return -1;
         } while (ind1 > -1 && text[ind1 - 1] == '\\');
 
         startIndex = ind1 + 1;
