@@ -10,7 +10,7 @@ internal class PostStringReplacer
 {
     public string ConvertStrings(string wholeText)
     {
-        var startIndex = wholeText.IndexOf("s\"");
+        var startIndex = FindLiteralStart(wholeText, 0);
         // When no s" exists, startIndex is -1 and the search begins at index 1; the loop condition
         // below then stops on startIndex.
         var endIndex = wholeText.IndexOf("\"", startIndex + 2);
@@ -30,7 +30,7 @@ internal class PostStringReplacer
             // Searching restarts at the old end index, which is now inside or past the shorter
             // replacement text; the hex form is shorter only when the string is short, so matches
             // before that point can be skipped.
-            startIndex = wholeText.IndexOf("s\"", endIndex + 1);
+            startIndex = FindLiteralStart(wholeText, endIndex + 1);
             endIndex = wholeText.IndexOf("\"", startIndex + 2);
 
             while (endIndex > 0 && wholeText[endIndex - 1] == '\\') //Ignore string when escaped (\")
@@ -38,6 +38,15 @@ internal class PostStringReplacer
         }
 
         return wholeText;
+    }
+
+    // An s" only starts a literal when the s is not the tail of a word or the content of a quote.
+    private static int FindLiteralStart(string text, int fromIndex)
+    {
+        var index = text.IndexOf("s\"", fromIndex);
+        while (index > 0 && (char.IsLetterOrDigit(text[index - 1]) || text[index - 1] == '_' || text[index - 1] == '"'))
+            index = text.IndexOf("s\"", index + 1);
+        return index;
     }
 
     //Convert String To GHDL Hex-String

@@ -273,7 +273,7 @@ public class CreateVhdlTests
 
         Assert.Equal("3000000", Cycles("250ms"));
         Assert.Equal("120 + clk2 + 10 msec", Cycles("10 us + clk2 + 10 msec"));
-        Assert.Equal("a <= x\"48690a\"; b <= x\"22\";", new PostStringReplacer().ConvertStrings("a <= s\"Hi\\n\"; b <= s\"\\\"\";"));
+        Assert.Equal("report \"ends\"; a <= x\"48690a\"; b <= x\"22\";", new PostStringReplacer().ConvertStrings("report \"ends\"; a <= s\"Hi\\n\"; b <= s\"\\\"\";"));
         Assert.Equal("IF (a = b AND c /= d OR e) THEN", StringReplacer.ReplaceCOperators("IF (a == b && c != d || e) THEN"));
     }
 
