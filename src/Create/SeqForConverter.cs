@@ -236,7 +236,7 @@ internal class SeqForConverter
                             "\n" + signalList.First().Name + " := " + signalList.First().Default + ";\n");
                         
                     }
-                    else
+                    else if (signalList.First().Default != "")
                     {
                         
                         layerContent = layerContent.Insert(indexOfNext + "[%$InnerNext$%]".Length, 
