@@ -170,7 +170,7 @@ public class SignalFinder
 
                             // Index 0 of each parameter list is the function name, so the reported
                             // counts subtract one.
-                            if (parameters.Count != parameters2.Count)
+                            if (parameters.Count != parameters2.Count && _analyze != null)
                             {
 
                                 // This path dereferences _analyze, so it needs the constructor
