@@ -99,7 +99,8 @@ namespace MelroFen.Create
                     // Wait, Step or StepIf-like section makes the whole layer procedural.
                     for (int sectionId2 = sectionId; sectionId2 < sections.Count && sections.ElementAt(sectionId2).Layer >= sections.ElementAt(sectionId).Layer; sectionId2++)
                     {
-                        procedure |= IsProcedureSection(sections.ElementAt(sectionId2));
+                        procedure |= IsProcedureSection(sections.ElementAt(sectionId2)) ||
+                            sections.ElementAt(sectionId2).SectionId == 32 || sections.ElementAt(sectionId2).SectionId == 23; //While/For, renamed later to SeqWhile/SeqFor
                     }
                     layers.Add(sections.ElementAt(sectionId).Layer);
                     isProcedure.Add(procedure);
