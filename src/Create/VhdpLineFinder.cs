@@ -81,7 +81,7 @@ namespace MelroFen.Create
                 }  
                 while(index - curIndex > index - next && Math.Abs(index - curIndex) > Math.Abs(index - next));
                 
-                if (Math.Abs(index - curIndex) < Math.Abs(index - next))
+                if (next == -1 || Math.Abs(index - curIndex) < Math.Abs(index - next))
                 {
                     return (curIndex, newVhdpFile);
                 }
