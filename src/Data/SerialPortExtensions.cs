@@ -19,8 +19,9 @@ public static class SerialPortExtensions
         string ret = String.Empty;
         do
         {
-            await serialPort.BaseStream.ReadAsync(buffer, 0, 1);
-            ret += serialPort.Encoding.GetString(buffer);
+            int read = await serialPort.BaseStream.ReadAsync(buffer, 0, 1);
+            if (read > 0)
+                ret += serialPort.Encoding.GetString(buffer, 0, read);
             
         } while (!ret.EndsWith(serialPort.NewLine));
         return ret.Substring(0,ret.Length-serialPort.NewLine.Length);
