@@ -46,7 +46,7 @@ namespace MelroFen.Dock
                 Id = "LeftPaneBottom",
                 Title = "LeftPaneBottom",
                 Proportion = double.NaN,
-                ActiveDockable = MainDock.DebuggerLocals,
+                ActiveDockable = MainDock.DebuggerCallStack,
                 VisibleDockables = Global.Factory.CreateList<IDockable>(
                     MainDock.DebuggerCallStack
                 )
@@ -114,7 +114,7 @@ namespace MelroFen.Dock
                     Id = "BottomPaneTwo",
                     Title = "BottomPaneTwo",
                     Proportion = double.NaN,
-                    ActiveDockable = MainDock.NiosJtagMonitor,
+                    ActiveDockable = MainDock.SerialMonitor,
                     VisibleDockables = Global.Factory.CreateList<IDockable>(
                         MainDock.SerialMonitor
                     )
