@@ -194,10 +194,10 @@ namespace MelroFen.LanguageService.VHDP.Autocorrect
                                     int dim = -1;
                                     int end = codeBox.Text.IndexOf(']', endIndex);
                                     // A bracket that does not hold a plain integer, such as
-                                    // "[7:0]", leaves dim at 0 from TryParse and still adds a
-                                    // dimension of 0, giving "0 to -1". A missing ']' makes end -1
+                                    // "[7:0]", stops the rewrite. A missing ']' makes end -1
                                     // and Substring throws; the outer catch only logs.
-                                    int.TryParse(codeBox.Text.Substring(endIndex+1, end - endIndex-1), out dim);
+                                    if (!int.TryParse(codeBox.Text.Substring(endIndex+1, end - endIndex-1), out dim))
+                                        return;
                                     if (dim > -1)
                                         dimensions.Add(dim);
                                     
@@ -266,7 +266,8 @@ namespace MelroFen.LanguageService.VHDP.Autocorrect
                                 {
                                     int dim = -1;
                                     int end = codeBox.Text.IndexOf(']', endIndex);
-                                    int.TryParse(codeBox.Text.Substring(endIndex + 1, end - endIndex - 1), out dim);
+                                    if (!int.TryParse(codeBox.Text.Substring(endIndex + 1, end - endIndex - 1), out dim))
+                                        return;
                                     if (dim > -1)
                                         dimensions.Add(dim);
 
