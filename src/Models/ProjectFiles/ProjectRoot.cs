@@ -172,6 +172,8 @@ namespace MelroFen.Models.ProjectFiles
             if (MainDock.ProjectFiles!.ActiveProject == null)
                 return;
             string[]? paths = await Tools.SelectFilesAsync(App.MainWindow, "Add Shared Files", MainDock.ProjectFiles!.ActiveProject!.FolderPath);
+            if (paths == null)
+                return;
             foreach (string path in paths)
             {
                 AddReference(path);
