@@ -19,6 +19,11 @@ namespace MelroFen.Simulator
         /// </summary>
         private readonly List<List<Section>> _sectionLists = new List<List<Section>>();
 
+        /// <summary>
+        /// Files on the current chain of GetSubFiles calls.
+        /// </summary>
+        private readonly HashSet<ProjectFileVhdl> _onPath = new HashSet<ProjectFileVhdl>();
+
         public string ProjectName;
         public List<ProjectFileVhdl> AllFiles = new List<ProjectFileVhdl>();
 
@@ -52,6 +57,7 @@ namespace MelroFen.Simulator
             // Reset the recursion budget. GetSubFiles stops after 1001 calls, which also ends
             // cycles of units that instantiate each other.
             _timeout = 0;
+            _onPath.Clear();
             var list = new List<AnaylzeOrderModel>();
             var file = FindEntity(AllFiles, topEntity);
 
@@ -148,6 +154,7 @@ namespace MelroFen.Simulator
             _timeout++;
             Data.Tools.WriteLine("Check " + file.Header, ConsoleColor.White);
             fileList.Add(new AnaylzeOrderModel(file, layer));
+            _onPath.Add(file);
             // Matches on the first section's instance name, case-sensitive. First() throws if no
             // list matches.
             var sectionList = _sectionLists.Where(x => x[0].InstanceName == file.SectionList[0].InstanceName).First();
@@ -164,7 +171,8 @@ namespace MelroFen.Simulator
             var only_sensitive_components = relevantForSensitivity.Count() > 0;
 
             // Scans every file, not just this one. The file owning a matching SectionId 4 section
-            // is visited one layer down, unless it is already listed deeper. The file itself is
+            // is visited one layer down, unless it is already listed deeper or is on the current
+            // chain of visits. The file itself is
             // skipped by comparing FileName.
             foreach (var sl in _sectionLists)
             {
@@ -177,7 +185,7 @@ namespace MelroFen.Simulator
                             if (fileList.Where(x => x.File.SectionList[0].InstanceName.ToLower() == sl[0].InstanceName.ToLower() && x.Layer >= layer + 1).Count() == 0)
                             {
                                 var subFile = AllFiles.Where(x => x.SectionList[0].InstanceName.ToLower() == sl[0].InstanceName.ToLower()).First();
-                                if (subFile.FileName != file.FileName) GetSubFiles(fileList, subFile, layer + 1);
+                                if (subFile.FileName != file.FileName && !_onPath.Contains(subFile)) GetSubFiles(fileList, subFile, layer + 1);
                             }
                         }
                     }
@@ -210,6 +218,8 @@ namespace MelroFen.Simulator
                     }
                 }
             }
+
+            _onPath.Remove(file);
         }
 
         /// <summary>

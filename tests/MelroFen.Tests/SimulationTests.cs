@@ -295,7 +295,9 @@ public class SimulationTests
     [AvaloniaFact]
     public async Task GhdlSimulatesATestbenchAndShowsItsWaveInTheViewer()
     {
-        var root = await ProjectAsync("Ghdl", ("blink.vhd", Blink), ("tb.vhd", Testbench));
+        // Two packages in the project are both taken in, and the units the testbench uses too.
+        var root = await ProjectAsync("Ghdl", ("blink.vhd", Blink), ("tb.vhd", Testbench),
+            ("pa.vhd", "package pa is constant a : integer := 1; end package;"), ("pb.vhd", "package pb is constant b : integer := 2; end package;"));
         var tb = (ProjectFileVhdl)root.Search("tb.vhd")!;
         Assert.Null(GhdlHelper.SearchExistingWaveForm(tb));
 
