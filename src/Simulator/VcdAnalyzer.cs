@@ -47,7 +47,7 @@ namespace MelroFen.Simulator
                         var currentPath = "";
                         while (true)
                         {
-                            var line = sr.ReadLine();
+                            var line = header ? sr.ReadLine() : null;
                             if (line == null || !header)
                             {
                                 break;
@@ -142,8 +142,10 @@ namespace MelroFen.Simulator
                                 break;
                             }
 
-                            // An empty line throws at line[0] and fails the whole read. A '#' line
+                            // An empty line is skipped. A '#' line
                             // sets the current time, and a time that fails to parse becomes 0.
+                            if (line.Length == 0)
+                                continue;
                             if (line[0] == '#')
                                 long.TryParse(line.Substring(1).Trim(), out lastTime);
                             else
@@ -392,7 +394,7 @@ namespace MelroFen.Simulator
 
                         while (true)
                         {
-                            var line = sr.ReadLine();
+                            var line = header ? sr.ReadLine() : null;
                             if (line == null || !header)
                             {
                                 break;
@@ -421,6 +423,8 @@ namespace MelroFen.Simulator
                                 break;
                             }
 
+                            if (line.Length == 0)
+                                continue;
                             if (line[0] == '#')
                                 long.TryParse(line.Substring(1).Trim(), out lastTime);
                             else
