@@ -401,7 +401,7 @@ namespace MelroFen.ViewModels.DockViews
                                     if (component_file != null)
                                         break;
                                 }
-                                if (component_file != null)
+                                if (component_file != null && !files.Contains(component_file))
                                 {
                                     files.Add(component_file);
                                     FindComponents(component_file, components, files);
@@ -453,7 +453,7 @@ namespace MelroFen.ViewModels.DockViews
                                     if (component_file != null)
                                         break;
                                 }
-                                if (component_file != null)
+                                if (component_file != null && !files.Contains(component_file))
                                 {
                                     files.Add(component_file);
                                     FindComponents(component_file, components, files);
@@ -490,7 +490,7 @@ namespace MelroFen.ViewModels.DockViews
                         {
                             foreach (ProjectEntry entryS in (e as ProjectFolder).Items)
                             {
-                                if (entryS.Header == Path.GetFileNameWithoutExtension(result.FileName) + ".qsys")
+                                if (entryS.Header == Path.GetFileNameWithoutExtension(result.FileName) + ".qsys" && !files.Contains(entryS as ProjectFile))
                                 {
                                     files.Add((entryS as ProjectFile));
                                 }
@@ -500,7 +500,7 @@ namespace MelroFen.ViewModels.DockViews
                         {
                             foreach (ProjectEntry entryS in (e as ProjectFolder).Items)
                             {
-                                if (entryS.Header == Path.GetFileNameWithoutExtension(result.FileName) + ".qip")
+                                if (entryS.Header == Path.GetFileNameWithoutExtension(result.FileName) + ".qip" && !files.Contains(entryS as ProjectFile))
                                 {
                                     files.Add((entryS as ProjectFile));
                                 }
