@@ -92,7 +92,7 @@ public class ProjectFilesViewModel : ProjectViewModelBase
     {
         // A file belonging to the active project opens as that project's entry; any other path
         // opens as a temporary file. Lines are 0-based here: a line of -1 means no jump.
-        if (MainDock.ProjectFiles.ActiveProject.Search(path, true) is not ProjectFile file)
+        if (MainDock.ProjectFiles.ActiveProject?.Search(path, true) is not ProjectFile file)
             file = MainDock.ProjectFiles.GetTemporaryFile(path);
         var tab = await MainDock.AddTabAsync(file);
         if (line >= 0)
@@ -439,7 +439,7 @@ public class ProjectFilesViewModel : ProjectViewModelBase
         }
         
         var files = await Tools.SelectFilesAsync(App.MainWindow, "Import Files to " + destination.Header, destination.FolderPath);
-        if (!files.Any()) return;
+        if (files == null) return;
         foreach (var file in files)
         {
             ImportFile(file, destination);
