@@ -610,7 +610,12 @@ public class SimulatorViewModel : SimulatorBaseViewModel, ISignalViewModel
         if (SelectedSimulatorModel == "Modelsim")
         {
             // The first section's instance name is used as the top-level unit; an empty section
-            // list would throw here.
+            // list is reported as an error instead.
+            if (sectionList.Count == 0)
+            {
+                Tools.ThrowError("Sectionlist empty");
+                return;
+            }
             string name = sectionList[0].InstanceName!;
             await ModelsimHelper.SimulateWithModelsimAsync(CurrentFile.Root, name, false, false);
         }
