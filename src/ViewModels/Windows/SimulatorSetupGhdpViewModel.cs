@@ -74,6 +74,10 @@ namespace MelroFen.ViewModels.Windows
                     Inputs = new SignalCollection();
                     Signals = new SignalCollection();
                 }
+
+                SelectedInputs.Clear();
+                this.RaisePropertyChanged(nameof(Signals));
+                this.RaisePropertyChanged(nameof(Inputs));
             }
         }
 
