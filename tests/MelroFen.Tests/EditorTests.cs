@@ -15,6 +15,7 @@ using MelroFen.LanguageService.VHDP.Hover;
 using MelroFen.Models;
 using MelroFen.Models.ProjectFiles;
 using MelroFen.ViewModels.DockViews;
+using MelroFen.Views.Controls;
 using MelroFen.Views.DockViews;
 using MelroFen.Views.Windows;
 using Xunit;
@@ -237,6 +238,15 @@ public class EditorTests
         window.Close();
         content.Close();
         MainDock.RemoveTab(tab.CurrentFile);
+
+        // Escape in a search list that is only part of a window leaves that window open.
+        var docked = new SearchListView { DataContext = search };
+        var host = new Window { Content = new Border { Child = docked } };
+        host.Show();
+        await WaitAsync(() => docked.FindControl<SearchBox>("Search")!.TextBox.IsFocused);
+        host.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        Assert.True(host.IsVisible);
+        host.Close();
     }
 
     [AvaloniaFact]

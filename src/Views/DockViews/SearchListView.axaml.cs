@@ -118,7 +118,7 @@ namespace MelroFen.Views.DockViews
             {
                 // Closes the hosting window only when this view is its visual root's content; when
                 // embedded elsewhere, Escape does nothing.
-                if (this.VisualRoot is Window win) win.Close();
+                if (this.VisualRoot is Window win && ReferenceEquals(win.Content, this)) win.Close();
             }
         }
     }
