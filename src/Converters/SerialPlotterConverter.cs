@@ -189,7 +189,7 @@ namespace MelroFen.Converters {
                 length *= 1.1;
             }
 
-            List<PlotterCollection> asdd = new List<PlotterCollection>();
+            List<PlotterCollection> separators = new List<PlotterCollection>();
 
             // Offsets are centred on zero: with 3 series, multipliers are 1, 0, -1 times length.
             double all = (ReceivedCollections.Count - 1) / 2.0;
@@ -206,12 +206,12 @@ namespace MelroFen.Converters {
 
                 //Add hor. line...
                 if (!overlap && plotterCollection.Series.Points.Count > 0) {
-                    asdd.Add(new PlotterCollection("", plotterCollection.XUnit, plotterCollection.YUnit));
-                    asdd.Last().Series.LineStyle = LineStyle.Dash;
-                    asdd.Last().Series.Color = OxyPlot.OxyColor.FromRgb(96,96,96);
-                    asdd.Last().Series.StrokeThickness = .5;
-                    asdd.Last().Series.Points.Add(new DataPoint(plotterCollection.Series.Points.First().X, all * length));
-                    asdd.Last().Series.Points.Add(new DataPoint(plotterCollection.Series.Points.Last().X, all * length));
+                    separators.Add(new PlotterCollection("", plotterCollection.XUnit, plotterCollection.YUnit));
+                    separators.Last().Series.LineStyle = LineStyle.Dash;
+                    separators.Last().Series.Color = OxyPlot.OxyColor.FromRgb(96,96,96);
+                    separators.Last().Series.StrokeThickness = .5;
+                    separators.Last().Series.Points.Add(new DataPoint(plotterCollection.Series.Points.First().X, all * length));
+                    separators.Last().Series.Points.Add(new DataPoint(plotterCollection.Series.Points.Last().X, all * length));
                 }
 
                 all--;
@@ -220,7 +220,7 @@ namespace MelroFen.Converters {
             // Separator lines from the previous call are removed before adding the new ones, so
             // they never accumulate.
             ReceivedCollections.RemoveAll(x => x.Series.LineStyle == LineStyle.Dash);
-            ReceivedCollections.AddRange(asdd);
+            ReceivedCollections.AddRange(separators);
         }
 
         private bool IsNumberChar(char c) {
