@@ -45,9 +45,9 @@ namespace MelroFen.Simulator
                         var allSignals = new Dictionary<char, VcdDynamicLine>();
 
                         var currentPath = "";
-                        while (true)
+                        while (header)
                         {
-                            var line = header ? sr.ReadLine() : null;
+                            var line = sr.ReadLine();
                             if (line == null || !header)
                             {
                                 break;
@@ -392,9 +392,9 @@ namespace MelroFen.Simulator
                             allSignals.Add(item.Ident, item);
                         }
 
-                        while (true)
+                        while (header)
                         {
-                            var line = header ? sr.ReadLine() : null;
+                            var line = sr.ReadLine();
                             if (line == null || !header)
                             {
                                 break;
