@@ -53,12 +53,12 @@ namespace MelroFen.Converters {
 
         public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) {
             if (!(value is string str)) {
-                return 0;
+                return 0L;
             }
 
             // Everything except digits, '-' and '.' is removed, so "-1.5 ms" reads as -1.5.
             if (!decimal.TryParse(Regex.Replace(str, @"[^0-9.\-]", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal result)) {
-                return 0;
+                return 0L;
             }
 
             // Order matters: "ps", "ns", "us" and "ms" all contain "s", so they are tested before

@@ -90,6 +90,7 @@ namespace MelroFen.Create
 			if (SectionLists != null)
 			{
 				SectionLists = IncludeFunctions(SectionLists);
+				var packageIncludes = _includeString;
 
 				for (var i = 0; i < SectionLists.Count; i++)
 				{
@@ -110,6 +111,7 @@ namespace MelroFen.Create
 								_currentFileName = "Main";
 							}
 							
+								_includeString = packageIncludes;
 								//Convert threads
 								var list = new SignalFinder().IncludeSignals(SectionLists.ElementAt(i), thisFile);
 								list = new ThreadConverter().ConvertThread(list);
@@ -1993,8 +1995,6 @@ namespace MelroFen.Create
 						}
 						i = comma + 1;
 					}
-
-					_includeString = "";
 
 					foreach(var para in paraList)
 					{

@@ -119,7 +119,7 @@ public class ProgrammerHelper
         {
             if (i.Data == null)
                 return;
-            outputLines.Add(i.Data);
+            lock (outputLines) outputLines.Add(i.Data);
             if (!silent)
                 MainDock.Output.WriteLine(i.Data);
         };
@@ -128,7 +128,7 @@ public class ProgrammerHelper
         {
             if (i.Data == null)
                 return;
-            outputLines.Add(i.Data);
+            lock (outputLines) outputLines.Add(i.Data);
             // Stderr lines containing "warning" are shown as warnings and never affect the success
             // flag.
             if (i.Data.Contains("warning", StringComparison.OrdinalIgnoreCase))

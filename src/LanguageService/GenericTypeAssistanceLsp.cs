@@ -10,12 +10,14 @@ namespace MelroFen.LanguageService;
 
 internal class GenericTypeAssistanceLsp : TypeAssistanceLsp, ITypeAssistance
 {
+    private readonly IDisposable _theme;
+
     public GenericTypeAssistanceLsp(TextEditor editor, ProjectFile file, EditViewModel evm, GenericLanguageService languageServicec, string highlightingName) : base(editor, file, evm, languageServicec)
     {
         CodeBox.TextArea.IndentationStrategy = new LspIndentationStrategy(CodeBox.Options, languageServicec, file);
         // WhenAnyValue emits the current theme straight away and again on every change. The
         // highlight manager is rebuilt each time so it wraps the newly loaded highlighting.
-        EditorThemeManager.Instance.Languages[highlightingName].WhenAnyValue(x => x.SelectedTheme).Subscribe(theme =>
+        _theme = EditorThemeManager.Instance.Languages[highlightingName].WhenAnyValue(x => x.SelectedTheme).Subscribe(theme =>
         {
             CodeBox.SyntaxHighlighting = theme.Load();
             CustomHighlightManager = new CustomHighlightManager(CodeBox.SyntaxHighlighting);
@@ -23,5 +25,12 @@ internal class GenericTypeAssistanceLsp : TypeAssistanceLsp, ITypeAssistance
             
         FoldingStrategy = new LspFoldingStrategy(languageServicec, file);
     }
+
+    public override void Close()
+    {
+        base.Close();
+        _theme.Dispose();
+    }
+
     public string LineCommentSequence => LanguageService.LanguageId switch { "vhdl" => "--", "python" => "#", _ => "//" };
 }

@@ -229,5 +229,14 @@ public class SerialTests
         var read = new VcdAnalyzer().GetSimLinesStream(file);
         Assert.Equal(analyzer.SignalModels.Select(x => x.Name), read.Select(x => x.Name));
         Assert.Equal(ch4.SkipLast(1).Select(x => x.Time), read[1].Times);
+
+        // 50 M samples, half of them before the trigger: 25 M are sent, not an overflowed count.
+        (analyzer.SampleSize, analyzer.SampleUnit, analyzer.PercentSamples) = (50, 2, 50);
+        run = analyzer.RunAsync();
+        await SerialDevice.WaitUntilAsync(() => device.Log.Contains("sump 8440787d01"));
+        OlsInterface.ReceiveEnable = false;
+        Assert.Contains("sump 8440787d01", device.Log);
+        await SerialDevice.WaitUntilAsync(() => run.IsCompleted);
+        Assert.True(run.IsCompleted);
     }
 }

@@ -223,6 +223,11 @@ public class SimulationTests
             .SetSignal(sim.CurrentDocument.Text, "rst", "'1'", "3"));
         await sim.UpdateAsync();
         Assert.Equal(300000000, sim.SignalModels.Single(x => x.Name == "rst").SignalLine[^1].Time);
+        // An end that is no time shows up to the last change.
+        var wait = sim.CurrentDocument.Text.IndexOf("wait for", sim.CurrentDocument.Text.IndexOf("Sim_finished"));
+        sim.CurrentDocument.Replace(wait, sim.CurrentDocument.Text.IndexOf(';', wait) - wait, "wait for sim_end");
+        await sim.UpdateAsync();
+        Assert.Equal(300000000, sim.Max);
 
         await sim.BuildAsync();
         Assert.Contains("ENTITY Counter_tb IS", File.ReadAllText(Path.Combine(root.ProjectPath, "Generated", "Counter_Sim.vhd")));

@@ -191,6 +191,15 @@ public class ToolWindowsTests
         Assert.Contains("rising_edge(CLK)", vhdp);
         Assert.DoesNotContain("clk_in", vhdp);
         Assert.NotNull(project.Search("blink.vhdp"));
+
+        // A clock that is the last port goes with the ";" before it.
+        File.WriteAllText(vhd, "entity tick is port ( q : out std_logic; clk : in std_logic ); end tick;\narchitecture a of tick is begin q <= clk; end a;\n");
+        window = new VhdlConverterWindow();
+        vm = (VhdlConverterViewModel)window.DataContext!;
+        vm.VhdlPath = vhd;
+        vm.SelectedSignal = "clk";
+        Assert.True(vm.Convert(window));
+        Assert.StartsWith("Component tick\n(\n q : out std_logic\n)", File.ReadAllText(Path.Combine(folder, "tick.vhdp")));
     }
 
     [AvaloniaFact]

@@ -146,8 +146,8 @@ public class LogicAnalyzerViewModel : VcdViewModel
 
         var awhile = PercentSamples;
         // Pre-trigger count uses integer math, so 50000 samples at 10 percent gives 5000.
-        // Multiplying first can overflow int for large sample counts.
-        var prevSamples = samples * awhile / 100;
+        // The product is taken in long, so large sample counts don't overflow int.
+        var prevSamples = (int)((long)samples * awhile / 100);
 
         OlsInterface.SetSamples(samples, prevSamples);
 

@@ -280,13 +280,14 @@ public class VhdlConverterViewModel : ViewModelBase
                         generic = GetContent(text, out startIndex, startIndex, "generic");
                     var ports = GetContent(text, out startIndex, startIndex, "port");
                     // The chosen clock signal is removed from the port list, from its name up to
-                    // and including the next ";". Its uses in the body are renamed to CLK further
-                    // down.
+                    // and including the next ";", or as the last port with the ";" before it. Its
+                    // uses in the body are renamed to CLK further down.
                     if (SelectedSignal != null && SelectedSignal != "")
                     {
                         var index = NextWord(ports, SelectedSignal);
-                        ports = ports.Substring(0, index) +
-                                ports.Substring(ports.IndexOf(";", index) + 1);
+                        var end = ports.IndexOf(";", index);
+                        ports = end > -1 ? ports.Substring(0, index) + ports.Substring(end + 1)
+                            : ports.Substring(0, Math.Max(0, ports.LastIndexOf(';', index)));
                     }
 
 
